@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Versioning;
+using System.Threading;
+
+using Windows.ApplicationModel.Email;
+using Windows.ApplicationModel.UserDataAccounts;
+
+using SystemMigration.Analytics;
+using SystemMigration.Data.Extensions;
+using SystemMigration.Data.Models;
+using SystemMigration.Data.Providers.Windows.Abstractions;
+using SystemMigration.SharedResources;
+using DrasaZa;
+
+namespace SystemMigration.Data.Providers.Windows;
+
+/// <summary>
+/// Reads every mail account in the system user-data store and yields one MailAccount per mailbox.
+/// The platform attribute matches the user-data account API it calls; the wrappers below need only
+/// the lower version.
+/// </summary>
+[SupportedOSPlatform("windows10.0.14393.0")]
+public class WindowsMailAccountsDataProvider : IDataProvider<MailAccount>
+{
+    private readonly IAnalyticsClient _analyticsClient;
+
+    public string Source => "Mail";
+    public string LocalizedSource => Strings.WINDOWS_MAIL;
+
+    public WindowsMailAccountsDataProvider(IAnalyticsClient analyticsClient)
+    {
+        _analyticsClient = analyticsClient;
+    }
+
+    public IEnumerable<MailAccount> EnumerateItems(CancellationToken cancellationToken)
+    {
+        // Read-only access to all accounts is requested. A null store means the request was
+        // denied, and then the sequence is empty rather than an error.
+        var requestTask = UserDataAccountManager.RequestStoreAsync(UserDataAccountStoreAccessType.AllAccountsReadOnly);
+        var store = requestTask.ExecuteSynchronously(cancellationToken);
+
+        if (store == null)
+        {
+            Logging.Log("User account store request was denied");
+            // Ending the iterator here means the caller sees no accounts at all, with only a log
+            // line to explain why.
+            yield break;
+        }
+
+        var accountsTask = store.FindAccountsAsync();
+        var accounts = accountsTask.ExecuteSynchronously(cancellationToken);
+
+        // One account can hold several mailboxes, so a single account can produce several records.
+        foreach (var account in accounts)
+        {
+            var mailboxTask = account.FindEmailMailboxesAsync();
+            var mailboxes = mailboxTask.ExecuteSynchronously(cancellationToken);
+
+            foreach (var emailMailboxImplementation in mailboxes)
+            {
+                // The folder tree is built before conversion, but it is assigned only after the
+                // default paths are set.
+                var folders = GetFoldersInMailbox(emailMailboxImplementation, cancellationToken);
+
+                var convertedAccount = MailAccountConverter.FromAccountAndMailbox(
+                    account.ToInterface(),
+                    emailMailboxImplementation.ToInterface()
+                );
+
+                // Default folder paths are only the display names of the special folders, without
+                // any parent path. They can differ from the tree paths when a special folder is
+                // nested.
+                SetDefaultFoldersForAccount(convertedAccount, emailMailboxImplementation, cancellationToken);
+
+                convertedAccount.Folders = folders;
+
+                yield return convertedAccount;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The mailbox root folder is not added itself. Only its descendants appear, and their paths
+    /// start at the first level below the root.
+    /// </summary>
+    private List<MailFolder> GetFoldersInMailbox(EmailMailbox mailbox, CancellationToken cancellationToken)
+    {
+        var mailboxFolderTask = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Root);
+        var mailboxFolder = mailboxFolderTask.ExecuteSynchronously(cancellationToken);
+
+        var outFolders = new List<MailFolder>();
+        AddChildFolders(mailboxFolder, outFolders, null, cancellationToken);
+        return outFolders;
+    }
+
+    /// <summary>
+    /// Walks the tree depth first, so each folder is listed before its subfolders. currentPath is
+    /// null at the top level, so top-level paths carry no leading separator.
+    /// </summary>
+    private void AddChildFolders(EmailFolder parentFolder, List<MailFolder> outFolders, string? currentPath, CancellationToken cancellationToken)
+    {
+        var childFoldersTask = parentFolder.FindChildFoldersAsync();
+        var childFolders = childFoldersTask.ExecuteSynchronously(cancellationToken);
+
+        foreach (var childFolder in childFolders)
+        {
+            var countsTask = childFolder.GetMessageCountsAsync();
+            var counts = countsTask.ExecuteSynchronously(cancellationToken);
+
+            outFolders.Add(new()
+            {
+                Path = AppendFolderNameToPath(childFolder, currentPath),
+                MessageCount = (int)counts.Total,
+                Messages = GetMessagesInFolder(childFolder, cancellationToken)
+            });
+
+            // The path is rebuilt here with the same result as the Path above. For example,
+            // "Inbox" under "Archive" becomes "Archive/Inbox".
+            AddChildFolders(childFolder, outFolders, AppendFolderNameToPath(childFolder, currentPath), cancellationToken);
+        }
+    }
+
+    /// <summary>
+    /// Reads the folder in batches until a batch fails or comes back empty. A failed batch ends the
+    /// folder silently, with no log entry.
+    /// </summary>
+    private IEnumerable<MailMessage> GetMessagesInFolder(EmailFolder folder, CancellationToken cancellationToken)
+    {
+        var messageReader = folder.GetMessageReader();
+
+        Logging.LogV($"Processing mail messages from {folder.DisplayName}");
+
+        while (true)
+        {
+            var messageBatchTask = messageReader.ReadBatchAsync();
+            var messageBatch = messageBatchTask.ExecuteSynchronously(cancellationToken);
+
+            if (messageBatch.Status != EmailBatchStatus.Success)
+            {
+                break;
+            }
+
+            if (messageBatch.Messages.Count == 0)
+            {
+                break;
+            }
+
+            foreach (var message in messageBatch.Messages)
+            {
+                MailMessage? convertedMessage = null;
+
+                try
+                {
+                    // A message that fails to convert is logged, reported as non-blocking, and
+                    // skipped, so one bad message does not stop the folder.
+                    convertedMessage = MailMessageConverter.FromEmailMessage(message.ToInterface());
+                }
+                catch (Exception e)
+                {
+                    Logging.Log($"Mail: Failed to convert email message. {e}");
+                    _analyticsClient.SendEvent(Event.ForError(Analytics.ErrorSeverity.NonBlocking, e, "Mail: Failed to convert email message. " + e.Message));
+                }
+
+                if (convertedMessage != null)
+                {
+                    yield return convertedMessage;
+                }
+            }
+        }
+    }
+
+    private static void SetDefaultFoldersForAccount(MailAccount account, EmailMailbox mailbox, CancellationToken cancellationToken)
+    {
+        var inboxFolderTask = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Inbox);
+        var inboxFolder = inboxFolderTask.ExecuteSynchronously(cancellationToken);
+
+        var draftsFolderTask = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Drafts);
+        var draftsFolder = draftsFolderTask.ExecuteSynchronously(cancellationToken);
+
+        var outboxFolderTask = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Outbox);
+        var outboxFolder = outboxFolderTask.ExecuteSynchronously(cancellationToken);
+
+        var sentFolderTask = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Sent);
+        var sentFolder = sentFolderTask.ExecuteSynchronously(cancellationToken);
+
+        var deletedFolderTask = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.DeletedItems);
+        var deletedFolder = deletedFolderTask.ExecuteSynchronously(cancellationToken);
+
+        account.DefaultInboxPath = AppendFolderNameToPath(inboxFolder);
+        account.DefaultDraftboxPath = AppendFolderNameToPath(draftsFolder);
+        account.DefaultOutboxPath = AppendFolderNameToPath(outboxFolder);
+        account.DefaultSentboxPath = AppendFolderNameToPath(sentFolder);
+        account.DefaultTrashboxPath = AppendFolderNameToPath(deletedFolder);
+    }
+
+    /// <summary>
+    /// A null path returns the bare display name. Otherwise the name is joined with "/", and a
+    /// slash inside a name is not escaped.
+    /// </summary>
+    private static string AppendFolderNameToPath(EmailFolder folder, string? currentPath = null)
+    {
+        if (currentPath == null)
+        {
+            return folder.DisplayName;
+        }
+
+        return currentPath + "/" + folder.DisplayName;
+    }
+}

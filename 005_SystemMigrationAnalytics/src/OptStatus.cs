@@ -1,0 +1,11 @@
+namespace SystemMigration.Analytics;
+
+/// <summary>
+/// Unknown is the first member, so it is the default value.
+/// </summary>
+public enum OptStatus
+{
+    Unknown,
+    OptedIn,
+    OptedOut
+}

@@ -1,0 +1,15 @@
+namespace SystemMigration.Analytics;
+
+/// <summary>
+/// Unknown is the default when no pairing outcome was recorded.
+/// </summary>
+public enum PairingResult
+{
+    Unknown,
+    Success,
+    Timeout,
+    BtFailure,
+    CodeError,
+    WifiFailure,
+    UserCancelled
+}

@@ -1,0 +1,13 @@
+using System;
+using Microsoft.Toolkit.Mvvm.ComponentModel;
+
+namespace SystemMigration.Ui
+{
+    /// <summary>
+    /// Receives the address of the content to display.
+    /// </summary>
+    public class WebContentViewModel : ObservableObject, IParameterReceiver<Uri>
+    {
+        public Uri Parameter { get; set; }
+    }
+}

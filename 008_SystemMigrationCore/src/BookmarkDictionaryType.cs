@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace SystemMigration.Core
+{
+    enum BookmarkDictionaryType
+    {
+        List,
+        Url
+    }
+}

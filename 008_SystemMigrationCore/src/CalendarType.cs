@@ -1,0 +1,14 @@
+namespace SystemMigration.Core
+{
+    enum CalendarType
+    {
+        Gregorian,
+        JapanImperial,
+        Taiwan,
+        KoreanTangun,
+        HijriLunar,
+        Thai,
+        Hebrew,
+        UmAlQura
+    }
+}

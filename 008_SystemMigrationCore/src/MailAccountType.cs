@@ -1,0 +1,10 @@
+namespace SystemMigration.Core
+{
+	public enum MailAccountType
+	{
+		Error,
+		POP3,
+		IMAP,
+		Exchange
+	}
+}

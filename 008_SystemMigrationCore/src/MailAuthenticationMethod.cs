@@ -1,0 +1,10 @@
+namespace SystemMigration.Core
+{
+	public enum MailAuthenticationMethod
+	{
+		None,
+		Password,
+		NTLM,
+		SPA
+	}
+}

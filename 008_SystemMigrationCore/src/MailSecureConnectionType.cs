@@ -1,0 +1,10 @@
+namespace SystemMigration.Core
+{
+	public enum MailSecureConnectionType
+	{
+		None,
+		SSL,
+		TLS,
+		Auto
+	}
+}

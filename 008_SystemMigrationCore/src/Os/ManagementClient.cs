@@ -1,0 +1,36 @@
+using System.Linq;
+using System.Management;
+using System.Collections.Generic;
+
+namespace SystemMigration.Core.Os
+{
+    /// <summary>
+    /// Runs WMI queries and wraps each result so callers depend only on IManagementObject.
+    /// </summary>
+    public class ManagementClient : IManagementClient
+    {
+        public IEnumerable<IManagementObject> QueryObjects(string @namespace, string query)
+        {
+            var searcher = new ManagementObjectSearcher(new ManagementScope(@namespace), new ObjectQuery(query));
+            var objects = searcher.Get();
+
+            // Lazy: results are wrapped only as the caller enumerates them.
+            return objects.Cast<ManagementBaseObject>().Select(obj => new ManagementObject(obj));
+        }
+
+        private class ManagementObject : IManagementObject
+        {
+            private readonly ManagementBaseObject _managementBaseObject;
+
+            public ManagementObject(ManagementBaseObject managementBaseObject)
+            {
+                _managementBaseObject = managementBaseObject;
+            }
+
+            public object GetValue(string key)
+            {
+                return _managementBaseObject[key];
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SystemMigration.Core
+{
+	public enum SicilySetting
+	{
+		None,
+		Sicily,
+		UseIMAPOrPopSettings,
+		UseSMTPSetting
+	}
+}

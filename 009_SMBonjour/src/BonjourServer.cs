@@ -1,0 +1,282 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using System.Text;
+using DrasaZa;
+
+namespace SMBonjour
+{
+	public class BonjourServer : Bonjour
+	{
+		public delegate void ServicePublishedHandler(Service service);
+
+		public delegate void ServicePublishFailedHandler(String serviceType);
+
+		public event ServicePublishedHandler ServicePublished
+		{
+			// Synchronized accessors lock on this instance, so adding and removing handlers from
+			// different threads cannot lose a subscription.
+			[MethodImpl(MethodImplOptions.Synchronized)]
+			add
+			{
+				_servicePublished = (ServicePublishedHandler)Delegate.Combine(_servicePublished, value);
+			}
+			[MethodImpl(MethodImplOptions.Synchronized)]
+			remove
+			{
+				_servicePublished = (ServicePublishedHandler)Delegate.Remove(_servicePublished, value);
+			}
+		}
+
+		public event ServicePublishFailedHandler ServicePublishFailed
+		{
+			[MethodImpl(MethodImplOptions.Synchronized)]
+			add
+			{
+				_servicePublishFailed = (ServicePublishFailedHandler)Delegate.Combine(_servicePublishFailed, value);
+			}
+			[MethodImpl(MethodImplOptions.Synchronized)]
+			remove
+			{
+				_servicePublishFailed = (ServicePublishFailedHandler)Delegate.Remove(_servicePublishFailed, value);
+			}
+		}
+
+		private ServicePublishedHandler _servicePublished;
+
+		private ServicePublishFailedHandler _servicePublishFailed;
+
+		private List<Service> _publishedServices = null;
+
+		private unsafe sbyte* _serviceName;
+
+		private unsafe byte* _txtRecord;
+
+		private int _txtRecordLength;
+
+		public unsafe BonjourServer(string serviceType, Dictionary<string, object> txtRecordDictionary) : base( serviceType)
+		{
+			// Tracks whether construction finished; if building the TXT buffer throws, the base
+			// part is disposed before the exception propagates.
+			bool flag = false;
+			try
+			{
+				byte[] array = _GenerateTxtRecordBytes(txtRecordDictionary);
+				_txtRecordLength = array.Length;
+				// The record is copied into unmanaged memory so the native DNS-SD calls can read
+				// it through txtRecord() and txtRecordLength().
+				void* ptr = Module1.calloc((uint)array.Length, 1u);
+				_txtRecord = (byte*)ptr;
+				IntPtr destination = (IntPtr)ptr;
+				Marshal.Copy(array, 0, destination, _txtRecordLength);
+				GC.KeepAlive(this);
+				flag = true;
+			}
+			finally
+			{
+				if (!flag)
+				{
+					base.Dispose(true);
+				}
+			}
+		}
+
+		private unsafe void ReleaseTxtRecord()
+		{
+			byte* ptr = _txtRecord;
+			if (ptr != null)
+			{
+				Module1.free(ptr);
+			}
+			GC.KeepAlive(this);
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public unsafe bool UpdateTXTRecord(Dictionary<string, object> txtRecordDictionary)
+		{
+			// The old buffer is freed before the new one is built, so if building throws,
+			// _txtRecord still holds the freed pointer.
+			byte* ptr = _txtRecord;
+			if (ptr != null)
+			{
+				Module1.free(ptr);
+			}
+			byte[] array = _GenerateTxtRecordBytes(txtRecordDictionary);
+			_txtRecordLength = array.Length;
+			void* ptr2 = Module1.calloc((uint)array.Length, 1u);
+			_txtRecord = (byte*)ptr2;
+			IntPtr destination = (IntPtr)ptr2;
+			Marshal.Copy(array, 0, destination, _txtRecordLength);
+			if (_publishedServices != null && _publishedServices.Count > 0)
+			{
+				int num = 0;
+				int num2 = 0;
+				if (0 < _publishedServices.Count)
+				{
+					do
+					{
+						Service service = _publishedServices[num2];
+						byte* txtRecord = _txtRecord;
+						int txtRecordLength = _txtRecordLength;
+						// The same TXT buffer is pushed to every published instance; a failure is
+						// logged and remembered, and the remaining instances are still updated.
+						int num3 = Module1.DNSServiceUpdateRecord(*(int*)service.ServiceRef(), 0, 0u, (ushort)txtRecordLength, txtRecord, 0u);
+						if (num3 != 0)
+						{
+							Logging.Log("Error updating {0}th txt record: {1:X4}", new object[] { num2, num3 });
+							num = num3;
+						}
+						else
+						{
+							Logging.Log("Updated {0}th txt record", new object[] { num2 });
+						}
+						num2++;
+					}
+					while (num2 < _publishedServices.Count);
+				}
+				GC.KeepAlive(this);
+				// Only the last nonzero error code is kept, so a single failure makes the whole
+				// update report false.
+				return num == 0;
+			}
+			GC.KeepAlive(this);
+			return true;
+		}
+
+		public unsafe void StopPublishing()
+		{
+			if (_publishedServices != null && _publishedServices.Count > 0)
+			{
+				if (_publishedServices.Count > 0)
+				{
+					int num;
+					do
+					{
+						// Always takes the head of the list and removes it after deallocating, so
+						// an instance is never released twice within the loop.
+						Service service = _publishedServices[0];
+						int num2 = *(int*)service.RecordRef();
+						num = Module1.DNSServiceRemoveRecord(*(int*)service.ServiceRef(), num2, 0u);
+						if (num != 0)
+						{
+							object[] args = new object[0];
+							Logging.Log("SMBonjour: DNSServiceRemoveRecord failed: " + num, args);
+						}
+						// The service reference is deallocated even when removing the record
+						// failed.
+						Module1.DNSServiceRefDeallocate(*(int*)service.ServiceRef());
+						_publishedServices.RemoveAt(0);
+					}
+					while (_publishedServices.Count > 0);
+				}
+				object[] args2 = new object[0];
+				Logging.Log("SMBonjour: stopped published services", args2);
+				GC.KeepAlive(this);
+			}
+		}
+
+		[SpecialName]
+		protected void raise_ServicePublished(Service value0)
+		{
+			_servicePublished?.Invoke(value0);
+		}
+
+		[SpecialName]
+		protected void raise_ServicePublishFailed(string value0)
+		{
+			_servicePublishFailed?.Invoke(value0);
+		}
+
+		public unsafe void AddPublishedService(_DNSServiceRef_t** sdRef, _DNSRecordRef_t** rdRef, string serviceName, string replyDomain)
+		{
+			if (_publishedServices == null)
+			{
+				_publishedServices = new List<Service>();
+			}
+			_publishedServices.Add(new Service(sdRef, rdRef, serviceName, new string(base._serviceType), replyDomain));
+		}
+
+		public unsafe byte* txtRecord()
+		{
+			return _txtRecord;
+		}
+
+		public int txtRecordLength()
+		{
+			return _txtRecordLength;
+		}
+
+		private byte[] _GenerateTxtRecordBytes(Dictionary<string, object> txtRecordDict)
+		{
+			MemoryStream memoryStream = new MemoryStream();
+			foreach (string key in txtRecordDict.Keys)
+			{
+				object obj = txtRecordDict[key];
+				string s = key + "=";
+				byte[] bytes = Encoding.UTF8.GetBytes(s);
+				if (obj.GetType() == typeof(string))
+				{
+					string s2 = (string)obj;
+					byte[] bytes2 = Encoding.UTF8.GetBytes(s2);
+					// Each entry is one length byte then "key=value" in UTF-8; the length is cast
+					// to byte, so an entry over 255 bytes wraps. For key "a" and value "bc" the
+					// bytes are 4,'a','=','b','c'.
+					memoryStream.WriteByte((byte)(bytes2.Length + bytes.Length));
+					memoryStream.Write(bytes, 0, bytes.Length);
+					memoryStream.Write(bytes2, 0, bytes2.Length);
+				}
+				else if (obj.GetType().IsArray)
+				{
+					// Any array value is cast to byte[], so an array of another element type
+					// throws here instead of being logged.
+					byte[] array = (byte[])obj;
+					memoryStream.WriteByte((byte)(array.Length + bytes.Length));
+					memoryStream.Write(bytes, 0, bytes.Length);
+					memoryStream.Write(array, 0, array.Length);
+				}
+				else
+				{
+					object[] args = new object[2]
+					{
+						key,
+						obj
+					};
+					// Values that are neither string nor array are left out of the record, and
+					// building it goes on with the next key.
+					Logging.Log("value for '{0}' not supported: {1}", args);
+				}
+			}
+			return memoryStream.ToArray();
+		}
+
+		[HandleProcessCorruptedStateExceptions]
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			// The TXT buffer is freed on both paths, and the base always gets the same disposing
+			// flag, even when the release throws.
+			if (disposing)
+			{
+				try
+				{
+					ReleaseTxtRecord();
+					return;
+				}
+				finally
+				{
+					base.Dispose(true);
+				}
+			}
+			try
+			{
+				ReleaseTxtRecord();
+			}
+			finally
+			{
+				base.Dispose(false);
+			}
+		}
+	}
+}
