@@ -6,7 +6,7 @@ namespace SystemMigration.Analytics {
     /// in ascending order.
     /// </summary>
     public static class Bucket<T> where T : IComparable {
-        public static string GetString(T value, (T low, T high)[] rangeValues) {
+        public static string GetString(T value, params (T low, T high)[] rangeValues) {
             bool isFloatingPoint = IsFloatingPoint();
             List<Range> ranges = rangeValues.Select(m => new Range(m.low, m.high, isFloatingPoint)).ToList();
 

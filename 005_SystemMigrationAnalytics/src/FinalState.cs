@@ -11,5 +11,9 @@ public enum FinalState
     Cancelled,
     Finished,
     FinishedWithError,
-    Failed
+    Failed,
+    FinishedWithWarnings,
+    NeverConnected = NotConnected,
+    BeforeMigrationStarted = NotStarted,
+    FinishedWithErrors = FinishedWithError
 }

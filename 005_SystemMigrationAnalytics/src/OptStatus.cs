@@ -7,5 +7,8 @@ public enum OptStatus
 {
     Unknown,
     OptedIn,
-    OptedOut
+    OptedOut,
+    NotChosen = Unknown,
+    OptIn = OptedIn,
+    NotGranted = OptedOut
 }

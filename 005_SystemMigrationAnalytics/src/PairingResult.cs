@@ -11,5 +11,9 @@ public enum PairingResult
     BtFailure,
     CodeError,
     WifiFailure,
-    UserCancelled
+    UserCancelled,
+    Failure,
+    Aborted = UserCancelled,
+    BtSearchFailed = BtFailure,
+    UserError = CodeError
 }
