@@ -16,6 +16,9 @@ class AmpClient : IAmpClient
 
     internal TimeSpan RetryInterval = TimeSpan.FromSeconds(3);
 
+    // The telemetry endpoint is a setting: the TELEMETRY_URL environment variable, else the product's endpoint.
+    internal static readonly Uri EventsUri = new(Environment.GetEnvironmentVariable("TELEMETRY_URL") ?? "https://telemetry.example/report/2/events_log");
+
     public Task SendEventsAsync(List<Event> events)
     {
         return SendEventsAsync(events, 0);
@@ -40,10 +43,10 @@ class AmpClient : IAmpClient
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase
             });
 
-            var httpClient = new HttpClient();
+            var httpClient = new System.Net.Http.HttpClient();
 
             var request = await httpClient.PostAsync(
-                new Uri("https://telemetry.example/report/2/events_log"),
+                EventsUri,
                 new StringContent(json, Encoding.UTF8, "application/json")
             );
 

@@ -594,7 +594,7 @@ namespace DrasaZa
 				
 				// Every branch leaves a boxed long, because callers unbox with (long).
 				value = BitConverter.ToInt16(buffer, 0);
-				value = (long)Swap16((short)value);
+				value = (long)(ushort)Swap16((short)value); // 2- and 4-byte ints are unsigned
 			}
 			else if(len == 2)
 			{
@@ -604,7 +604,7 @@ namespace DrasaZa
 					return false;
 				
 				value = BitConverter.ToInt32(buffer, 0);
-				value = (long)Swap32((int)value);
+				value = (long)(uint)Swap32((int)value);
 			}
 			else if(len == 3)
 			{

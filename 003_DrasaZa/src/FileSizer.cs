@@ -25,7 +25,7 @@ namespace DrasaZa
 				
 				foreach(var dir in di.GetDirectories())
 				{
-					string subDirPath = path + @"\" + dir.Name;
+					string subDirPath = Path.Combine(path, dir.Name);
 					size += SizeForPath(subDirPath);
 				}
 				

@@ -21,7 +21,7 @@ namespace DrasaZa
 
 		static readonly bool sJustOutput = false;
 		static FileStream sLogStream = null;
-		static readonly string sLogPath = Environment.ExpandEnvironmentVariables(@"%TEMP%\SystemMigration.log");
+		static readonly string sLogPath = Path.Combine(Path.GetTempPath(), "SystemMigration.log");
 		private static LogLevel sLogLevel = LogLevel.NotSet;
 		
 		/// <summary>
@@ -88,7 +88,7 @@ namespace DrasaZa
 		{
 			if (sLogLevel == LogLevel.NotSet)
 			{
-				RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\MelvaTro.\Migration");
+				RegistryKey key = Registry.CurrentUser?.OpenSubKey(@"SOFTWARE\MelvaTro.\Migration");
 				if (key != null)
 				{
 					sLogLevel = (LogLevel)key.GetValue("LogLevel", LogLevel.Default);

@@ -17,7 +17,7 @@ namespace DrasaZa
         private static readonly string plistHeader = "<plist version=\"1.0\">";
         private static readonly string trailer = "</plist>";
 
-        public static byte[] SerializeToBytes(object objectToSerialize, bool format)
+        public static byte[] SerializeToBytes(object objectToSerialize, bool format = false)
         {
             return Encoding.UTF8.GetBytes(SerializeToString(objectToSerialize, format));
         }

@@ -45,7 +45,7 @@ namespace DrasaZa
             return StringByAppendingString(baseString, appendStringMultiple);
         }
 
-        public static string LastComponentWithDelimiter(string theString, string delimiter)
+        public static string LastComponentWithDelimiter(this string theString, string delimiter)
         {
             // "a/b/c" with "/" gives "c"; without the delimiter the whole string comes back.
             var delimiterIndex = theString.LastIndexOf(delimiter);

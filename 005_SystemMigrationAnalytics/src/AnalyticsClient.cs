@@ -103,7 +103,7 @@ namespace SystemMigration.Analytics {
                 // The collector is given only the database path and runs as a separate process, so
                 // it can outlive this one.
                 ProcessStartInfo startInfo = new() {
-                    FileName = "SystemMigration.Analytics.Collector.exe",
+                    FileName = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "SystemMigration.Analytics.Collector.exe" : "SystemMigration.Analytics.Collector"),
                     ArgumentList = { _eventRepository.FileName },
                     CreateNoWindow = true,
                     ErrorDialog = false // This isn't supposed to have any effect according to the docs, but just in case

@@ -47,7 +47,7 @@ namespace SystemMigration.Analytics
 
         private static string GenerateFileName() {
             // The name is unique only to the second, and hh is a 12-hour clock.
-            return Environment.ExpandEnvironmentVariables($"%TEMP%\\MigrationEvents_{DateTime.Now:yyyy-MM-dd_hh-mm-ss}.db");
+            return Path.Combine(Path.GetTempPath(), $"MigrationEvents_{DateTime.Now:yyyy-MM-dd_hh-mm-ss}.db");
         }
 
         private void CreateFieldsTable() {
