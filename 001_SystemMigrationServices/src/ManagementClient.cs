@@ -2,7 +2,7 @@ using System.Linq;
 using System.Management;
 using System.Collections.Generic;
 
-namespace SystemMigration.Core.Os
+namespace SystemMigration.Services
 {
     /// <summary>
     /// Runs WMI queries and wraps each result so callers depend only on IManagementObject.
@@ -30,6 +30,11 @@ namespace SystemMigration.Core.Os
             public object GetValue(string key)
             {
                 return _managementBaseObject[key];
+            }
+
+            public T GetValue<T>(string key)
+            {
+                return (T)Convert.ChangeType(_managementBaseObject[key], typeof(T));
             }
         }
     }

@@ -1,11 +1,11 @@
-namespace SystemMigration.Services.Messaging.Messages
+namespace SystemMigration.Services
 {
     /// <summary>
-    /// Completed and total counts describe progress within ComponentName.
+    /// Completed and total counts describe progress within CurrentComponentName.
     /// </summary>
-    public class ProfilerStatusChangedMessage
+    public class ProfilerProgressEventArgs : EventArgs
     {
-        public string ComponentName { get; set; }
+        public string CurrentComponentName { get; set; }
         public int CompletedItems { get; set; }
         public int TotalItems { get; set; }
     }

@@ -132,7 +132,7 @@ public class SystemInfo
     {
         try
         {
-            var drive = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory));
+            var drive = new DriveInfo(OperatingSystem.IsWindows() ? Path.GetPathRoot(Environment.SystemDirectory) : "/");
             return (int)(drive.TotalSize / 1073741824);
         }
         catch (Exception e)

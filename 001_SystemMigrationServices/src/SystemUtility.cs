@@ -43,8 +43,8 @@ public class SystemUtility : ISystemUtility
         // WSC reports the combined firewall health across all registered providers. Anything other
         // than GOOD, including a poor or snoozed state, counts as disabled.
         WscApi.WSC_SECURITY_PROVIDER_HEALTH health = default;
-        var result = WscApi.WscGetSecurityProviderHealth((uint)WscApi.WSC_SECURITY_PROVIDER.WSC_SECURITY_PROVIDER_FIREWALL,
-            ref health);
+        var result = OperatingSystem.IsWindows() ? WscApi.WscGetSecurityProviderHealth((uint)WscApi.WSC_SECURITY_PROVIDER.WSC_SECURITY_PROVIDER_FIREWALL,
+            out health) : Wscapi.WscGetSecurityProviderHealth((uint)WscApi.WSC_SECURITY_PROVIDER.WSC_SECURITY_PROVIDER_FIREWALL, out health);
 
         if (result == (int)HResult.S_OK)
         {
@@ -77,14 +77,14 @@ public class SystemUtility : ISystemUtility
     {
         // 6.2.9200 is Windows 8. Older systems get only a single placeholder provider, because
         // per-product enumeration is used only from that version on.
-        return OperatingSystem.IsWindowsVersionAtLeast(6, 2, 9200) ? GetFirewallReportForWindows8Plus() : GetFirewallReportForWindows7();
+        return !OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(6, 2, 9200) ? GetFirewallReportForWindows8Plus() : GetFirewallReportForWindows7();
     }
 
     public bool IsWindowsFirewallBlockingApp()
     {
         // On older systems the answer is always false, because the check depends on the Windows 8+
         // product enumeration.
-        if (!OperatingSystem.IsWindowsVersionAtLeast(6, 2, 9200)) return false;
+        if (OperatingSystem.IsWindows() && !OperatingSystem.IsWindowsVersionAtLeast(6, 2, 9200)) return false;
 
         // By default, when the current profile for the Windows Defender Firewall is turned on and
         // it blocks all incoming network connections, those connections are blocked even if there
@@ -332,7 +332,7 @@ public class SystemUtility : ISystemUtility
     [SuppressMessage("Interoperability", "CA1416:Validate platform compatibility", Justification = "verified in callers")]
     private static INetFwPolicy2 GetFirewallPolicy()
     {
-        var type = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
+        var type = OperatingSystem.IsWindows() ? Type.GetTypeFromProgID("HNetCfg.FwPolicy2") : typeof(NetFwPolicy2);
         if (type == null) throw new Exception("Unable to find type for INetFwPolicy2");
         if (Activator.CreateInstance(type) is not INetFwPolicy2 policy) throw new Exception("Unable to create instance of INetFwPolicy2");
 
