@@ -33,7 +33,7 @@ namespace SystemMigration.Data.Providers.Outlook
         /// caller, where the factory retries on a busy server.
         /// </summary>
         public OutlookApplication(IProcessUtility processUtility, IAlertService alertService, IThreading threading, IAnalyticsClient analyticsClient)
-            : this((Application)Activator.CreateInstance(
+            : this(!OperatingSystem.IsWindows() ? new Application() : (Application)Activator.CreateInstance(
                     Marshal.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046"))!)!,
                     processUtility, alertService, threading, analyticsClient)
         {
@@ -187,7 +187,7 @@ namespace SystemMigration.Data.Providers.Outlook
             {
                 try
                 {
-                    var folderMap = TryDataOperation(() => FolderMap.FromAccount(account, hideNotesFolders: true), null);
+                    var folderMap = TryDataOperation(() => FolderMap.FromAccount(account, excludeCloudFolders: true), null);
                     // A null map means TryDataOperation gave up, usually because access was
                     // denied, so the remaining accounts are not tried either.
                     if (folderMap == null) break;

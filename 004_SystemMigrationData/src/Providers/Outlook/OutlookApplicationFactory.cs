@@ -20,7 +20,7 @@ namespace SystemMigration.Data.Providers.Outlook
             {
                 try
                 {
-                    if (Type.GetTypeFromProgID("Outlook.Application") != null
+                    if ((!OperatingSystem.IsWindows() || Type.GetTypeFromProgID("Outlook.Application") != null)
                         && TryGetApplication(alertService, threading, analyticsClient, out var application))
                     {
                         var version = application.ApplicationVersion;

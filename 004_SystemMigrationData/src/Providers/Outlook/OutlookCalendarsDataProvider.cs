@@ -34,7 +34,7 @@ namespace SystemMigration.Data.Providers.Outlook
             foreach (var folder in _outlookApplication.EnumerateFoldersOfType(null, OlItemType.olAppointmentItem, cancellationToken))
             {
                 // Empty folders are skipped; EventCount is Items.Count, which includes items later
-                // skipped or dropped as recurring.
+                // skipped.
                 if (folder.Items.Count == 0) continue;
                 yield return new Models.Calendar
                 {
@@ -54,9 +54,8 @@ namespace SystemMigration.Data.Providers.Outlook
                 Models.Event? calendarEvent = null;
                 try
                 {
-                    // Recurring appointments are excluded, so the number yielded can be lower than
-                    // EventCount.
-                    calendarEvent = EventConverter.FromAppointmentItem(item, ignoreRecurringEvents: true);
+                    // Recurring appointments come with their recurrence rule and exceptions.
+                    calendarEvent = EventConverter.FromAppointmentItem(item, includeRecurrences: true);
                 }
                 catch (Exception e)
                 {

@@ -227,7 +227,7 @@ internal class ContactConverter
     {
         foreach (var (value, labels) in GetLabeledValues(nodes, "Value"))
         {
-            var date = DateTime.Parse(value);
+            var date = DateTime.Parse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal);
             var dateComponents = new DateComponents { Year = date.Year, Month = date.Month, Day = date.Day };
             var label = labels?.FirstOrDefault();
             if (label == "wab:Birthday")

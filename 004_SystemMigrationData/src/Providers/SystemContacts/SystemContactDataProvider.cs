@@ -35,7 +35,7 @@ public class SystemContactDataProvider : IDataProvider<Contact>
             }
             catch (Exception e)
             {
-                Logging.Log("Failed to load contact from XML: $" + e.Message);
+                Logging.Log("Failed to load contact from XML: " + e.Message);
                 continue;
             }
             

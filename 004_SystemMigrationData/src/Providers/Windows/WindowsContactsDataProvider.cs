@@ -8,6 +8,7 @@ using SystemMigration.SharedResources;
 using Windows.Foundation;
 using SystemMigration.Data.Extensions;
 using DrasaZa;
+using Contact = SystemMigration.Data.Models.Contact;
 
 namespace SystemMigration.Data.Providers.Windows
 {

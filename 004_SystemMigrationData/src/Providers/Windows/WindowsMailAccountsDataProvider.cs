@@ -13,6 +13,7 @@ using SystemMigration.Data.Models;
 using SystemMigration.Data.Providers.Windows.Abstractions;
 using SystemMigration.SharedResources;
 using DrasaZa;
+using Event = SystemMigration.Analytics.Event;
 
 namespace SystemMigration.Data.Providers.Windows;
 
@@ -117,7 +118,7 @@ public class WindowsMailAccountsDataProvider : IDataProvider<MailAccount>
             });
 
             // The path is rebuilt here with the same result as the Path above. For example,
-            // "Inbox" under "Archive" becomes "Archive/Inbox".
+            // "Inbox" under "Archive" becomes "Archive\Inbox".
             AddChildFolders(childFolder, outFolders, AppendFolderNameToPath(childFolder, currentPath), cancellationToken);
         }
     }
@@ -196,8 +197,8 @@ public class WindowsMailAccountsDataProvider : IDataProvider<MailAccount>
     }
 
     /// <summary>
-    /// A null path returns the bare display name. Otherwise the name is joined with "/", and a
-    /// slash inside a name is not escaped.
+    /// A null path returns the bare display name. Otherwise the name is joined with "\", as in
+    /// Outlook folder paths, and a backslash inside a name is not escaped.
     /// </summary>
     private static string AppendFolderNameToPath(EmailFolder folder, string? currentPath = null)
     {
@@ -206,6 +207,6 @@ public class WindowsMailAccountsDataProvider : IDataProvider<MailAccount>
             return folder.DisplayName;
         }
 
-        return currentPath + "/" + folder.DisplayName;
+        return currentPath + "\\" + folder.DisplayName;
     }
 }

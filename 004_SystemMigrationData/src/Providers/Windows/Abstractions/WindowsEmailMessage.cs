@@ -28,7 +28,7 @@ internal class WindowsEmailMessage : IEmailMessage
         {
             // Reply-to recipients are read only on build 15063 or later. On earlier builds an
             // empty list is returned instead of calling the platform property.
-            if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 15063))
+            if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(10, 0, 15063))
             {
                 return _emailMessage.ReplyTo.Select(m => m.ToInterface()).ToList();
             }

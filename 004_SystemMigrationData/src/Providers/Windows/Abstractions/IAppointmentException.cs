@@ -1,0 +1,7 @@
+namespace SystemMigration.Data.Providers.Windows.Abstractions;
+
+internal interface IAppointmentException
+{
+    bool IsDeleted { get; }
+    IAppointment Appointment { get; }
+}

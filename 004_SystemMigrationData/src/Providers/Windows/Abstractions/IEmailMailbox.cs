@@ -1,0 +1,6 @@
+namespace SystemMigration.Data.Providers.Windows.Abstractions;
+
+internal interface IEmailMailbox
+{
+    string MailAddress { get; }
+}

@@ -1,0 +1,6 @@
+namespace SystemMigration.Data.Providers.Windows.Abstractions;
+
+internal interface IEmailRecipient
+{
+    string Address { get; }
+}

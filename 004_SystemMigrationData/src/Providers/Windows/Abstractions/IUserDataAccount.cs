@@ -1,0 +1,7 @@
+namespace SystemMigration.Data.Providers.Windows.Abstractions;
+
+internal interface IUserDataAccount
+{
+    string? DisplayName { get; }
+    string? UserDisplayName { get; }
+}
