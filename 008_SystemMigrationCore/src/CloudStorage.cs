@@ -25,7 +25,7 @@ namespace SystemMigration.Core
         {
             var detected = new List<string>();
 
-            if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 16299))
+            if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(10, 0, 16299))
             {
                 try
                 {
@@ -80,7 +80,7 @@ namespace SystemMigration.Core
 
         private static void AddIntegratedProviderPaths(ref List<string> syncPaths)
         {
-            if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 16299))
+            if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(10, 0, 16299))
             {
                 // Sync root APIs need Windows 10 build 16299 or later; on older builds no
                 // integrated paths are added.

@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using DrasaZa;
 using SystemMigration.Core.Archives;
 using SystemMigration.Services;
+using File = System.IO.File;
 
 namespace SystemMigration.Core;
 

@@ -10,9 +10,9 @@ public static class FirefoxUtil
     /// </summary>
     public static IEnumerable<FirefoxProfile> GetProfiles()
     {
-        var firefoxFolderPath = $@"{Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)}\Mozilla\Firefox";
+        var firefoxFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Mozilla", "Firefox");
         var ini = new INIFile();
-        if (!ini.InitWithPath($@"{firefoxFolderPath}\profiles.ini"))
+        if (!ini.InitWithPath(Path.Combine(firefoxFolderPath, "profiles.ini")))
         {
             yield break;
         }
@@ -47,11 +47,11 @@ public static class FirefoxUtil
             // Compared before separators are rewritten, since the Install section's Default value
             // holds the raw ini path.
             var isDefault = (path == defaultProfilePath);
-            path = path.Replace('/', '\\');
+            path = path.Replace('/', Path.DirectorySeparatorChar);
             // Convert.ToInt32 throws on a non-numeric IsRelative, ending enumeration.
             if (Convert.ToInt32(isRelative) != 0)
             {
-                path = $@"{firefoxFolderPath}\{path}";
+                path = Path.Combine(firefoxFolderPath, path);
             }
 
             yield return new FirefoxProfile(path, isDefault);

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
 using DrasaZa;
-using System.DirectoryServices;
 using System.Threading;
 using System.Management;
 using SMNativeUtils;
 using SystemMigration.Analytics;
+using Event = SystemMigration.Analytics.Event;
 using System.Security.Claims;
 using System.Security.Principal;
 using Microsoft.Win32;
@@ -31,9 +31,10 @@ public partial class SystemProfiler
     private static SystemProfile? _currentProfile;
     /// <summary>
     /// Named, auto-reset and initially signalled, so one thread at a time gets past WaitOne; the
-    /// name makes it a system-wide event that any process opening the same name shares.
+    /// name makes it a system-wide event that any process opening the same name shares (unnamed off
+    /// Windows, which has no named events).
     /// </summary>
-    private static readonly EventWaitHandle ProfileLock = new EventWaitHandle(true, EventResetMode.AutoReset, "SystemProfileLock");
+    private static readonly EventWaitHandle ProfileLock = new EventWaitHandle(true, EventResetMode.AutoReset, OperatingSystem.IsWindows() ? "SystemProfileLock" : null);
     private static IOutlookApplication? _outlookApplication;
     private static IFileSystem? _fileSystem;
     private static IProfilingProgressService? _progressService;
@@ -125,7 +126,7 @@ public partial class SystemProfiler
         profileTimer.Start();
 
         // Only OperationCanceledException is caught; any other exception, such as finding no
-        // users, leaves the method without calling Set, so the lock stays held.
+        // users, leaves the method after Set in the finally block.
         try
         {
             // First look for all users in the system
@@ -175,7 +176,7 @@ public partial class SystemProfiler
                     // components that fail or find nothing are dropped.
                     if (component.Populate(_progressService!, cancellationToken))
                     {
-                        component.Owner = user.Shortname;
+                        foreach (var owned in component.Subcomponents.Prepend(component)) owned.Owner = user.Shortname;
                         user.Components.Add(component);
                     }
                 }
@@ -240,8 +241,10 @@ public partial class SystemProfiler
         {
             Logging.Log("Profiling was cancelled.");
         }
-
-        ProfileLock.Set();
+        finally
+        {
+            ProfileLock.Set();
+        }
 
         return _currentProfile!;
     }
@@ -284,7 +287,7 @@ public partial class SystemProfiler
 
         // The current user's SID decides CanTransfer, so only the account running this tool gets
         // its data populated.
-        var currentUserSID = WindowsIdentity.GetCurrent().User!.Value;
+        var currentUserSID = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().User!.Value : (string)new ManagementObject(new ManagementPath($"Win32_UserAccount.Domain='{Environment.MachineName}',Name='{Environment.UserName}'"))["SID"]!;
 
         var adminGroupName = SMNativeUtilities.LocalizedNameForGroup("Administrators");
 
@@ -306,7 +309,7 @@ public partial class SystemProfiler
         // Windows will login as the built-in 'Administrator' user by default when
         // you perform a clean install. Since the account has a blank password, they
         // may not realize that they're using the wrong user.
-        var loginKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon");
+        var loginKey = Registry.LocalMachine?.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon");
         if (loginKey != null)
         {
             // A missing LogonType value defaults to 1, which counts as the condition for hiding
@@ -434,7 +437,7 @@ public partial class SystemProfiler
         };
         
         // Add `Windows.ApplicationModel.Contacts` provider starting from 10240.
-        if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 10240))
+        if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(10, 0, 10240))
         {
             providers.Add(new WindowsContactsDataProvider());
         }
@@ -454,7 +457,7 @@ public partial class SystemProfiler
         };
         
         // Add `Windows.ApplicationModel.Appointments` provider starting from 10240.
-        if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 10240))
+        if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(10, 0, 10240))
         {
             components.Add(new CalendarComponent(user.Shortname, new WindowsCalendarsDataProvider()));
         }
@@ -480,7 +483,7 @@ public partial class SystemProfiler
         };
         
         // Add `Windows.ApplicationModel.Email` provider starting from 14393.
-        if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 14393))
+        if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(10, 0, 14393))
         {
             components.Add(new WindowsMailAccountsDataProvider(_analyticsClient!));
         }
@@ -619,6 +622,9 @@ public partial class SystemProfiler
 
     public static bool IsCurrentUserAnAdmin()
     {
+        // A process off Windows has no Windows token, so it carries no Administrators claim.
+        if (!OperatingSystem.IsWindows()) return false;
+
         var id = WindowsIdentity.GetCurrent();
         var principal = new WindowsPrincipal(id);
 

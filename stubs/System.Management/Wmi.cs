@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management;
 
-internal static class Wmi
+internal static partial class Wmi
 {
     internal const string DefaultNamespace = @"root\cimv2";
 

@@ -26,7 +26,7 @@ namespace SystemMigration.Core.Archives {
 				public const string SizeEstimatedKey = "sizeEstimated";
 
 				// Generate a quick ArchiveURL
-				public static string EncodedArchiveURLString(string shortname, string[] domainComponents, string path)
+				public static string EncodedArchiveURLString(string shortname, string[] domainComponents, string path = null)
 				{
 						var retVal = new StringBuilder("x-migration://");
 						if (shortname != null)

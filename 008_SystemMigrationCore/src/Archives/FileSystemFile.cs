@@ -87,7 +87,7 @@ namespace SystemMigration.Core.Archives
         {
             // trimmedPath is expected to start with '\'; an empty one makes Substring throw.
             string extension = trimmedPath.Substring(1);    // trim off preceding '\' to get a first '\' delimited entry
-            string[] extensions = extension.ToLower().Split('\\');
+            string[] extensions = extension.ToLower().Split('\\', Path.DirectorySeparatorChar);
 
             if (extensions.Length >= 1 && extensions[0].Equals("music"))
             {
@@ -227,7 +227,7 @@ namespace SystemMigration.Core.Archives
             }
             catch (Exception ex)
             {
-                Analytics.Client.SendEvent(Analytics.Event.ForError(Analytics.ErrorSeverity.Unknown, ex));
+                Analytics.Client.SendEvent(SystemMigration.Analytics.Event.ForError(SystemMigration.Analytics.ErrorSeverity.Unknown, ex));
 
                 Logging.Log("Failed to open stream for File, exception: {0}", ex);
                 return false;

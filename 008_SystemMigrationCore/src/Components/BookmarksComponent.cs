@@ -9,6 +9,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
+using SystemMigration.Services;
 using File = SystemMigration.Core.Archives.File;
 using PlistFile = SystemMigration.Core.Archives.PlistFile;
 using Strings = SystemMigration.SharedResources.Strings;
@@ -145,7 +146,7 @@ namespace SystemMigration.Core.Components
         /// </summary>
         private void AddInternetExplorerBookmarks()
         {
-            RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+            RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser?.OpenSubKey(
                 "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\User Shell Folders");
             if (regKey is not null)
             {
@@ -207,15 +208,15 @@ namespace SystemMigration.Core.Components
 
         private void AddEdgeBookmarks()
         {
-            string path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) +
-                          @"\Microsoft\Edge";
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                          "Microsoft", "Edge");
             AddChromiumBookmarks(path);
         }
 
         private void AddChromeBookmarks()
         {
-            string path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) +
-                          @"\Google\Chrome";
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                          "Google", "Chrome");
             AddChromiumBookmarks(path);
         }
 
@@ -226,7 +227,7 @@ namespace SystemMigration.Core.Components
         {
             // Note that this only handles the default user currently; to handle other users, we'd need to have
             // a directory for each - "Profile 1", etc.
-            string path = basePath + @"\User Data\Default\Bookmarks";
+            string path = Path.Combine(basePath, "User Data", "Default", "Bookmarks");
 
             if (!System.IO.File.Exists(path))
             {
@@ -292,7 +293,7 @@ namespace SystemMigration.Core.Components
         private void AddSafariBookmarks()
         {
             string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            string sourcePath = appDataPath + @"\Apple Computer\Safari\Bookmarks.plist";
+            string sourcePath = Path.Combine(appDataPath, "Apple Computer", "Safari", "Bookmarks.plist");
             if (System.IO.File.Exists(sourcePath))
             {
                 byte[] xmlBytes = System.IO.File.ReadAllBytes(sourcePath);
@@ -378,7 +379,7 @@ namespace SystemMigration.Core.Components
             Logging.Log("Found {0} Firefox profiles for {1}", profiles.Count, _username);
             foreach (FirefoxProfile profile in profiles)
             {
-                string database = profile.Path + "\\places.sqlite";
+                string database = Path.Combine(profile.Path, "places.sqlite");
                 if (!System.IO.File.Exists(database))
                 {
                     continue;

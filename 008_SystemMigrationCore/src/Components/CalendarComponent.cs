@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using SystemMigration.Services;
 using SystemMigration.Data.Models;
 using SystemMigration.Data.Providers;
 using SystemMigration.Data.Serialization;

@@ -1,6 +1,7 @@
 using DrasaZa;
 using SystemMigration.Analytics;
 using SystemMigration.Core.Archives;
+using File = SystemMigration.Core.Archives.File;
 using SystemMigration.Data.Models;
 using SystemMigration.Services;
 using System;

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using SystemMigration.Core.Archives;
+using SystemMigration.Services;
+using File = SystemMigration.Core.Archives.File;
 
 namespace SystemMigration.Core.Components
 {

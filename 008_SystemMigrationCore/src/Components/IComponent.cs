@@ -2,6 +2,7 @@ using SystemMigration.Analytics;
 using System;
 using System.Collections.Generic;
 using SystemMigration.Core.Archives;
+using File = SystemMigration.Core.Archives.File;
 using SystemMigration.Services;
 using System.Threading;
 

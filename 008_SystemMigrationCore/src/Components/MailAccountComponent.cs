@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Analytics;
+using static SystemMigration.Core.Analytics;
 using DrasaZa;
 using SystemMigration.Analytics;
 using SystemMigration.Core.Archives;
@@ -15,6 +15,7 @@ using SystemMigration.Services;
 using SystemMigration.SharedResources;
 using File = SystemMigration.Core.Archives.File;
 using MailMessage = SystemMigration.Data.Models.MailMessage;
+using Event = SystemMigration.Analytics.Event;
 
 namespace SystemMigration.Core.Components;
 

@@ -50,7 +50,7 @@ public class MusicComponent : FileSystemComponent
 
             // The per-user App Paths entry is tried first; the machine-wide Apple key, read from
             // the 64-bit view on 64-bit Windows, is the fallback.
-            RegistryKey pathKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\iTunes.exe", RegistryRights.ExecuteKey);
+            RegistryKey pathKey = Registry.CurrentUser?.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\iTunes.exe", RegistryRights.ExecuteKey);
 
             if (pathKey is not null)
             {
@@ -64,9 +64,9 @@ public class MusicComponent : FileSystemComponent
 
             if (executablePath is null)
             {
-                RegistryKey pathKey2 = Environment.Is64BitOperatingSystem ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64) : Registry.LocalMachine;
+                RegistryKey pathKey2 = OperatingSystem.IsWindows() && Environment.Is64BitOperatingSystem ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64) : Registry.LocalMachine;
 
-                pathKey = pathKey2.OpenSubKey(@"SOFTWARE\Apple Computer, Inc.\iTunes", RegistryRights.ExecuteKey);
+                pathKey = pathKey2?.OpenSubKey(@"SOFTWARE\Apple Computer, Inc.\iTunes", RegistryRights.ExecuteKey);
 
                 if (pathKey is not null)
                 {

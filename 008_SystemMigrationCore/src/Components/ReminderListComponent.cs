@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using DrasaZa;
 using SystemMigration.Core.Archives;
+using File = SystemMigration.Core.Archives.File;
 using SystemMigration.Data.Models;
 using SystemMigration.Data.Serialization;
 using SystemMigration.SharedResources;

@@ -454,7 +454,7 @@ public class UserSettingsComponent(string username, string userId) : Component
 
     private void LoadDesktop()
     {
-        RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop");
+        RegistryKey key = Registry.CurrentUser?.OpenSubKey(@"Control Panel\Desktop");
         if (key == null)
         {
             return;
@@ -517,7 +517,7 @@ public class UserSettingsComponent(string username, string userId) : Component
 
     private void LoadLocale(LocaleInfo info)
     {
-        RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\International");
+        RegistryKey key = Registry.CurrentUser?.OpenSubKey(@"Control Panel\International");
 
         if (key == null)
         {
@@ -627,7 +627,7 @@ public class UserSettingsComponent(string username, string userId) : Component
     private void LoadLanguage(LocaleInfo info)
     {
         string language = null;
-        RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\International");
+        RegistryKey key = Registry.CurrentUser?.OpenSubKey(@"Control Panel\International");
 
         if (key != null)
         {
@@ -650,7 +650,7 @@ public class UserSettingsComponent(string username, string userId) : Component
         // Fall back to PreferredUILanguages as Windows 7 does
         else
         {
-            key = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop");
+            key = Registry.CurrentUser?.OpenSubKey(@"Control Panel\Desktop");
             if (key != null)
             {
                 string[] preferredLanguages = (string[])key.GetValue("PreferredUILanguages", null);
@@ -670,7 +670,7 @@ public class UserSettingsComponent(string username, string userId) : Component
 
     private void LoadKeyboardSettings()
     {
-        RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\Keyboard");
+        RegistryKey key = Registry.CurrentUser?.OpenSubKey(@"Control Panel\Keyboard");
         if (key != null)
         {
             string value = (string)key.GetValue("KeyboardDelay", "1");
@@ -688,7 +688,7 @@ public class UserSettingsComponent(string username, string userId) : Component
             key.Close();
         }
 
-        key = Registry.CurrentUser.OpenSubKey(@"Keyboard Layout\Preload");
+        key = Registry.CurrentUser?.OpenSubKey(@"Keyboard Layout\Preload");
         if (key != null)
         {
             List<string> layouts = [];
@@ -711,7 +711,7 @@ public class UserSettingsComponent(string username, string userId) : Component
 
     private void LoadMouseSettings()
     {
-        RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\Mouse");
+        RegistryKey key = Registry.CurrentUser?.OpenSubKey(@"Control Panel\Mouse");
         if (key == null)
         {
             return;
@@ -728,7 +728,7 @@ public class UserSettingsComponent(string username, string userId) : Component
 
     private void LoadScreensaverSettings()
     {
-        RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop");
+        RegistryKey key = Registry.CurrentUser?.OpenSubKey(@"Control Panel\Desktop");
         if (key == null)
         {
             return;
@@ -746,7 +746,7 @@ public class UserSettingsComponent(string username, string userId) : Component
 
     private void LoadHomepage()
     {
-        string defaultBrowser = DefaultWebBrowserForUser().ToLower();
+        string defaultBrowser = DefaultWebBrowserForUser()?.ToLower();
         string homepage = null;
         
         // The executable name is matched in lowercase. Any name not listed here leaves the
@@ -789,7 +789,7 @@ public class UserSettingsComponent(string username, string userId) : Component
     {
         // The https association's ProgId is used to identify the default browser. That ProgId is
         // then resolved to its open command under HKEY_CLASSES_ROOT.
-        var userChoice = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\Shell\Associations\UrlAssociations\https\UserChoice");
+        var userChoice = Registry.CurrentUser?.OpenSubKey(@"SOFTWARE\Microsoft\Windows\Shell\Associations\UrlAssociations\https\UserChoice");
         var progId = (string)userChoice?.GetValue("ProgId");
         if (progId == null)
         {
@@ -904,9 +904,9 @@ public class UserSettingsComponent(string username, string userId) : Component
 
     private void LoadUniversalAccess()
     {
-        RegistryKey uaKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\Accessibility");
+        RegistryKey uaKey = Registry.CurrentUser?.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\Accessibility");
         
-        RegistryKey visibleAlertKey = Registry.CurrentUser.OpenSubKey(@"Control Panel\Accessibility\SoundSentry");
+        RegistryKey visibleAlertKey = Registry.CurrentUser?.OpenSubKey(@"Control Panel\Accessibility\SoundSentry");
         
         bool zoomEnabled = false;
         bool voiceOverEnabled = false;
@@ -954,7 +954,7 @@ public class UserSettingsComponent(string username, string userId) : Component
         // Parental controls are stored per account under HKEY_LOCAL_MACHINE, keyed by the user id
         // rather than the user name.
         string keyPath = string.Format(parentalControlsKeyPathTemplate, _userId);
-        RegistryKey parentalControlsKey = Registry.LocalMachine.OpenSubKey(keyPath);
+        RegistryKey parentalControlsKey = Registry.LocalMachine?.OpenSubKey(keyPath);
         
         if (parentalControlsKey == null)
         {

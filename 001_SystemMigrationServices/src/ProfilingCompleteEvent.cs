@@ -1,10 +1,10 @@
 #nullable enable
 
-namespace SystemMigration.Services.Messaging.Messages;
+namespace SystemMigration.Services;
 
 /// <summary>
 /// Carries no data; publishing it is the signal.
 /// </summary>
-public class ProfilingCompleteMessage
+public class ProfilingCompleteEvent
 {
 }
