@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 
 namespace SystemMigration.Services
 {
@@ -6,9 +7,9 @@ namespace SystemMigration.Services
     {
         void InvokeOnMainThread(Action action);
         /// <summary>
-        /// It returns void, so callers cannot await or observe when the action finishes.
+        /// Posts the action to the main thread; the task completes when it has run there.
         /// </summary>
-        void InvokeOnMainThreadAsync(Action action);
+        Task InvokeOnMainThreadAsync(Action action);
         void InvokeOnBackgroundThread(Action action);
         void Sleep(TimeSpan timeout);
     }

@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using System;
 using System.Diagnostics;
 using System.Windows.Input;
@@ -73,8 +73,8 @@ namespace SystemMigration.Ui
             {
                 if (_analyticsClient.GetOptStatus() != OptStatus.NotChosen)
                 {
-                    // This goes through the overridden GoForward, which stores NotGranted.
-                    GoForward();
+                    // Not the overridden GoForward, which would store NotGranted over the choice.
+                    _GoForward();
                 }
             }
         }

@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using DrasaZa;
 using System;
 using System.Collections.ObjectModel;

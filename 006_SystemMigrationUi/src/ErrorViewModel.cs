@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using System;
 using System.Diagnostics;
 using System.Windows.Input;

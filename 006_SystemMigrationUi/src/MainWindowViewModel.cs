@@ -16,6 +16,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Threading;
+using IComponent = SystemMigration.Core.Components.IComponent;
 
 namespace SystemMigration.Ui;
 
@@ -23,7 +24,7 @@ namespace SystemMigration.Ui;
 /// Top-level view model for the wizard window: follows the current panel, reacts to migration
 /// server status, and sends session, system, cancellation and final-state telemetry once per run.
 /// </summary>
-public class MainWindowViewModel : Microsoft.Toolkit.Mvvm.ComponentModel.ObservableObject
+public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
     public PanelViewModel CurrentPanelViewModel { get => _currentPanelViewModel;
         set => SetProperty(ref _currentPanelViewModel, value); }
@@ -111,8 +112,9 @@ public class MainWindowViewModel : Microsoft.Toolkit.Mvvm.ComponentModel.Observa
     public void NavigateToInitialPanel()
     {
         // Windows 10 build 15063 is the lowest supported build; any older OS goes straight to the
-        // error panel with that version in the message.
-        if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 15063))
+        // error panel with that version in the message. Off Windows, this machine stands in for a
+        // current Windows.
+        if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(10, 0, 15063))
         {
             _navigationService.GoForward<WelcomeViewModel>();
             return;

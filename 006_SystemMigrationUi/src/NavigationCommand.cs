@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 
 namespace SystemMigration.Ui
 {

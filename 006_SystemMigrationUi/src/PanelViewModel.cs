@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using SystemMigration.SharedResources;
 
 namespace SystemMigration.Ui

@@ -1,6 +1,6 @@
 using System.Windows.Input;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using SystemMigration.Core;
 using SystemMigration.Core.AutoLoader;
 using SystemMigration.Services;

@@ -24,7 +24,7 @@ internal class Recorder : IAnalyticsClient, IAlertService, IThreading
     public bool ShowQuestion(string text, string caption) => true;
     public bool ShowWarning(string text, string caption) => true;
     public void InvokeOnMainThread(Action action) => action();
-    public void InvokeOnMainThreadAsync(Action action) => action();
+    public Task InvokeOnMainThreadAsync(Action action) { action(); return Task.CompletedTask; }
     public void InvokeOnBackgroundThread(Action action) => action();
     public void Sleep(TimeSpan timeout) { }
 }
