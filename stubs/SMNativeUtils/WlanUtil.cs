@@ -23,7 +23,7 @@ public class WlanInterface
     public string? ConnectedSsid { get; set; }
 }
 
-public class WlanUtil
+public partial class WlanUtil
 {
     private static readonly object Lock = new();
     private static readonly List<WlanUtil> Registered = new();
@@ -90,7 +90,7 @@ public class WlanUtil
             if (!wlanInterface.IsEnabled || !wlanInterface.Profiles.TryGetValue(profileName, out var profileXml)) return false;
 
             var ssid = GetSsid(profileXml);
-            if (!wlanInterface.NetworksInRange.Contains(ssid)) return false;
+            if (!wlanInterface.NetworksInRange.Contains(ssid) || !AcceptsKey(ssid, profileXml)) return false;
             wlanInterface.ConnectedSsid = ssid;
         }
         Notify(interfaceGuid, true);

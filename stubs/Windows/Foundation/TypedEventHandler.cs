@@ -1,0 +1,4 @@
+// Stands in for the WinRT Windows.Foundation.TypedEventHandler delegate.
+namespace Windows.Foundation;
+
+public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
