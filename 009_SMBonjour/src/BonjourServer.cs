@@ -9,7 +9,7 @@ using DrasaZa;
 
 namespace SMBonjour
 {
-	public class BonjourServer : Bonjour
+	public partial class BonjourServer : Bonjour
 	{
 		public delegate void ServicePublishedHandler(Service service);
 

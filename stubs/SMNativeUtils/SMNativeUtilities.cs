@@ -3,7 +3,7 @@
 // setting is in-memory state a caller sets.
 namespace SMNativeUtils;
 
-public static class SMNativeUtilities
+public static partial class SMNativeUtilities
 {
     /// <summary>Folder of the power supplies (one folder each, holding "type" and "status").</summary>
     public static string PowerSupplyPath { get; set; } = "/sys/class/power_supply";

@@ -4,7 +4,6 @@ using System.Linq;
 using DrasaZa;
 using SystemMigration.Core.Archives;
 using SystemMigration.Core.Components;
-using SystemMigration.Core.General;
 using File = SystemMigration.Core.Archives.File;
 
 namespace SystemMigration.Core.AutoLoader

@@ -44,7 +44,7 @@ namespace SystemMigration.Core.AutoLoader
             _shutdownEvent = new ManualResetEvent( false );
             _listener = new Listener( this );
             _bonjour = new Bonjour();
-            _servicePublisher = new BonjourServicePublisher();
+            _servicePublisher = new BonjourServicePublisher { MessageHub = messageHub };
         }
 
         public void StartBonjour()

@@ -94,7 +94,7 @@ public class Connection
             
             // Connection is ready for use
             stream.ReadTimeout = -1; // Infinite
-            _controlStream = stream;
+            _controlStream = _securityProvider.GetStream();
             
             // Start off the control write lock as unlocked
             _controlWriteLock = new EventWaitHandle(false, EventResetMode.AutoReset);
@@ -114,7 +114,7 @@ public class Connection
         {
             Exception                            fatalException = anyException.GetBaseException();
             Logging.Log($"{this}: Failed to start. {fatalException}");
-            Analytics.Client.SendEvent(Analytics.Event.ForError(ErrorSeverity.Developer, fatalException));
+            Analytics.Client.SendEvent(SystemMigration.Analytics.Event.ForError(ErrorSeverity.Developer, fatalException));
             OnConnectionFailed();
         }
         
@@ -294,7 +294,7 @@ public class Connection
                     {
                         try
                         {
-                            Analytics.Client.SendEvent(Analytics.Event.ForBenchmarkSpeed(_sample));
+                            Analytics.Client.SendEvent(SystemMigration.Analytics.Event.ForBenchmarkSpeed(_sample));
                         }
                         catch(Exception e)
                         {
@@ -330,7 +330,7 @@ public class Connection
                                osvObj is string src &&
                                !string.IsNullOrEmpty(src))
                             {
-                                Analytics.Client.SendEvent(Analytics.Event.ForTargetMacOsVersion(src));
+                                Analytics.Client.SendEvent(SystemMigration.Analytics.Event.ForTargetMacOsVersion(src));
                             }
                             else
                             {
@@ -449,7 +449,7 @@ public class Connection
                     if(elapsedSeconds >= 15 && !poorNetworkReported)
                     {
                         double bytesPerSecond = offset / elapsedSeconds;
-                        Analytics.Client.SendEvent(Analytics.Event.ForError(ErrorSeverity.Developer,
+                        Analytics.Client.SendEvent(SystemMigration.Analytics.Event.ForError(ErrorSeverity.Developer,
                                                                             $"Poor network quality detected. Transfer Rate={bytesPerSecond / 1024 / 1024:N2} MB/s"));
                         poorNetworkReported = true;
                     }
@@ -581,7 +581,7 @@ public class Connection
             if(!_payloadConnectionValidation.Equals(remoteValidation))
             {
                 Logging.Log($"{this}: Failed to validate incoming payload connection.");
-                Analytics.Client.SendEvent(Analytics.Event.ForError(ErrorSeverity.Warning,
+                Analytics.Client.SendEvent(SystemMigration.Analytics.Event.ForError(ErrorSeverity.Warning,
                                                                     $"OpenPayloadChannel: Failed to open payload channel. Incoming connection could not be validated."));
                 _payloadChannelTcpListener.Stop();
             }
@@ -680,7 +680,7 @@ public class Connection
         }
         catch(Exception anyException)
         {
-            Analytics.Client.SendEvent(Analytics.Event.ForError(ErrorSeverity.Developer, anyException));
+            Analytics.Client.SendEvent(SystemMigration.Analytics.Event.ForError(ErrorSeverity.Developer, anyException));
             Logging.Log($"{this}: Exception processing action: {anyException}");
         }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DrasaZa;
 using SystemMigration.Core.Archives;
 using SystemMigration.Core.Components;
-using SystemMigration.Core.General;
 
 namespace SystemMigration.Core.AutoLoader
 {
@@ -49,7 +48,7 @@ namespace SystemMigration.Core.AutoLoader
             }
             catch( Exception e )
             {
-                Analytics.Client.SendEvent( Analytics.Event.ForError( Analytics.ErrorSeverity.Error, e ) );
+                Analytics.Client.SendEvent( SystemMigration.Analytics.Event.ForError( SystemMigration.Analytics.ErrorSeverity.Error, e ) );
                 Logging.Log( "Failed to deserialize ComponentRequest rock: {0}", e );
                 return null;
             }
@@ -123,7 +122,7 @@ namespace SystemMigration.Core.AutoLoader
                 }
 
                 Logging.Log( $"Failed to send archive: {e}" );
-                Analytics.Client.SendEvent( Analytics.Event.ForError( Analytics.ErrorSeverity.Error, e ) );
+                Analytics.Client.SendEvent( SystemMigration.Analytics.Event.ForError( SystemMigration.Analytics.ErrorSeverity.Error, e ) );
             }
             finally
             {

@@ -47,7 +47,7 @@ namespace SystemMigration.Core.AutoLoader
             }
             catch( Exception e )
             {
-                Analytics.Client.SendEvent( Analytics.Event.ForError( Analytics.ErrorSeverity.Error, e ) );
+                Analytics.Client.SendEvent( SystemMigration.Analytics.Event.ForError( SystemMigration.Analytics.ErrorSeverity.Error, e ) );
                 Logging.Log( "Failed to deserialize CopyPath action: {0}", e );
                 return null;
             }
@@ -94,7 +94,7 @@ namespace SystemMigration.Core.AutoLoader
             {
                 SendResultOnStream( stream, CreateResult( Result.Failed, null ) );
                 Logging.Log( $"Failed to send archive: {e}" );
-                Analytics.Client.SendEvent( Analytics.Event.ForError( Analytics.ErrorSeverity.Error, e ) );
+                Analytics.Client.SendEvent( SystemMigration.Analytics.Event.ForError( SystemMigration.Analytics.ErrorSeverity.Error, e ) );
             }
             finally
             {
@@ -108,7 +108,7 @@ namespace SystemMigration.Core.AutoLoader
         private void OnFileSystemError( object sender, FileSystemErrorEventArgs e )
         {
             Logging.Log( $"{nameof( CopyPathAction )}: File system error {e}" );
-            Analytics.Client.SendEvent( Analytics.Event.ForError( Analytics.ErrorSeverity.Error, e.Exception ) );
+            Analytics.Client.SendEvent( SystemMigration.Analytics.Event.ForError( SystemMigration.Analytics.ErrorSeverity.Error, e.Exception ) );
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DrasaZa;
-using SystemMigration.Core.General;
 
 namespace SystemMigration.Core.AutoLoader
 {
@@ -38,7 +37,7 @@ namespace SystemMigration.Core.AutoLoader
             }
             catch( Exception e )
             {
-                Analytics.Client.SendEvent( Analytics.Event.ForError( Analytics.ErrorSeverity.Error, e ) );
+                Analytics.Client.SendEvent( SystemMigration.Analytics.Event.ForError( SystemMigration.Analytics.ErrorSeverity.Error, e ) );
                 Logging.Log( "Failed to deserialize delegate action: {0}", e );
                 return null;
             }

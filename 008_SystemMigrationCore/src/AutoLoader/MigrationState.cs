@@ -21,5 +21,17 @@ namespace SystemMigration.Core.AutoLoader
         /// Also a failure state, raised when the target's hardware info is missing.
         /// </summary>
         TargetHardwareInfo,         //Could not obtain target's hardware info for benchmarking
+        MigratingApps,              //Applications are being migrated
+        FinishedWithWarnings,       //Migration result has been sent with warnings
+
+        // The names the target and the wizard use; a name that means the same state shares its value,
+        // so each final state the target sends ends the migration for the server and the wizard alike.
+        NotStarted = Started,
+        Migrating = InProgress,
+        Canceled = Cancelled,
+        FinishedWithErrors = FinishedWithError,
+        CompletedSuccessfully = Finished,
+        CompletedWithIssues = FinishedWithWarnings,
+        Failed = FinishedWithError,
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DrasaZa;
 using SystemMigration.Core.Components;
-using SystemMigration.Core.General;
 
 namespace SystemMigration.Core.AutoLoader
 {
@@ -48,7 +47,7 @@ namespace SystemMigration.Core.AutoLoader
             }
             catch( Exception e )
             {
-                Analytics.Client.SendEvent( Analytics.Event.ForError( Analytics.ErrorSeverity.Error, e ) );
+                Analytics.Client.SendEvent( SystemMigration.Analytics.Event.ForError( SystemMigration.Analytics.ErrorSeverity.Error, e ) );
                 Logging.Log( "Failed to deserialize sizing action: {0}", e );
                 return null;
             }

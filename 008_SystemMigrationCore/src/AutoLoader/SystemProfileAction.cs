@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DrasaZa;
-using SystemMigration.Core.General;
 
 namespace SystemMigration.Core.AutoLoader
 {

@@ -20,7 +20,7 @@ namespace SystemMigration.Core.AutoLoader
             {
                 ["SupportedChannels"] = new int[] { },
                 
-                ["SWAPMechanism"] = WirelessSWAPProcess.Manual,
+                ["SWAPMechanism"] = (int) WirelessSWAPProcess.Manual,
             };
 
             var serialized = PListSerialization.SerializeToBytes( payload, false );

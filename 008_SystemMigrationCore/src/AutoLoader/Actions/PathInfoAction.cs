@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.DirectoryServices;
 using System.IO;
 using System.Security.Principal;
 using System.Security.AccessControl;
@@ -52,7 +51,7 @@ namespace SystemMigration.Core.AutoLoader.Actions
             }
             catch (Exception ex)
             {
-                Analytics.Client.SendEvent(Analytics.Event.ForError(Analytics.ErrorSeverity.Unknown, ex));
+                Analytics.Client.SendEvent(SystemMigration.Analytics.Event.ForError(SystemMigration.Analytics.ErrorSeverity.Unknown, ex));
 
                 Logging.Log("Failed to deserialize PathInfo action: {0}", ex);
                 return null;
@@ -119,7 +118,7 @@ namespace SystemMigration.Core.AutoLoader.Actions
                 }
                 catch (Exception ex)
                 {
-                    Analytics.Client.SendEvent(Analytics.Event.ForError(Analytics.ErrorSeverity.Unknown, ex));
+                    Analytics.Client.SendEvent(SystemMigration.Analytics.Event.ForError(SystemMigration.Analytics.ErrorSeverity.Unknown, ex));
 
                     // We had an error sizing, report it and keep going
                     Logging.Log("Unable to retrieve file info for {0}: {1}", path, ex);
@@ -127,7 +126,7 @@ namespace SystemMigration.Core.AutoLoader.Actions
             }
 
             // Sent as text, not binary, property list.
-            var serializedBytes = PListSerialization.SerializeToBytes(dictionaryRepresentation, useBinary: false);
+            var serializedBytes = PListSerialization.SerializeToBytes(dictionaryRepresentation, false);
             return SendResultOnStream(stream, CreateResult(Action.Result.Success, serializedBytes));
         }
     }
