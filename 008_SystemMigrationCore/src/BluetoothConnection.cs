@@ -1,6 +1,5 @@
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
-using Windows.Devices.Enumeration;
 using Windows.Storage.Streams;
 using DrasaZa;
 using SystemMigration.Core.AutoLoader;

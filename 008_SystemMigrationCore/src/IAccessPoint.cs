@@ -11,7 +11,15 @@ namespace SystemMigration.Core
         Connected,
         Cancelled,
         Failed,
-        NotFound
+        NotFound,
+        /// <summary>
+        /// Wi-Fi is off (the wizard's check before connecting).
+        /// </summary>
+        UnsupportedRadioState,
+        // The wizard's names for the same results.
+        Success = Connected,
+        Aborted = Cancelled,
+        ApNotFound = NotFound
     }
 
     /// <summary>

@@ -9,6 +9,10 @@ namespace SystemMigration.Core
         Generic = 0x01,
         Network = 0x02,
         Security = 0x03,
+        /// <summary>
+        /// The SRP proofs did not agree: the code the user typed is not the Mac's.
+        /// </summary>
+        IncorrectPin = Security,
     }
 
     /// <summary>
