@@ -4,9 +4,11 @@ using Microsoft.Extensions.Logging.Abstractions;
 using SMNativeUtils;
 using SystemMigration.Analytics;
 using SystemMigration.Core;
+using SystemMigration.Core.AutoLoader;
 using SystemMigration.Core.AutoLoader.Security;
 using SystemMigration.Core.AutoLoader.Security.Srp;
 using SystemMigration.Services;
+using SystemMigration.Services.Messaging;
 using Windows.Devices.Bluetooth;
 
 namespace SystemMigration.Pairing.Tests;
@@ -25,6 +27,7 @@ public sealed class PairingTests : IDisposable
 
     public PairingTests()
     {
+        SystemMigration.Core.Analytics.Client = _analytics;
         BluetoothAdapter.Default = new BluetoothAdapter { IsLowEnergySupported = true };
         _wifi.Profiles["Home"] = WiFiProfile.ToXml("Home", "home-passphrase");
         WlanUtil.Interfaces.Add(_wifi);
@@ -74,7 +77,7 @@ public sealed class PairingTests : IDisposable
     }
 
     [Fact]
-    public async Task WrongCodeGivesIncorrectPinThenTheNextMacPairsAndThePcJoinsItsHotspotAndRestoresHome()
+    public async Task WrongCodeGivesIncorrectPinThenTheNextMacPairsThePcJoinsItsHotspotTheServerTrustsItAndHomeIsRestored()
     {
         var wrongMac = InRange(new MacPairing(0xA1, "111111"));
         var mac = InRange(new MacPairing(0xB2, Code));
@@ -114,6 +117,24 @@ public sealed class PairingTests : IDisposable
         Assert.Equal(mac.Ssid, _wifi.ConnectedSsid);
         Assert.Equal(WiFiProfile.ToXml(mac.Ssid, mac.Password), _wifi.Profiles[mac.Ssid]);
         Assert.True(await accessPoint.IsConnectedAsync());
+
+        accessPoint.StartObservingConnectionEvents();
+        var server = new AutoLoaderServer(new MessageHub());
+        var established = new ManualResetEventSlim();
+        server.ConnectionEstablishedEvent += _ => established.Set();
+        server.StartBonjour();
+        server.SetTrustedCertificate(result.RemoteCertificate);
+        server.Start();
+        using (var peer = new MacPeer(mac.Certificate, mac.PairedCertificate))
+        {
+            peer.Connect(MacPeer.Browse().Single().Service.Port);
+            peer.SendPassword("15.0");
+            peer.StartPinging();
+            peer.OpenPayload();
+            Assert.True(established.Wait(TimeSpan.FromSeconds(15)));
+        }
+        server.Stop();
+        accessPoint.StopObservingConnectionEvents();
 
         await accessPoint.RestorePreviousConnectionAsync();
         accessPoint.RemoveFromKnownNetworks();
