@@ -56,7 +56,8 @@ public sealed class PairingTests : IDisposable
     }
 
     /// <summary>The Bluetooth steps of SearchingViewModel.PairWithPeer, then the Wi-Fi step with the peer still open.</summary>
-    private static async Task<PairingHandshakeResult> PairAsync(ulong address, string code, Func<BluetoothServer, PairingHandshakeResult, Task>? wifiStep = null)
+    private static async Task<PairingHandshakeResult> PairAsync(ulong address, string code,
+        Func<BluetoothServer, PairingHandshakeResult, Task>? wifiStep = null, CancellationToken cancellationToken = default)
     {
         BluetoothServer peerServer = null;
         BluetoothConnection connection = null;
@@ -65,7 +66,7 @@ public sealed class PairingTests : IDisposable
             peerServer = await BluetoothServer.FromBluetoothAddressAsync(address);
             connection = await peerServer.OpenConnectionAsync();
             var result = await new PairingHandshakeController(connection, new SrpClient(new PairingCode(code).Digits))
-                .PerformHandshakeAsync(SecurityUtil.GetSessionCertificate(), CancellationToken.None);
+                .PerformHandshakeAsync(SecurityUtil.GetSessionCertificate(), cancellationToken);
             await (wifiStep?.Invoke(peerServer, result) ?? Task.CompletedTask);
             return result;
         }
@@ -143,14 +144,28 @@ public sealed class PairingTests : IDisposable
     }
 
     [Fact]
-    public async Task AMacThatStopsAnsweringTimesOut()
+    public async Task AMacThatStopsAnsweringTimesOutOrIsLeftWhenTheUserGoesBack()
     {
         var mac = InRange(new MacPairing(0xD4, Code));
         mac.Answers = false;
 
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => PairAsync(0xD4, Code, cancellationToken: new CancellationTokenSource(200).Token));
         var error = await Assert.ThrowsAsync<PairingHandshakeException>(() => PairAsync(0xD4, Code));
 
         Assert.Equal(PairingHandshakeError.Network, error.Error);
         Assert.IsType<TimeoutException>(error.InnerException);
+    }
+
+    [Fact]
+    public void WithoutABluetoothLERadioTheScanFails()
+    {
+        BluetoothAdapter.Default = null;
+        var scanner = new BluetoothScanner(_analytics);
+        var failed = new ManualResetEventSlim();
+        scanner.Failed += (_, _) => failed.Set();
+
+        scanner.Start();
+
+        Assert.True(failed.Wait(TimeSpan.FromSeconds(5)));
     }
 }
