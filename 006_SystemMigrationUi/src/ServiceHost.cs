@@ -20,7 +20,7 @@ namespace SystemMigration.Ui
 
         public ServiceHost()
         {
-            var services = new ServiceCollection();
+            IServiceCollection services = new ServiceCollection();
             services.AddLogging(logging => logging.AddSimpleConsole(console => console.SingleLine = true));
 
             Assembly[] assemblies = { typeof(ServiceAttribute).Assembly, typeof(ISystemProfiler).Assembly, typeof(ServiceHost).Assembly };

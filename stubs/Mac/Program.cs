@@ -87,7 +87,7 @@ public class ConsoleHost : IAlertService, IThreading
     public bool ShowQuestion(string text, string caption) => true;
     public bool ShowWarning(string text, string caption) => true;
     public void InvokeOnMainThread(System.Action action) => action();
-    public void InvokeOnMainThreadAsync(System.Action action) => action();
+    public Task InvokeOnMainThreadAsync(System.Action action) { action(); return Task.CompletedTask; }
     public void InvokeOnBackgroundThread(System.Action action) => ThreadPool.QueueUserWorkItem(_ => action());
     public void Sleep(TimeSpan timeout) => Thread.Sleep(timeout);
 }
