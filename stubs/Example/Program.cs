@@ -1,35 +1,17 @@
 // The example: the user, in front of the program's window (Window), moves a PC's data to a Mac (the
 // Mac stand-in) with the program's start, pressing what a user presses on each screen. The user lets
 // the program send its analytics, which go to the telemetry stand-in.
-using System.Net;
-using System.Net.Sockets;
 using Example;
 using SystemMigration.Ui;
-using Telemetry;
 
-var listener = new TcpListener(IPAddress.Loopback, 0);
-listener.Start();
-int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-listener.Stop();
-using var telemetry = new TelemetryServer(port);
-Environment.SetEnvironmentVariable("TELEMETRY_URL", telemetry.Url);
-
+using var telemetry = ThisPc.StartTelemetry();
 ThisPc.SetUp();
 var window = new Window();
 using var mac = new TargetMac("482915");
 window.Start();
 
-window.Press(window.WaitFor<WelcomeViewModel>().GoForwardCommand);
-window.Press(window.WaitFor<AnalyticsOptInViewModel>().AuxiliaryButtons[0].Command);
-window.Press(window.WaitFor<BeforeYouBeginViewModel>().GoForwardCommand);
-
-var codeEntry = window.WaitFor<CodeEntryViewModel>();
-window.OnMainThread(() =>
-{
-    for (int i = 0; i < 6; i++) codeEntry.CodeDigits[i] = mac.Code[i].ToString();
-});
-window.Press(codeEntry.GoForwardCommand);
-
+window.Begin();
+window.EnterCode(mac.Code);
 window.WaitFor<SearchingViewModel>();
 mac.Connect();
 window.WaitFor<CustomizingViewModel>();

@@ -83,5 +83,27 @@ public class Window
         OnMainThread(() => button.Execute(null));
     }
 
+    /// <summary>The first screens: Welcome, the analytics choice (send them), Before you begin.</summary>
+    public void Begin()
+    {
+        Press(WaitFor<WelcomeViewModel>().GoForwardCommand);
+        Press(WaitFor<AnalyticsOptInViewModel>().AuxiliaryButtons[0].Command);
+        Press(WaitFor<BeforeYouBeginViewModel>().GoForwardCommand);
+    }
+
+    /// <summary>Types the code on the code entry screen and continues.</summary>
+    public void EnterCode(string code)
+    {
+        var codeEntry = WaitFor<CodeEntryViewModel>();
+        OnMainThread(() =>
+        {
+            for (int i = 0; i < code.Length; i++) codeEntry.CodeDigits[i] = code[i].ToString();
+        });
+        Press(codeEntry.GoForwardCommand);
+    }
+
+    /// <summary>The window's close button.</summary>
+    public void Close() => OnMainThread(Navigation.ExitApplication);
+
     public void OnMainThread(Action action) => Host.Get<MainThread>().InvokeOnMainThreadAsync(action).Wait();
 }
