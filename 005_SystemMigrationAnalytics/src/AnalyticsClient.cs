@@ -12,6 +12,9 @@ namespace SystemMigration.Analytics {
         private OptStatus _optStatus;
         private readonly BlockingCollection<Event> _eventQueue = new(new ConcurrentQueue<Event>());
         private readonly IEventRepository _eventRepository;
+        // Keeps the consumer's write and the opt-out's Destroy apart: closing the database under a
+        // running write crashes the process.
+        private readonly object _repositoryLock = new();
 
         public AnalyticsClient(IEventRepository eventRepository) {
             _eventRepository = eventRepository;
@@ -32,7 +35,7 @@ namespace SystemMigration.Analytics {
                     // Completing the queue stops the consumer, which then sees OptedOut and skips
                     // launching the collector.
                     _eventQueue.CompleteAdding();
-                    _eventRepository.Destroy();
+                    lock (_repositoryLock) _eventRepository.Destroy();
                 }
             }
         }
@@ -75,7 +78,7 @@ namespace SystemMigration.Analytics {
             while (!_eventQueue.IsCompleted) {
                 try {
                     Event @event = _eventQueue.Take();
-                    _eventRepository.AddEvent(@event);
+                    lock (_repositoryLock) _eventRepository.AddEvent(@event);
                 }
                 catch (InvalidOperationException) {
                     // Queue was completed while we were waiting to take an event
