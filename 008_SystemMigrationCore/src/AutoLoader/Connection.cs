@@ -601,8 +601,10 @@ public class Connection
                     throw new Exception("Failed to initialize muxer.");
                 }
 
-                _eventListener.OnConnected(this);
+                // Initialized before the listener hears of it: a link dropped right after is then an
+                // interruption, not a failure during initialization.
                 _isInitialized = true;
+                _eventListener.OnConnected(this);
             }
         }
         catch(Exception anyException)
