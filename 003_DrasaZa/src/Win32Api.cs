@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -122,13 +123,34 @@ namespace DrasaZa
         };
 
         /// <summary>
+        /// Off Windows, the per-user known folders under Windows' default names in the user's profile
+        /// folder; this machine has none of the others.
+        /// </summary>
+        static readonly Dictionary<KnownFolder, string> _defaultUserFolderNames = new()
+        {
+            [KnownFolder.Contacts] = "Contacts",
+            [KnownFolder.Downloads] = "Downloads",
+            [KnownFolder.Favorites] = "Favorites",
+            [KnownFolder.Links] = "Links",
+            [KnownFolder.OneDrive] = "OneDrive",
+            [KnownFolder.SavedGames] = "Saved Games",
+            [KnownFolder.SavedSearches] = "Searches",
+        };
+
+        /// <summary>
         /// Returns null when the folder cannot be resolved. Flags 0 and no token ask for the
-        /// current user's path with default behavior.
+        /// current user's path with default behavior, which verifies that the folder exists.
         /// </summary>
         public static string GetKnownFolderPath(KnownFolder folder)
         {
             try
             {
+                if (!OperatingSystem.IsWindows())
+                {
+                    var path = _defaultUserFolderNames.TryGetValue(folder, out var name)
+                        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), name) : null;
+                    return Directory.Exists(path) ? path : null;
+                }
                 return SHGetKnownFolderPath(_knownFolderGuids[folder], 0);
             }
             catch (Exception exc)

@@ -16,8 +16,9 @@ using WinContacts = Windows.ApplicationModel.Contacts;
 namespace SystemMigration.Core.Tests;
 
 /// <summary>
-/// A home folder with documents, pictures, music, downloads, browser bookmarks and a cloud-synced
-/// folder; Outlook, the Windows stores and the Wi-Fi adapter hold the user's data.
+/// A home folder with documents, pictures, music, downloads, a Windows contact, favorites, browser
+/// bookmarks and a cloud-synced folder; Outlook, the Windows stores and the Wi-Fi adapter hold the
+/// user's data.
 /// </summary>
 public class ProfiledMachine : IAlertService, IThreading
 {
@@ -33,6 +34,9 @@ public class ProfiledMachine : IAlertService, IThreading
         Write("Pictures/cat.jpg", "jpeg");
         Write("Music/song.mp3", "mp3");
         Write("Downloads/setup.zip", "zip");
+        Write("Contacts/Dave.contact",
+            """<c:contact xmlns:c="http://schemas.microsoft.com/Contact"><c:NameCollection><c:Name><c:GivenName>Dave</c:GivenName></c:Name></c:NameCollection></c:contact>""");
+        Write("Favorites/News.url", "[InternetShortcut]");
         Write("OneDrive/synced.txt", "in the cloud");
         Write(".local/share/Google/Chrome/User Data/Default/Bookmarks",
             """{"roots":{"bookmark_bar":{"children":[{"type":"url","name":"News","url":"https://news.example"}]}}}""");
@@ -110,7 +114,7 @@ public class SystemProfilerTests(ProfiledMachine machine) : IClassFixture<Profil
         var components = ((IDictionary<string, object>[])user["components"]).ToDictionary(c => (string)c["type"] + "/" + c["name"]);
         Assert.Equal(new[]
         {
-            "Music/Music", "Pictures/Pictures", "Documents/Documents", "FolderGrouping/Downloads", "Contacts/Contacts",
+            "Music/Music", "Pictures/Pictures", "Downloads/Downloads", "Documents/Documents", "FolderGrouping/Contacts", "Contacts/Contacts",
             "CalendarSets/Container", "ReminderLists/Container", "MailAccounts/Container", "Bookmarks/Bookmarks", "UserSettings/Settings",
         }, components.Keys);
         Assert.All(components.Values, c => Assert.True((long)c["size"] > 0 || c.ContainsKey("isContainer") || (string)c["type"] == "UserSettings"));
@@ -123,8 +127,11 @@ public class SystemProfilerTests(ProfiledMachine machine) : IClassFixture<Profil
         var files = profile.AllComponents().Where(c => !c.IsContainer).ToDictionary(c => c.Type + "/" + c.Name, c => c.GetFiles().ToList());
         var shortname = Environment.UserName;
         Assert.Equal([$"x-migration://user.{shortname}.documents/report.txt"], files["Documents/Documents"].Select(f => f.GetArchivePath()));
-        Assert.Equal([$"x-migration://user.{shortname}.downloads/setup.zip"], files["FolderGrouping/Downloads"].Select(f => f.GetArchivePath()));
-        Assert.Equal(2, ((object[])Plist(files["Contacts/Contacts"].Single())).Length);
+        Assert.Equal([$"x-migration://user.{shortname}.downloads/setup.zip"], files["Downloads/Downloads"].Select(f => f.GetArchivePath()));
+        // Outlook's, the Windows store's and the .contact file's; the favorites are an omit path.
+        Assert.Equal(["Bob", "Carol", "Dave"], ((object[])Plist(files["Contacts/Contacts"].Single())).Cast<Dictionary<string, object>>()
+            .Select(c => c["GivenName"]).Order());
+        Assert.DoesNotContain(files.Values.SelectMany(f => f), f => f.GetArchivePath().Contains("News.url"));
         Assert.All(profile.AllComponents(), c => Assert.Equal(shortname, c.Owner));
         Assert.EndsWith(".mcal", files["CalendarSet/Outlook"].Single().GetArchivePath());
         Assert.EndsWith(".reminders", files["ReminderList/Outlook"].Single().GetArchivePath());
