@@ -141,8 +141,15 @@ public class Connection
         if(_isShuttingDown)
             return;
 
-        Logging.Log($"{this}: Connection interrupted");
-        Destroy();
+        // The watchdog and the muxer's reader can both see one interruption: only the first reports it.
+        lock(this)
+        {
+            if(_isDestroyed)
+                return;
+
+            Logging.Log($"{this}: Connection interrupted");
+            Destroy();
+        }
         _eventListener.OnInterrupted(this);
     }
 
