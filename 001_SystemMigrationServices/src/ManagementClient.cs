@@ -11,11 +11,11 @@ namespace SystemMigration.Services
     {
         public IEnumerable<IManagementObject> QueryObjects(string @namespace, string query)
         {
-            var searcher = new ManagementObjectSearcher(new ManagementScope(@namespace), new ObjectQuery(query));
-            var objects = searcher.Get();
+            using var searcher = new ManagementObjectSearcher(new ManagementScope(@namespace), new ObjectQuery(query));
+            using var objects = searcher.Get();
 
-            // Lazy: results are wrapped only as the caller enumerates them.
-            return objects.Cast<ManagementBaseObject>().Select(obj => new ManagementObject(obj));
+            // Wrapped now, so the searcher and its results are released before the caller enumerates them.
+            return objects.Cast<ManagementBaseObject>().Select(obj => new ManagementObject(obj)).ToList();
         }
 
         private class ManagementObject : IManagementObject

@@ -215,16 +215,17 @@ public class SystemUtility : ISystemUtility
     {
         // Only the first matching rule is considered, in the policy's enumeration order, even if a
         // later rule conflicts with it.
-        var appFileName = Process.GetCurrentProcess().MainModule.FileName;
+        using var process = Process.GetCurrentProcess();
+        var appFileName = process.MainModule.FileName;
 
         // The profile check requires every bit of the requested profile to be present in
-        // rule.Profiles. The protocol is tested with a bitwise AND against the TCP value.
+        // rule.Profiles. The protocol is a protocol number: TCP, or any protocol.
         var rule = EnumerateFirewallRules(policy)
             .Where(rule => rule.ApplicationName != null) // keep only rules that specify an app (not a port/type)
             .FirstOrDefault(rule =>
                 rule.ApplicationName.Equals(appFileName, StringComparison.OrdinalIgnoreCase) && // path must match
                 (rule.Profiles & (int)profile) == (int)profile &&                                // profile must match (bitmask)
-                (rule.Protocol & (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP) == (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP); // protocol must match
+                (rule.Protocol == (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP || rule.Protocol == (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_ANY)); // protocol must match
 
         return rule;
     }

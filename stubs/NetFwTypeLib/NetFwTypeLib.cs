@@ -22,6 +22,7 @@ public enum NET_FW_ACTION_
 public enum NET_FW_IP_PROTOCOL_
 {
     NET_FW_IP_PROTOCOL_TCP = 6,
+    NET_FW_IP_PROTOCOL_ANY = 256,
 }
 
 public interface INetFwRule

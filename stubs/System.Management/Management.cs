@@ -151,7 +151,7 @@ public class ManagementClass
     }
 }
 
-public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>
+public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDisposable
 {
     private readonly List<ManagementBaseObject> _objects;
 
@@ -165,9 +165,11 @@ public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>
     public IEnumerator<ManagementBaseObject> GetEnumerator() => _objects.GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+    public void Dispose() { }
 }
 
-public class ManagementObjectSearcher
+public class ManagementObjectSearcher : IDisposable
 {
     private readonly ManagementScope _scope;
     private readonly ObjectQuery _query;
@@ -187,4 +189,6 @@ public class ManagementObjectSearcher
         return new ManagementObjectCollection(Wmi.Query(_scope.Path, _query.QueryString)
             .Select(properties => (ManagementBaseObject)new ManagementObject(null, properties)).ToList());
     }
+
+    public void Dispose() { }
 }

@@ -72,13 +72,17 @@ public class SystemUtilityTests
         // Inbound is blocked by default and no rule allows this program yet.
         Assert.True(_systemUtility.IsWindowsFirewallBlockingApp());
 
-        policy.Rules.Add(new NetFwRule
+        var rule = new NetFwRule
         {
             ApplicationName = Process.GetCurrentProcess().MainModule!.FileName.ToUpperInvariant(),
             Profiles = (int)(NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PRIVATE | NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC),
-            Protocol = (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP,
+            Protocol = (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_ANY,
             Enabled = true,
-        });
+        };
+        policy.Rules.Add(rule);
+        // A rule for any protocol allows TCP, as a TCP rule does.
+        Assert.False(_systemUtility.IsWindowsFirewallBlockingApp());
+        rule.Protocol = (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP;
         Assert.False(_systemUtility.IsWindowsFirewallBlockingApp());
 
         var report = _systemUtility.GetFirewallReport();

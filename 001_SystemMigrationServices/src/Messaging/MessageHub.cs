@@ -79,9 +79,8 @@ public class MessageHub : IMessageHub
         SubscriptionList list;
         lock (_subscriptionsLock)
         {
-            // Looks up the runtime type, not T. A derived message published as its base T lands in
-            // the derived type's list, and only delegates matching T are then called.
-            if (!_subscriptions.TryGetValue(message.GetType(), out list)) return;
+            // Looks up T, the type the message is published as, whatever its runtime type.
+            if (!_subscriptions.TryGetValue(typeof(T), out list)) return;
         }
 
         // Delegates are invoked outside the hub lock, one at a time, on the publisher's thread. An
