@@ -633,9 +633,9 @@ namespace DrasaZa
 			}
 			else
 			{
-				// Any nonzero length reads 8 bytes, reversed into little-endian order for
-				// BitConverter.
-				int bLen = 8; //only doubles are encoded, not floats. 
+				// Nibble 2 reads a 4-byte float, any other nonzero length an 8-byte double, reversed
+				// into little-endian order for BitConverter.
+				int bLen = len == 2 ? 4 : 8;
 				byte[] buffer = new byte[bLen];
 				if(fs.Read(buffer, 0, bLen) != bLen)
 					return false;
@@ -646,7 +646,7 @@ namespace DrasaZa
 					bufferReversed[bLen-i-1] = buffer[i];
 				}
 					
-				value = BitConverter.ToDouble(bufferReversed, 0);
+				value = bLen == 4 ? BitConverter.ToSingle(bufferReversed, 0) : BitConverter.ToDouble(bufferReversed, 0);
 			}
 			
 			return true;

@@ -43,9 +43,15 @@ namespace DrasaZa
 				return false;
 			}
 			
-			bool successfulParse = ParseINIFile(reader);
-
-			reader.Close();
+			bool successfulParse;
+			try
+			{
+				successfulParse = ParseINIFile(reader);
+			}
+			finally
+			{
+				reader.Close();
+			}
 			
 			return successfulParse;
 		}
@@ -171,7 +177,8 @@ namespace DrasaZa
 					}
 				}
 				
-				if(aChar != '\'')
+				// The double-quote search skips this check, so the two quote searches don't call each other.
+				if(aChar != '\'' && aChar != '\"')
 				{
 					int quote = FirstUnescaped(aString, '\'');
 					if(quote != -1 && position > quote)

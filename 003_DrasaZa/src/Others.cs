@@ -313,8 +313,8 @@ namespace DrasaZa
 				// Same thing but in 32-bit format
 				const string EvergreenClientsKeyPath32 = @"SOFTWARE\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
 
-				var clientsKey = Environment.Is64BitOperatingSystem ? Registry.LocalMachine.OpenSubKey(EvergreenClientsKeyPath) : Registry.LocalMachine.OpenSubKey(EvergreenClientsKeyPath32);
-				var userClientsKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}");
+				using var clientsKey = Environment.Is64BitOperatingSystem ? Registry.LocalMachine.OpenSubKey(EvergreenClientsKeyPath) : Registry.LocalMachine.OpenSubKey(EvergreenClientsKeyPath32);
+				using var userClientsKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}");
 
 				// A registration under either the machine key or the per-user key counts as
 				// installed.

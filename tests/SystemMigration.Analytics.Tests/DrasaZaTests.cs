@@ -32,7 +32,7 @@ public class DrasaZaTests
     }
 
     [Fact]
-    public void BinaryPlistIsReadWithUnsignedSmallIntegers()
+    public void BinaryPlistIsReadWithUnsignedIntegersAndFourByteReals()
     {
         // {"name":"Jane","count":40000,"big":5000000000,"ok":true,"list":["a",1]} written as a binary plist.
         byte[] bytes = Convert.FromBase64String("YnBsaXN0MDDVAQIDBAUGBwgLDFNiaWdVY291bnRUbGlzdFRuYW1lUm9rEwAAAAEqBfIAEZxAogkKUWEQAVRKYW5lCQgTFx0iJyozNjk7PUIAAAAAAAABAQAAAAAAAAANAAAAAAAAAAAAAAAAAAAAQw==");
@@ -44,18 +44,23 @@ public class DrasaZaTests
         Assert.Equal(5000000000L, read["big"]);
         Assert.Equal(true, read["ok"]);
         Assert.Equal(new object[] { "a", 1L }, (List<object>)read["list"]);
+
+        // [1.5, 7] with 1.5 as a 4-byte real.
+        bytes = Convert.FromBase64String("YnBsaXN0MDCiAQIiP8AAABAHCAsQAAAAAAAAAQEAAAAAAAAAAwAAAAAAAAAAAAAAAAAAABI=");
+        Assert.Equal(new object[] { 1.5, 7L }, (List<object>)PListDeserialization.Deserialize(bytes));
     }
 
     [Fact]
     public void IniFileReadsSectionsAndKeys()
     {
         string path = Path.GetTempFileName();
-        File.WriteAllText(path, "top=1\n[Profile0]\nName=default\nPath = Profiles/abc.default\n[Install4F96]\nDefault=Profiles/xyz\n");
+        File.WriteAllText(path, "top=1\n[Profile0]\nName=default\nPath = Profiles/abc.default\nLabel=\"Bob's Files\"\n[Install4F96]\nDefault=Profiles/xyz\n");
         var ini = new INIFile();
 
         Assert.True(ini.InitWithPath(path));
         Assert.Equal("1", ini.ValueForKeyInSection("top", INIFile.NoSectionSectionName));
         Assert.Equal("Profiles/abc.default", ini.ValueForKeyInSection("Path", "Profile0"));
+        Assert.Equal("Bob's Files", ini.ValueForKeyInSection("Label", "Profile0"));
         Assert.Null(ini.ValueForKeyInSection("Path", "Profile9"));
         Assert.Equal("Install4F96", ini.GetKeyForSectionMatchingPattern(new Regex("^Install")));
         Assert.False(new INIFile().InitWithPath(path + ".missing"));
