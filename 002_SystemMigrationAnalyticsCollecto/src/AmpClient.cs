@@ -43,9 +43,9 @@ class AmpClient : IAmpClient
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase
             });
 
-            var httpClient = new System.Net.Http.HttpClient();
+            using var httpClient = new System.Net.Http.HttpClient();
 
-            var request = await httpClient.PostAsync(
+            using var request = await httpClient.PostAsync(
                 EventsUri,
                 new StringContent(json, Encoding.UTF8, "application/json")
             );

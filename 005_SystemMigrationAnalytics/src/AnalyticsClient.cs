@@ -47,20 +47,24 @@ namespace SystemMigration.Analytics {
         }
 
         public void SendEvent(Event @event) {
-            // Once opted out the queue is completed, and Add would throw, so this check keeps
-            // callers from failing.
-            if (GetOptStatus() == OptStatus.OptedOut)
-                return;
+            // Once opted out or collection is triggered the queue is completed, and Add would
+            // throw, so this check, under the lock that completes the queue, keeps callers from failing.
+            lock (this) {
+                if (GetOptStatus() == OptStatus.OptedOut || _eventQueue.IsAddingCompleted)
+                    return;
 
-            _eventQueue.Add(@event);
+                _eventQueue.Add(@event);
+            }
         }
 
         public void SendEvents(IEnumerable<Event> events) {
-            if (GetOptStatus() == OptStatus.OptedOut)
-                return;
+            lock (this) {
+                if (GetOptStatus() == OptStatus.OptedOut || _eventQueue.IsAddingCompleted)
+                    return;
 
-            foreach (Event @event in events) {
-                _eventQueue.Add(@event);
+                foreach (Event @event in events) {
+                    _eventQueue.Add(@event);
+                }
             }
         }
 
@@ -69,7 +73,7 @@ namespace SystemMigration.Analytics {
         /// only if opted in.
         /// </summary>
         public void TriggerCollection() {
-            _eventQueue.CompleteAdding();
+            lock (this) _eventQueue.CompleteAdding();
         }
 
         private void ConsumeEvents() {

@@ -19,7 +19,7 @@ public class HttpClient : IHttpClient
     
     public HttpResponseMessage Post(Uri uri, HttpContent content)
     {
-        var httpClient = new System.Net.Http.HttpClient();
+        using var httpClient = new System.Net.Http.HttpClient();
         // Blocks the calling thread until the reply arrives.
         return httpClient.PostAsync(uri, content).GetAwaiter().GetResult();
     }

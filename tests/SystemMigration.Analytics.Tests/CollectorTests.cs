@@ -76,6 +76,7 @@ public class CollectorTests : IDisposable
         client.SetOptStatus(OptStatus.OptIn);
 
         client.TriggerCollection();
+        client.SendEvent(Event.ForPaneSeen("late"));
 
         var deadline = DateTime.UtcNow.AddSeconds(60);
         while ((File.Exists(path) || _server.Batches.Count == 0) && DateTime.UtcNow < deadline) Thread.Sleep(100);
