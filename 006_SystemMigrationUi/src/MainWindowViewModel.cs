@@ -333,8 +333,8 @@ public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.Observab
             ProcessorInfo processorInfo = systemInfo.GetProcessorInfo();
             (string manufacturer, string model) = systemInfo.GetDeviceModel();
             systemMetrics.SetCpuCount(processorInfo.Count);
-            // Average speed in MHz is divided by 1024, so 2048 MHz is reported as 2.0.
-            systemMetrics.SetCpuSpeedInGhz(processorInfo.AvgSpeedInMhz / 1024.0);
+            // Average speed in MHz is divided by 1000, so 2000 MHz is reported as 2.0.
+            systemMetrics.SetCpuSpeedInGhz(processorInfo.AvgSpeedInMhz / 1000.0);
             systemMetrics.SetTotalRamInMb(
                 (int)(systemInfo.GetTotalMemoryInBytes() / 1024 / 1024));
             systemMetrics.SetDriveCount(systemInfo.GetLocalDriveCount());
@@ -457,9 +457,9 @@ public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.Observab
                 return;
             }
 
-            // All stages passed, so the run is reported as Finished even though it came through
-            // the cancellation path.
-            SendFinalStateTelemetry(FinalState.Finished, components);
+            // All stages passed: the migration had started and was cancelled. A migration that
+            // finished has already sent its final state, and this one is then ignored.
+            SendFinalStateTelemetry(FinalState.Cancelled, components);
         });
     }
 

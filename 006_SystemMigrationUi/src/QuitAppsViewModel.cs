@@ -120,7 +120,9 @@ namespace SystemMigration.Ui
             {
                 AppConflicts = conflicts;
 
-                if (AppConflicts.Count == 0)
+                // A stopped timer means the panel has already moved on (or was left), so an update
+                // queued before that does not navigate forward a second time.
+                if (AppConflicts.Count == 0 && _updateTimer.Enabled)
                 {
                     // Stops the timer before leaving, so a later tick cannot navigate forward a
                     // second time.

@@ -94,9 +94,10 @@ namespace SystemMigration.Ui
         void Close()
         {
             _navigationService.CloseWindow(this);
-            // Unsubscribing here keeps a later fatal error from closing a dialog that is already
-            // closed. The ConnectionRestoredEvent handler stays attached.
+            // Unsubscribing here keeps a later fatal error or restored connection from closing a
+            // dialog that is already closed.
             _messageHub.Unsubscribe<FatalErrorMessage>(OnFatalError);
+            _autoLoaderServer.ConnectionRestoredEvent -= OnServerConnectionRestored;
         }
     }
 }

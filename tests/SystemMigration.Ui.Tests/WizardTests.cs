@@ -122,6 +122,7 @@ public sealed class WizardTests : IDisposable
         Assert.Empty(_window.Navigation.Windows);
         Exit(done);
         Assert.Equal("Migrating", Collected()["cancellation"].Single().GetProperty("userCancelled_currentPane").GetString());
+        Assert.Equal(FinalState.Cancelled.ToString("G"), FinalStateSent());
     }
 
     [Fact]
