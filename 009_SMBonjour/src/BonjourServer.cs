@@ -97,12 +97,13 @@ namespace SMBonjour
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool UpdateTXTRecord(Dictionary<string, object> txtRecordDictionary)
 		{
-			// The old buffer is freed before the new one is built, so if building throws,
-			// _txtRecord still holds the freed pointer.
+			// The old buffer is freed before the new one is built, and forgotten, so if building
+			// throws, Dispose does not free it again.
 			byte* ptr = _txtRecord;
 			if (ptr != null)
 			{
 				Module1.free(ptr);
+				_txtRecord = null;
 			}
 			byte[] array = _GenerateTxtRecordBytes(txtRecordDictionary);
 			_txtRecordLength = array.Length;
