@@ -187,14 +187,19 @@ namespace SystemMigration.JetDatabase
         }
 
         /// <summary>
-        /// Allocator callback for JetEnumerateColumns: zero memory means a fresh allocation,
-        /// otherwise a resize of the earlier block.
+        /// Allocator callback for JetEnumerateColumns: zero memory means a fresh allocation, a
+        /// zero size frees the earlier block, otherwise it is a resize of the earlier block.
         /// </summary>
         private static System.IntPtr AllocateBuffer(System.IntPtr context, System.IntPtr memory, uint requestedSize)
         {
             if (memory == System.IntPtr.Zero)
             {
                 return Marshal.AllocHGlobal(new System.IntPtr(requestedSize));
+            }
+            else if (requestedSize == 0)
+            {
+                Marshal.FreeHGlobal(memory);
+                return System.IntPtr.Zero;
             }
             else
             {
@@ -267,11 +272,11 @@ namespace SystemMigration.JetDatabase
                         return bytes => System.DateTime.FromOADate(System.BitConverter.ToDouble(bytes, 0));
                     case JET_coltyp.Text:
                     case JET_coltyp.LongText:
-                        // Code page 1200 is UTF-16 little-endian; every other code page is read as
-                        // ASCII.
+                        // Code page 1200 is UTF-16 little-endian; every other code page is read in
+                        // its own ANSI code page, such as 1252.
                         var encoding = (int) columnDef.cp == 1200
                                            ? System.Text.Encoding.Unicode
-                                           : System.Text.Encoding.ASCII;
+                                           : System.Text.CodePagesEncodingProvider.Instance.GetEncoding((int) columnDef.cp);
                         return bytes => encoding.GetString(bytes, 0, bytes.Length);
                     default:
                         // Unhandled types, such as binary, pass the raw bytes through, so the
