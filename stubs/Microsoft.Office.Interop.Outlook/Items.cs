@@ -355,7 +355,7 @@ namespace Microsoft.Office.Interop.Outlook
 
     public enum OlBodyFormat { olFormatUnspecified = 0, olFormatPlain = 1, olFormatHTML = 2, olFormatRichText = 3 }
 
-    public enum OlBusyStatus { olFree = 0, olTentative = 1, olBusy = 2 }
+    public enum OlBusyStatus { olFree = 0, olTentative = 1, olBusy = 2, olOutOfOffice = 3, olWorkingElsewhere = 4 }
 
     public enum OlMeetingStatus { olNonMeeting = 0, olMeeting = 1, olMeetingCanceled = 5, olMeetingReceivedAndCanceled = 7 }
 

@@ -127,6 +127,19 @@ public class OutlookTests
     }
 
     [Fact]
+    public void TimeOutOfOfficeOrWorkingElsewhereIsUnavailable()
+    {
+        var folder = Home.GetDefaultFolder(OlDefaultFolders.olFolderCalendar).Folders.Add("Away");
+        Add<AppointmentItem>(folder, OlItemType.olAppointmentItem).BusyStatus = OlBusyStatus.olOutOfOffice;
+        Add<AppointmentItem>(folder, OlItemType.olAppointmentItem).BusyStatus = OlBusyStatus.olWorkingElsewhere;
+
+        using var outlook = Open();
+        var events = new OutlookCalendarsDataProvider(outlook, _recorder).EnumerateItems(CancellationToken.None).Single(c => c.Name == "Away").Events;
+
+        Assert.Equal(new[] { EventAvailability.Unavailable, EventAvailability.Unavailable }, events.Select(e => e.Availability));
+    }
+
+    [Fact]
     public void TasksBecomeRemindersWithTheirDatesAlarmsAndCompletion()
     {
         var folder = Home.GetDefaultFolder(OlDefaultFolders.olFolderTasks);

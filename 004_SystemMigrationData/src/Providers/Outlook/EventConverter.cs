@@ -58,6 +58,7 @@ internal static class EventConverter
         {
             Outlook.OlBusyStatus.olTentative => EventAvailability.Tentative,
             Outlook.OlBusyStatus.olBusy => EventAvailability.Busy,
+            Outlook.OlBusyStatus.olOutOfOffice or Outlook.OlBusyStatus.olWorkingElsewhere => EventAvailability.Unavailable,
             _ => EventAvailability.Free,
         };
     }
