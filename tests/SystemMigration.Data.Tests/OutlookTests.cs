@@ -182,7 +182,11 @@ public class OutlookTests
         var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "plan.txt");
         File.WriteAllText(file, "plan");
         message.Attachments.Add(file).PropertyAccessor.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x370E001F", "text/plain");
-        Add<MailItem>(inbox, OlItemType.olMailItem).Subject = "Draft without a Message-ID";
+        var draft = Add<MailItem>(inbox, OlItemType.olMailItem);
+        draft.Subject = "Draft without a Message-ID";
+        var notes = Path.Combine(Path.GetDirectoryName(file)!, "Grüße.txt");
+        File.WriteAllText(notes, "hi");
+        draft.Attachments.Add(notes);
         var cloud = inbox.Folders.Add("Cloud");
         cloud.PropertyAccessor.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x0E230003", 1);
         Add<MailItem>(cloud, OlItemType.olMailItem);
@@ -194,8 +198,9 @@ public class OutlookTests
         var mailAccount = accounts.Single(a => a.AccountName == "Mail");
         Assert.Equal(("POP3", "Inbox", "Junk Email"), (mailAccount.AccountType, mailAccount.DefaultInboxPath, mailAccount.DefaultJunkboxPath));
         Assert.Equal(new[] { "Inbox", @"Inbox\Projects" }, mailAccount.Folders.Select(f => f.Path));
-        Assert.Empty(mailAccount.Folders[0].Messages);
-        Assert.Contains(_recorder.Errors, e => e.StartsWith("Warning: Outlook: Failed to convert mail message | COMException"));
+        // A draft has no Message-ID, and a file attached here no MIME type: both are kept.
+        var draftMail = mailAccount.Folders[0].Messages.Single();
+        Assert.Equal((null, "Grüße.txt", "application/octet-stream", "aGk="), (draftMail.MessageId, draftMail.Attachments.Single().FileName, draftMail.Attachments[0].MimeType, draftMail.Attachments[0].Base64Data));
         Assert.DoesNotContain("Folders", DictionaryConverter.FromObject(mailAccount).Keys);
         var mail = mailAccount.Folders[1].Messages.Single();
         Assert.Equal(("Ann <ann@acme.example>", "ann@acme.example,team@acme.example", true, true), (mail.From, mail.ReplyTo, mail.IsRead, mail.IsFlagged));
@@ -210,6 +215,12 @@ public class OutlookTests
         Assert.Contains("Content-Type: text/html\n\n<p>Hi</p>\n", mime);
         Assert.Contains("Content-Disposition: attachment; filename=\"plan.txt\"\nContent-Transfer-Encoding: base64\n\ncGxhbg==\n", mime);
         Assert.Equal(17L, ((Dictionary<string, object>)PListDeserialization.DeserializeXML(text[(11 + length)..]))["flags"]);
+
+        // A non-ASCII file name is encoded alone, so the media type stays readable.
+        using var draftStream = new MemoryStream();
+        using (var writer = new EmlxWriter(draftStream, draftMail)) writer.WriteMessage();
+        Assert.Contains("Content-Type: application/octet-stream; name=\"=?utf-8?B?R3LDvMOfZS50eHQ=?=\"\nContent-Disposition: attachment; filename=\"=?utf-8?B?R3LDvMOfZS50eHQ=?=\"\n",
+            Encoding.ASCII.GetString(draftStream.ToArray()));
     }
 
     [Fact]

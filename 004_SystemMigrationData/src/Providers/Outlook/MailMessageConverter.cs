@@ -79,10 +79,20 @@ namespace SystemMigration.Data.Providers.Outlook
 
                 /// <summary>
                 /// Reads the internet Message-ID through its MAPI property tag, since MailItem has
-                /// no direct member for it.
+                /// no direct member for it. A message created locally, such as a draft, has none,
+                /// and gets null.
                 /// </summary>
                 private static string GetMessageId(this OutlookInterop.MailItem mailItem)
-                    => mailItem.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x1035001F");
+                {
+                    try
+                    {
+                        return mailItem.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x1035001F");
+                    }
+                    catch (COMException comException) when (comException.ErrorCode == -2147221233)
+                    {
+                        return null;
+                    }
+                }
 
                 /// <summary>
                 /// Joins reply-to addresses with commas; no reply recipients gives an empty string.
@@ -109,10 +119,19 @@ namespace SystemMigration.Data.Providers.Outlook
                 }
 
                 /// <summary>
-                /// The MIME type also comes from a MAPI property; when that property is absent,
-                /// GetProperty throws a COMException, and the caller then skips the attachment.
+                /// The MIME type also comes from a MAPI property; when that property is absent, as
+                /// for many locally attached files, the attachment is sent as generic binary data.
                 /// </summary>
                 private static string GetMimeType(this OutlookInterop.Attachment attachment)
-                    => attachment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x370E001F");
+                {
+                    try
+                    {
+                        return attachment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x370E001F");
+                    }
+                    catch (COMException comException) when (comException.ErrorCode == -2147221233)
+                    {
+                        return "application/octet-stream";
+                    }
+                }
         }
 }

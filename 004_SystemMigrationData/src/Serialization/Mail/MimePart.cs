@@ -65,10 +65,10 @@ internal class MimePart
             return;
         }
 
-        // Null or empty values are skipped by SafeAddHeader, so a missing name or filename drops
-        // the whole header.
-        SafeAddHeader("Content-Type", attachment.MimeType + "; name=\"" + attachment.DisplayName + "\"");
-        SafeAddHeader("Content-Disposition", "attachment; filename=\"" + attachment.FileName + "\"");
+        // Only the name and filename become encoded words, so the media type and the parameter
+        // names stay readable.
+        SafeAddHeader("Content-Type", attachment.MimeType + "; name=\"" + EncodeWord(attachment.DisplayName) + "\"");
+        SafeAddHeader("Content-Disposition", "attachment; filename=\"" + EncodeWord(attachment.FileName) + "\"");
         // Base64Data is written as given, with no line wrapping.
         AddHeader("Content-Transfer-Encoding", "base64");
 
@@ -94,6 +94,13 @@ internal class MimePart
 
         AddHeader(key, value);
     }
+
+    /// <summary>
+    /// A null value stays null; a non-ASCII one becomes one RFC 2047 encoded word, as in
+    /// SafeAddHeader.
+    /// </summary>
+    private static string EncodeWord(string value)
+        => value != null && IsEncodingRequired(value) ? "=?utf-8?B?" + Convert.ToBase64String(Encoding.UTF8.GetBytes(value)) + "?=" : value;
 
     private void AddHeader(string key, string value)
     {
