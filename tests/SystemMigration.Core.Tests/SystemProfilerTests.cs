@@ -65,7 +65,7 @@ public class ProfiledMachine : IAlertService, IThreading
         mail.PropertyAccessor.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x1035001F", "<1@example.com>");
 
         var people = WinContacts.ContactManager.RequestStoreAsync(WinContacts.ContactStoreAccessType.AppContactsReadWrite).AsTask().Result;
-        people.CreateContactListAsync("People").AsTask().Result.SaveContactAsync(new WinContacts.Contact { Name = "Carol" }).AsTask().Wait();
+        people.CreateContactListAsync("People").AsTask().Result.SaveContactAsync(new WinContacts.Contact { Name = "Carol", FirstName = "Carol" }).AsTask().Wait();
         var calendars = AppointmentManager.RequestStoreAsync(AppointmentStoreAccessType.AppCalendarsReadWrite).AsTask().Result;
         calendars.CreateAppointmentCalendarAsync("Home").AsTask().Result
             .SaveAppointmentAsync(new Appointment { Subject = "Yoga", StartTime = DateTimeOffset.Now, Duration = TimeSpan.FromHours(1) }).AsTask().Wait();

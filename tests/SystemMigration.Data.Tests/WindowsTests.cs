@@ -19,7 +19,7 @@ public class WindowsTests
     public async Task PeopleKeepTheirLabelsDatesAndPicture()
     {
         var list = await (await ContactManager.RequestStoreAsync(ContactStoreAccessType.AppContactsReadWrite)).CreateContactListAsync("Friends");
-        var ann = new Contact { Name = "Ann", LastName = "Lee", SourceDisplayPicture = Data(new byte[] { 1, 2, 3 }) };
+        var ann = new Contact { Name = "Ann Lee", FirstName = "Ann", LastName = "Lee", SourceDisplayPicture = Data(new byte[] { 1, 2, 3 }) };
         ann.Phones.Add(new ContactPhone { Number = "555-1", Kind = ContactPhoneKind.Mobile });
         ann.Phones.Add(new ContactPhone { Number = "555-2", Kind = ContactPhoneKind.Work, Description = "Desk" });
         ann.Emails.Add(new ContactEmail { Address = "ann@home.example" });
@@ -29,7 +29,7 @@ public class WindowsTests
         ann.JobInfo.Add(new ContactJobInfo { CompanyName = "Acme" });
         ann.SignificantOthers.Add(new ContactSignificantOther { Name = "Bo", Relationship = ContactRelationship.Child });
         await list.SaveContactAsync(ann);
-        await list.SaveContactAsync(new Contact { Name = "Bob" });
+        await list.SaveContactAsync(new Contact { Name = "Bob", FirstName = "Bob" });
 
         var contacts = new WindowsContactsDataProvider().EnumerateItems(CancellationToken.None).ToList();
 

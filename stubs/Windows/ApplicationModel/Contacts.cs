@@ -64,6 +64,7 @@ namespace Windows.ApplicationModel.Contacts
     {
         public string HonorificNamePrefix { get; set; } = "";
         public string Name { get; set; } = "";
+        public string FirstName { get; set; } = "";
         public string MiddleName { get; set; } = "";
         public string LastName { get; set; } = "";
         public string HonorificNameSuffix { get; set; } = "";

@@ -22,7 +22,7 @@ internal static class ContactConverter
         {
             Type = Contact.ContactType.Person,
             NamePrefix = contact.HonorificNamePrefix,
-            GivenName = contact.Name,
+            GivenName = contact.FirstName,
             MiddleName = contact.MiddleName,
             FamilyName = contact.LastName,
             NameSuffix = contact.HonorificNameSuffix,
@@ -107,9 +107,9 @@ internal static class ContactConverter
 
         if (contact.SourceDisplayPicture != null)
         {
-            // Blocks on the async open, and the WinRT stream is not disposed here. This call runs
-            // synchronously on the calling thread.
-            var data = contact.SourceDisplayPicture.OpenReadAsync().AsTask().GetAwaiter().GetResult().AsStream();
+            // Blocks on the async open, and disposes the WinRT stream with its wrapper. This call
+            // runs synchronously on the calling thread.
+            using var data = contact.SourceDisplayPicture.OpenReadAsync().AsTask().GetAwaiter().GetResult().AsStream();
             using (var memory = new MemoryStream())
             {
                 data.CopyTo(memory);
