@@ -74,9 +74,9 @@ namespace SystemMigration.Data.Providers.Windows
 
                 IReadOnlyList<AppointmentException> recurrenceExceptions = null;
 
-                // Exceptions are requested only for recurring appointments; otherwise null is
-                // passed through, which the converter accepts.
-                if (unexpandedAppointment.Recurrence != null)
+                // Exceptions are requested only for recurring appointments, as the full record
+                // shows them; otherwise null is passed through, which the converter accepts.
+                if (appointment.Recurrence != null)
                 {
                     recurrenceExceptions = calendar.FindExceptionsFromMasterAsync(unexpandedAppointment.LocalId)
                         .ExecuteSynchronously(cancellationToken);

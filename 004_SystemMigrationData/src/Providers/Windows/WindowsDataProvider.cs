@@ -27,6 +27,12 @@ namespace SystemMigration.Data.Providers.Windows
             var contactStore = global::Windows.ApplicationModel.Contacts.ContactManager
                 .RequestStoreAsync(global::Windows.ApplicationModel.Contacts.ContactStoreAccessType.AllContactsReadOnly)
                 .ExecuteSynchronously(cancellationToken);
+            // A denied store request yields nothing instead of throwing.
+            if (contactStore == null)
+            {
+                Logging.Log("Contact store request was denied");
+                yield break;
+            }
             var windowsContacts = contactStore.FindContactsAsync().ExecuteSynchronously(cancellationToken);
 
             _progressService.SetCurrentComponent(string.Format(Localizable.CONTACTS_FROM_X, Localizable.PEOPLE), windowsContacts.Count);
@@ -45,6 +51,12 @@ namespace SystemMigration.Data.Providers.Windows
         {
             var appointmentStore = global::Windows.ApplicationModel.Appointments.AppointmentManager.RequestStoreAsync(global::Windows.ApplicationModel.Appointments.AppointmentStoreAccessType.AllCalendarsReadOnly)
                 .ExecuteSynchronously(cancellationToken);
+            // A denied store request yields nothing instead of throwing.
+            if (appointmentStore == null)
+            {
+                Logging.Log("Calendar store request was denied");
+                yield break;
+            }
             var windowsAppointmentCalendars = appointmentStore.FindAppointmentCalendarsAsync().ExecuteSynchronously(cancellationToken);
 
             foreach (var windowsAppointmentCalendar in windowsAppointmentCalendars)
@@ -66,9 +78,9 @@ namespace SystemMigration.Data.Providers.Windows
                     // again in full by LocalId.
                     var fullWindowsAppointment = windowsAppointmentCalendar.GetAppointmentAsync(windowsAppointment.LocalId).ExecuteSynchronously(cancellationToken);
                     IReadOnlyList<global::Windows.ApplicationModel.Appointments.AppointmentException> recurrenceExceptions = null;
-                    // Exceptions are looked up only for recurring masters; for all others null is
-                    // passed.
-                    if (windowsAppointment.Recurrence != null)
+                    // Exceptions are looked up only for recurring masters, as the full appointment
+                    // shows them; for all others null is passed.
+                    if (fullWindowsAppointment.Recurrence != null)
                     {
                         recurrenceExceptions = windowsAppointmentCalendar.FindExceptionsFromMasterAsync(windowsAppointment.LocalId).ExecuteSynchronously(cancellationToken);
                     }
@@ -89,6 +101,12 @@ namespace SystemMigration.Data.Providers.Windows
         {
             var windowsAccountStore = global::Windows.ApplicationModel.UserDataAccounts.UserDataAccountManager.RequestStoreAsync(global::Windows.ApplicationModel.UserDataAccounts.UserDataAccountStoreAccessType.AllAccountsReadOnly)
                 .ExecuteSynchronously(cancellationToken);
+            // A denied store request yields nothing instead of throwing.
+            if (windowsAccountStore == null)
+            {
+                Logging.Log("User account store request was denied");
+                yield break;
+            }
             var windowsAccounts = windowsAccountStore.FindAccountsAsync().ExecuteSynchronously(cancellationToken);
 
             foreach (var account in windowsAccounts)
