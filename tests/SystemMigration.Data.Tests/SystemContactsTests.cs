@@ -61,4 +61,22 @@ public class SystemContactsTests
         Assert.Equal(("Business Fax", "555-2"), (plist.At("PhoneNumbers", 1, "Label"), plist.At("PhoneNumbers", 1, "Value")));
         Assert.False(plist.ContainsKey("Note"));
     }
+
+    [Fact]
+    public void AContactWhosePhotoFileIsGoneKeepsItsOtherData()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var photo = Path.Combine(folder, "moved.jpg");
+        File.WriteAllText(Path.Combine(folder, "Cy.contact"), $$"""
+            <c:contact xmlns:c="http://schemas.microsoft.com/Contact">
+              <c:NameCollection><c:Name><c:GivenName>Cy</c:GivenName></c:Name></c:NameCollection>
+              <c:PhotoCollection><c:Photo><c:Url>{{photo}}</c:Url></c:Photo></c:PhotoCollection>
+              <c:PhoneNumberCollection><c:PhoneNumber><c:Number>555-3</c:Number><c:LabelCollection><c:Label>Cellular</c:Label></c:LabelCollection></c:PhoneNumber></c:PhoneNumberCollection>
+            </c:contact>
+            """);
+
+        var cy = Assert.Single(new SystemContactDataProvider(folder).EnumerateItems(CancellationToken.None));
+
+        Assert.Equal(("Cy", "555-3", null), (cy.GivenName, cy.PhoneNumbers.Single().Value, cy.ImageData));
+    }
 }

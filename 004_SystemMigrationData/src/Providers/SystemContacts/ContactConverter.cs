@@ -266,14 +266,22 @@ internal class ContactConverter
         // Iterate through the photo componant nodes
         foreach (XmlNode child in node.ChildNodes)
         {
-            // First check if a URL is set pointing to the image data
+            // First check if a URL is set pointing to the image data; a file that can't be read
+            // leaves the contact without its picture.
             if (child.LocalName == "Url")
             {
-                using var fileStream = File.OpenRead(child.InnerText);
-                using var stream = new MemoryStream();
-                fileStream.CopyTo(stream);
+                try
+                {
+                    using var fileStream = File.OpenRead(child.InnerText);
+                    using var stream = new MemoryStream();
+                    fileStream.CopyTo(stream);
 
-                contact.SetImageData(stream.ToArray());
+                    contact.SetImageData(stream.ToArray());
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    DrasaZa.Logging.Log("Failed to read contact photo: " + e.Message);
+                }
             }
 
             // Or check if the image data is Base64 encoded in a Value node
