@@ -45,7 +45,11 @@ namespace SystemMigration.Data.Providers.Outlook
                     foreach (OutlookInterop.Folder subfolder in folder.Folders)
                     {
                         if (excludeCloudFolders && IsCloudFolder(subfolder))
+                        {
+                            // Not mapped, so CleanUp won't see it: released here.
+                            Util.ReleaseComObject(subfolder);
                             continue;
+                        }
 
                         map[subfolder.DefaultItemType].Add(subfolder);
 

@@ -34,7 +34,7 @@ namespace SystemMigration.Data.Providers.Windows
                 MessageId = message.Id,
                 RemoteId = message.RemoteId,
                 IsRead = message.IsRead,
-                IsFlagged = message.FlagState != EmailFlagState.Unflagged
+                IsFlagged = message.FlagState == EmailFlagState.Flagged
             };
 
             // Date stays unset when the message has no sent time.
