@@ -28,12 +28,12 @@ namespace SystemMigration.Core.Archives
 			int styleCount = 0;
 			if (style == CollectionFileStyle.NewLineSeparated)
 			{
-				styleCount = "\n".Length;
+				styleCount = encoding.GetByteCount("\n");
 			}
 
 			foreach (String s in collection)
 			{
-				length += s.Length + styleCount;
+				length += encoding.GetByteCount(s) + styleCount;
 			}
 
 			this.collection = collection;
