@@ -216,6 +216,11 @@ public class MigrationServerTests(ProfiledPc pc) : IClassFixture<ProfiledPc>
         var project = Assert.Single(Copy(session.Mac, 106, D(("path", Path.Combine(pc.Home, "Projects")))));
         Assert.Equal(($"x-migration://user.{user}.file/Projects/p.txt", "project"),
             (project.Path, System.Text.Encoding.UTF8.GetString(project.Data!)));
+
+        // A folder beside the home folder, its name beginning with the home folder's, is not the user's.
+        string beside = Directory.CreateDirectory(pc.Home + "-old").FullName;
+        File.WriteAllText(Path.Combine(beside, "o.txt"), "old");
+        Assert.DoesNotContain(Copy(session.Mac, 106, D(("path", beside))), e => e.Path.StartsWith($"x-migration://user.{user}."));
     }
 
     /// <summary>Accepted, the archive on the paired stream (closed after it), then success.</summary>

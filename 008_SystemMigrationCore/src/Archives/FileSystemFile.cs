@@ -35,9 +35,10 @@ namespace SystemMigration.Core.Archives
                 var shortname = pair.Key;
                 var path = pair.Value;
 
-                // The match is case-insensitive and by prefix only, so "C:\Users\Ann" also matches
-                // "C:\Users\Anna"; the first match in the map wins.
-                if (fullpath.ToLower().StartsWith(path.ToLower()))
+                // The match is case-insensitive and ends at a folder boundary, so "C:\Users\Ann" does
+                // not match "C:\Users\Anna"; the first match in the map wins.
+                if (fullpath.ToLower().StartsWith(path.ToLower())
+                    && (fullpath.Length == path.Length || fullpath[path.Length] == '\\' || fullpath[path.Length] == Path.DirectorySeparatorChar))
                 {
                     var subDomain = "";
                     var trimmedPath = fullpath.Substring(path.Length);
@@ -85,8 +86,8 @@ namespace SystemMigration.Core.Archives
         // Parse shared path similar to mac path (u://<shortname>/<subdomain>/...), using 'domain'
         private static string SubDomainTypeForHomeDirectoryPath(string trimmedPath, ref string subDomainType)
         {
-            // trimmedPath is expected to start with '\'; an empty one makes Substring throw.
-            string extension = trimmedPath.Substring(1);    // trim off preceding '\' to get a first '\' delimited entry
+            // trimmedPath is expected to start with '\'; an empty one (the home folder itself) has no entry.
+            string extension = trimmedPath.Length > 0 ? trimmedPath.Substring(1) : trimmedPath;    // trim off preceding '\' to get a first '\' delimited entry
             string[] extensions = extension.ToLower().Split('\\', Path.DirectorySeparatorChar);
 
             if (extensions.Length >= 1 && extensions[0].Equals("music"))
