@@ -143,14 +143,18 @@ namespace SystemMigration.Core.Archives
 
 		private int NextCRLFInByteArray(ref Byte[] inArray, int startIndex, int endIndex)
 		{
-			int cr = NextCRInByteArray(ref inArray, startIndex, endIndex);
-			if (!(cr > -1)) { return cr; }
-			if (cr + 1 < endIndex)
+			int cr;
+			// A lone \r is passed over, so a later \r\n in the buffer is still found.
+			while ((cr = NextCRInByteArray(ref inArray, startIndex, endIndex)) > -1)
 			{
-				if (inArray[cr + 1] == 10)
+				if (cr + 1 < endIndex)
 				{
-					return cr;
+					if (inArray[cr + 1] == 10)
+					{
+						return cr;
+					}
 				}
+				startIndex = cr + 1;
 			}
 			return -1;
 		}
