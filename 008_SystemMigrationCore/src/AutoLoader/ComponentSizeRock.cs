@@ -129,8 +129,7 @@ namespace SystemMigration.Core.AutoLoader {
 
 		public override int RockID ()
 		{
-            // Reports ComponentRequestRock's ID rather than its own ClassRockID of 102.
-            return ComponentRequestRock.ClassRockID ();
+            return ClassRockID ();
 		}
 
 		public override bool ReturnsData ()
