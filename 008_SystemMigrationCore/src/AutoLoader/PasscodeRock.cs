@@ -17,7 +17,7 @@ namespace SystemMigration.Core.AutoLoader
 
 		public override int RockID()
 		{
-			return SystemInfoRock.ClassRockID();
+			return ClassRockID();
 		}
 
 		public static PasscodeRock RockWithPayload(object payload)
