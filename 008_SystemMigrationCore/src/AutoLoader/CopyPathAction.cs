@@ -87,7 +87,7 @@ namespace SystemMigration.Core.AutoLoader
 
                 var written = writer.Write( filesToZip );
 
-                SendResultOnStream( stream, CreateResult( Result.Success, null ) );
+                SendResultOnStream( stream, CreateResult( written == -1 ? Result.Failed : Result.Success, null ) );
                 return written;
             }
             catch( Exception e )
