@@ -101,6 +101,8 @@ namespace SystemMigration.Core.AutoLoader
                 if( written == -1 )
                 {
                     Logging.Log( "Failed writing archive to socket stream" );
+                    SendResultOnStream( stream, CreateResult( Result.Failed, null ) );
+                    component.TransferStopped();
                 }
                 else
                 {
