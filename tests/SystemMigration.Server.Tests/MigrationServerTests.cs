@@ -191,6 +191,7 @@ public class MigrationServerTests(ProfiledPc pc) : IClassFixture<ProfiledPc>
         var id = D(("id", pc.Documents["id"]));
         Assert.Equal(D(("result", 700_005L)), session.Mac.Ask(102, id).Data);
         Assert.Equal(new ActionResult(MacPeer.Failed, null), session.Mac.Ask(102, D(("id", 999L))));
+        Assert.Equal(D(("result", 0L)), session.Mac.Ask(102, D(("id", pc.Documents["id"]), ("cancel", true))).Data);
         Assert.Equal(D(("result", 0L)), session.Mac.Ask(102, D(("cancel", true))).Data);
         Assert.Equal(D(("result", 0L)), session.Mac.Ask(102, id).Data);
     }

@@ -15,11 +15,10 @@ namespace SystemMigration.Core.AutoLoader {
 				// A payload that is not a string-keyed dictionary, or a value of the wrong type,
 				// throws and is reported as null.
 				Dictionary<string, object> payloadDictionary = (Dictionary<string, object>)payload;
-				// A component ID takes precedence. The cancel key is read only when no ID is
-				// present.
+				// The cancel key is read whether or not an ID is present.
 				if (payloadDictionary.ContainsKey (kPayloadKeyComponentID))
                     componentID = (long)payloadDictionary[kPayloadKeyComponentID];
-                else if (payloadDictionary.ContainsKey (kPayloadKeyCancel))
+                if (payloadDictionary.ContainsKey (kPayloadKeyCancel))
 					cancel = (bool) payloadDictionary[kPayloadKeyCancel];
                 if (payloadDictionary.ContainsKey(kPayloadKeyRetryContext))
                     retryContext = (string)payloadDictionary[kPayloadKeyRetryContext];

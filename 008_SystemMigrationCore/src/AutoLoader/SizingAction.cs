@@ -33,7 +33,7 @@ namespace SystemMigration.Core.AutoLoader
                 {
                     id = (long) payloadDict["id"];
                 }
-                else if( payloadDict.ContainsKey( "cancel" ) )
+                if( payloadDict.ContainsKey( "cancel" ) )
                 {
                     shouldCancel = (bool) payloadDict["cancel"];
                 }
