@@ -20,11 +20,11 @@ namespace SystemMigration.Core.AutoLoader {
 		public delegate bool ShouldAcceptPeerCertificatesHandler (SslProvider sslProvider, X509Certificate[] localCertificates, X509Certificate[] peerCertificates);
 		public event ShouldAcceptPeerCertificatesHandler ShouldAcceptPeerCertificatesEvent;
 		/// <summary>
-		/// Named, system-wide auto-reset event. ClientAuthorized or a failing
+		/// This provider's own auto-reset event. ClientAuthorized or a failing
 		/// ValidateRemoteCertificate sets it, and InitializeSecurityOnStream waits on it for the
 		/// handshake result.
 		/// </summary>
-		EventWaitHandle authorizationLock = new EventWaitHandle (false, EventResetMode.AutoReset, "ALSSLProviderAuthorizationLock");
+		EventWaitHandle authorizationLock = new EventWaitHandle (false, EventResetMode.AutoReset);
 		SslStream currentStream;
 		bool authorizationOK;
 
@@ -137,7 +137,7 @@ namespace SystemMigration.Core.AutoLoader {
 		/// Per-instance marker that this provider took the static lock and removed certificates.
 		/// Revert checks it so it never re-adds or releases a lock it does not hold.
 		/// </summary>
-		readonly EventWaitHandle certPurgatoryLock = new EventWaitHandle (false, EventResetMode.AutoReset, "CROverflowWorkaroundLockInstance");
+		readonly EventWaitHandle certPurgatoryLock = new EventWaitHandle (false, EventResetMode.AutoReset);
 		static X509Certificate2[] sMachineCerts = null;
 		static X509Certificate2[] sJustUserCerts = null;
 		const int __SSL_OP_MICROSOFT_BIG_SSLV3_BUFFER_cr_loopback_max_estimate = 14384;
