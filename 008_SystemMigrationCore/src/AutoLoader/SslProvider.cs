@@ -250,24 +250,28 @@ namespace SystemMigration.Core.AutoLoader {
 			_CheckWorkaroundRequired ();
 			__SSL_OP_MICROSOFT_BIG_SSLV3_BUFFER_enable ();
 
-			// Reset before each handshake because the flag is per instance and ClientAuthorized
-			// sets it asynchronously.
-			authorizationOK = false;
-			// Windows 7 and Vista are limited to TLS 1.0. Other versions also allow TLS 1.1 and
-			// 1.2.
-			SslProtocols protocol = Others.OSVersion () == Others.OsVersions.Windows7 || Others.OSVersion () == Others.OsVersions.WindowsVista ? SslProtocols.Tls : SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
-			// Client certificates are required (true) and revocation is not checked (false). The
-			// stream is passed as async state so the callback can store it in currentStream.
-			sslstream.BeginAuthenticateAsServer (SessionCertificate (), true, protocol, false, new AsyncCallback (ClientAuthorized), sslstream);
+			try {
+				// Reset before each handshake because the flag is per instance and ClientAuthorized
+				// sets it asynchronously; the event too, which a failed validation and the failed
+				// handshake's callback have both set.
+				authorizationOK = false;
+				authorizationLock.Reset ();
+				// Windows 7 and Vista are limited to TLS 1.0. Other versions also allow TLS 1.1 and
+				// 1.2.
+				SslProtocols protocol = Others.OSVersion () == Others.OsVersions.Windows7 || Others.OSVersion () == Others.OsVersions.WindowsVista ? SslProtocols.Tls : SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
+				// Client certificates are required (true) and revocation is not checked (false). The
+				// stream is passed as async state so the callback can store it in currentStream.
+				sslstream.BeginAuthenticateAsServer (SessionCertificate (), true, protocol, false, new AsyncCallback (ClientAuthorized), sslstream);
 
-			Logging.Log ("Handshaking");
-			// Blocks the caller until the handshake callback or the validation failure path
-			// signals completion.
-			authorizationLock.WaitOne ();
-
-			// Certificates go back into the stores right after the handshake, whether it succeeded
-			// or failed.
-			__SSL_OP_MICROSOFT_BIG_SSLV3_BUFFER_revert (false);
+				Logging.Log ("Handshaking");
+				// Blocks the caller until the handshake callback or the validation failure path
+				// signals completion.
+				authorizationLock.WaitOne ();
+			} finally {
+				// Certificates go back into the stores right after the handshake, whether it
+				// succeeded, failed or could not start.
+				__SSL_OP_MICROSOFT_BIG_SSLV3_BUFFER_revert (false);
+			}
 
 			if (!authorizationOK) {
 				Logging.Log ("Handshaking failed");
@@ -326,7 +330,7 @@ namespace SystemMigration.Core.AutoLoader {
 				Analytics.Client.SendEvents (Analytics.Event.ForException (e));
 				Logging.Log ("Exception in ValidateRemoteCertificate: {0}", e);
 				// Wakes the waiting handshake on this failure path. ClientAuthorized will still
-				// set the event again once the handshake fails.
+				// set the event again once the handshake fails; the next handshake resets it.
 				authorizationLock.Set ();
 				return false;
 			}
