@@ -105,8 +105,9 @@ namespace SystemMigration.Core.AutoLoader
 				_tcpListener.Start();
 			}
 
-			// Only one accept is pending per StartServer call. ClientAccepted never re-arms it, so
-			// further clients wait until the server is restarted after an interruption.
+			// Only one accept is pending per StartServer call. ClientAccepted re-arms it only after a
+			// connection that failed to start, so further clients otherwise wait until the server is
+			// restarted after an interruption.
 			_tcpListener.BeginAcceptTcpClient(ClientAccepted, _tcpListener);
 
 			IPEndPoint ipEndPoint = (IPEndPoint)_tcpListener.LocalEndpoint;
@@ -279,6 +280,9 @@ namespace SystemMigration.Core.AutoLoader
 				if (!connection.StartWithTimeout(HasEverBeenConnected))
 				{
 					Log("{0}: Failed to start Connection!", this);
+					connection.Destroy();
+					tcpClient.Close();
+					tcpListener.BeginAcceptTcpClient(ClientAccepted, tcpListener);
 					return;
 				}
 
