@@ -151,7 +151,8 @@ public class MigrationServerTests(ProfiledPc pc) : IClassFixture<ProfiledPc>
         Assert.Equal(session.Progress.Order(), session.Progress);
         Assert.Equal(100, session.Progress[^1]);
 
-        session.Mac.OpenPayload();
+        // The validation arrives in two segments.
+        Assert.True(Task.Run(() => session.Mac.OpenPayload(split: true)).Wait(15_000));
         Session.WaitFor(() => session.Has("established"));
         Assert.True(session.Server.DidConnect && session.Server.IsMigrating);
         Assert.Equal(Strings.APPLICATION_NAME, SMNativeUtilities.SleepDisabledReason);

@@ -574,13 +574,13 @@ public class Connection
             //8 byte size
             ulong payloadSize  = 0;
             byte[] payloadSizeBuffer       = new byte[Marshal.SizeOf(payloadSize)];
-            payloadChannelClient.GetStream().Read(payloadSizeBuffer, 0, Marshal.SizeOf(payloadSize));
+            payloadChannelClient.GetStream().ReadExactly(payloadSizeBuffer, 0, Marshal.SizeOf(payloadSize));
             //read payload size
             payloadSize = BitConverter.ToUInt64(payloadSizeBuffer, 0);
             //Read the payload
             payload2 = new byte[payloadSize];
 
-            payloadChannelClient.GetStream().Read(payload2, 0, (int)payloadSize);
+            payloadChannelClient.GetStream().ReadExactly(payload2, 0, (int)payloadSize);
             
             //convert payload to string
             remoteValidation = Encoding.UTF8.GetString(payload2, 0, payload2.Length);
