@@ -181,6 +181,19 @@ public class MigrationServerTests(ProfiledPc pc) : IClassFixture<ProfiledPc>
     }
 
     [Fact]
+    public void StoppingTheServerBeforeThePayloadChannelIsNoFailure()
+    {
+        using var session = new Session();
+        session.Connect();
+        session.Mac.SendPassword("15.0");
+        session.Mac.Receive(MacPeer.Handshake);
+        session.Server.Stop();
+        Assert.True(session.Mac.ControlClosed.Wait(10_000));
+        Thread.Sleep(1000);
+        Assert.False(session.Has("failed"));
+    }
+
+    [Fact]
     public void AnswersTheSystemProfileAndSizingUntilSizingIsCancelled()
     {
         using var session = new Session().Migrate();

@@ -131,8 +131,19 @@ public class Connection
 
     private void OnConnectionFailed()
     {
-        Logging.Log($"{this}: Connection failed");
-        Destroy();
+        if(_isShuttingDown)
+            return;
+
+        // A failure that closes the control stream is seen again by the control monitor: only the
+        // first reports it.
+        lock(this)
+        {
+            if(_isDestroyed)
+                return;
+
+            Logging.Log($"{this}: Connection failed");
+            Destroy();
+        }
         _eventListener.OnFailed(this);
     }
 
