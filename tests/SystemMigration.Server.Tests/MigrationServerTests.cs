@@ -151,7 +151,8 @@ public class MigrationServerTests(ProfiledPc pc) : IClassFixture<ProfiledPc>
         Assert.Equal(session.Progress.Order(), session.Progress);
         Assert.Equal(100, session.Progress[^1]);
 
-        session.Mac.OpenPayload();
+        // The validation arrives in two segments.
+        Assert.True(Task.Run(() => session.Mac.OpenPayload(split: true)).Wait(15_000));
         Session.WaitFor(() => session.Has("established"));
         Assert.True(session.Server.DidConnect && session.Server.IsMigrating);
         Assert.Equal(Strings.APPLICATION_NAME, SMNativeUtilities.SleepDisabledReason);
@@ -180,6 +181,19 @@ public class MigrationServerTests(ProfiledPc pc) : IClassFixture<ProfiledPc>
     }
 
     [Fact]
+    public void StoppingTheServerBeforeThePayloadChannelIsNoFailure()
+    {
+        using var session = new Session();
+        session.Connect();
+        session.Mac.SendPassword("15.0");
+        session.Mac.Receive(MacPeer.Handshake);
+        session.Server.Stop();
+        Assert.True(session.Mac.ControlClosed.Wait(10_000));
+        Thread.Sleep(1000);
+        Assert.False(session.Has("failed"));
+    }
+
+    [Fact]
     public void AnswersTheSystemProfileAndSizingUntilSizingIsCancelled()
     {
         using var session = new Session().Migrate();
@@ -191,6 +205,7 @@ public class MigrationServerTests(ProfiledPc pc) : IClassFixture<ProfiledPc>
         var id = D(("id", pc.Documents["id"]));
         Assert.Equal(D(("result", 700_005L)), session.Mac.Ask(102, id).Data);
         Assert.Equal(new ActionResult(MacPeer.Failed, null), session.Mac.Ask(102, D(("id", 999L))));
+        Assert.Equal(D(("result", 0L)), session.Mac.Ask(102, D(("id", pc.Documents["id"]), ("cancel", true))).Data);
         Assert.Equal(D(("result", 0L)), session.Mac.Ask(102, D(("cancel", true))).Data);
         Assert.Equal(D(("result", 0L)), session.Mac.Ask(102, id).Data);
     }
@@ -216,6 +231,11 @@ public class MigrationServerTests(ProfiledPc pc) : IClassFixture<ProfiledPc>
         var project = Assert.Single(Copy(session.Mac, 106, D(("path", Path.Combine(pc.Home, "Projects")))));
         Assert.Equal(($"x-migration://user.{user}.file/Projects/p.txt", "project"),
             (project.Path, System.Text.Encoding.UTF8.GetString(project.Data!)));
+
+        // A folder beside the home folder, its name beginning with the home folder's, is not the user's.
+        string beside = Directory.CreateDirectory(pc.Home + "-old").FullName;
+        File.WriteAllText(Path.Combine(beside, "o.txt"), "old");
+        Assert.DoesNotContain(Copy(session.Mac, 106, D(("path", beside))), e => e.Path.StartsWith($"x-migration://user.{user}."));
     }
 
     /// <summary>Accepted, the archive on the paired stream (closed after it), then success.</summary>
