@@ -306,7 +306,8 @@ public class MigrationServerTests(ProfiledPc pc) : IClassFixture<ProfiledPc>
         session.Mac.Drop();
         Session.WaitFor(() => session.Has("interrupted"));
         Assert.True(session.Server.IsReconnecting);
-        Assert.True(Session.Published().Txt.ContainsKey("last-updated"));
+        // The TXT record is updated just after the event is raised.
+        Session.WaitFor(() => Session.Published().Txt.ContainsKey("last-updated"));
 
         session.Migrate("restored");
         Assert.Equal((1, false), (session.Server.ReconnectionCount, session.Server.IsReconnecting));
