@@ -240,7 +240,7 @@ namespace SystemMigration.Core
 
         private void ParseURLFile(string filePath, List<object> bookmarks)
         {
-            var streamReader = new StreamReader(filePath);
+            using var streamReader = new StreamReader(filePath);
 
             string line;
 
@@ -351,11 +351,12 @@ namespace SystemMigration.Core
             public FirefoxBookmarkRowType Type { get; }
             public string Title { get; }
             public string Url { get; }
+            public string Guid { get; }
 
-            private FirefoxBookmarkRow(long type, string title, string url)
+            private FirefoxBookmarkRow(long type, string title, string url, string guid)
             {
-                // Types other than 1 and 2 are left at the enum default, Bookmark, so such rows
-                // are treated as bookmarks with a null or missing url.
+                // The query reads only types 1 and 2, so separators (3) are not taken as
+                // bookmarks.
                 if (type == 1)
                 {
                     Type = FirefoxBookmarkRowType.Bookmark;
@@ -366,6 +367,7 @@ namespace SystemMigration.Core
                 }
                 Title = title;
                 Url = url;
+                Guid = guid;
             }
 
             public static FirefoxBookmarkRow FromReader(SQLiteDataReader reader)
@@ -374,7 +376,7 @@ namespace SystemMigration.Core
                 long type = (long)reader["type"];
                 string title = reader["title"] as string;
                 string url = reader["url"] as string;
-                return new FirefoxBookmarkRow(type, title, url);
+                return new FirefoxBookmarkRow(type, title, url, reader["guid"] as string);
             }
         }
 
@@ -438,11 +440,11 @@ namespace SystemMigration.Core
         }
 
         private const string FirefoxQuery = @"
-            SELECT b.type, b.title, pl.url
+            SELECT b.type, b.title, pl.url, b.guid
             FROM moz_bookmarks b 
             JOIN moz_bookmarks p ON p.id = b.parent 
             LEFT JOIN moz_places pl ON pl.id = b.fk
-            WHERE p.title = $parent";
+            WHERE p.guid = $parent AND b.type IN (1, 2)";
 
         private void AddFirefoxBookmarksForProfile(string dbPath)
         {
@@ -450,9 +452,9 @@ namespace SystemMigration.Core
             {
                 connection.Open();
 
-                // These are Firefox's built-in root folder titles; mobile bookmarks and other
+                // These are Firefox's built-in root folder guids; mobile bookmarks and other
                 // roots are not read.
-                string[] parents = ["menu", "toolbar", "unfiled"];
+                string[] parents = ["menu________", "toolbar_____", "unfiled_____"];
                 foreach (string parent in parents)
                 {
                     AddFirefoxBookmarks(connection, parent, _bookmarkList);
@@ -474,7 +476,7 @@ namespace SystemMigration.Core
                     bookmarks.Add(node);
                     // This recurses while the outer reader is still open on the same connection,
                     // because each query is enumerated lazily.
-                    AddFirefoxBookmarks(connection, row.Title, GetChildren(node));
+                    AddFirefoxBookmarks(connection, row.Guid, GetChildren(node));
                 }
             }
         }

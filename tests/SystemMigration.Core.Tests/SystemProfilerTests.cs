@@ -44,8 +44,8 @@ public class ProfiledMachine : IAlertService, IThreading
         using (var places = new SQLiteConnection("Data Source=" + Write(".config/Mozilla/Firefox/Profiles/a.default/places.sqlite", "")))
         {
             places.Open();
-            new SQLiteCommand("CREATE TABLE moz_places(id INTEGER, url TEXT); CREATE TABLE moz_bookmarks(id INTEGER, type INTEGER, fk INTEGER, parent INTEGER, title TEXT);" +
-                "INSERT INTO moz_places VALUES (1, 'https://mozilla.example'); INSERT INTO moz_bookmarks VALUES (1, 2, NULL, 0, 'toolbar'), (2, 1, 1, 1, 'Mozilla');", places).ExecuteNonQuery();
+            new SQLiteCommand("CREATE TABLE moz_places(id INTEGER, url TEXT); CREATE TABLE moz_bookmarks(id INTEGER, type INTEGER, fk INTEGER, parent INTEGER, title TEXT, guid TEXT);" +
+                "INSERT INTO moz_places VALUES (1, 'https://mozilla.example'); INSERT INTO moz_bookmarks VALUES (1, 2, NULL, 0, 'toolbar', 'toolbar_____'), (2, 1, 1, 1, 'Mozilla', 'aaaaaaaaaaaa');", places).ExecuteNonQuery();
         }
 
         StorageProviderSyncRootManager.Register(new StorageProviderSyncRootInfo
@@ -178,6 +178,44 @@ public class SystemProfilerTests(ProfiledMachine machine) : IClassFixture<Profil
             foreach (var group in groups) SMNativeUtilities.BuiltinGroupIds[group.Key] = group.Value;
         }
         await Task.Run(() => failed.GetMethod("GetCurrentProfile")!.Invoke(null, null)).WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    /// <summary>
+    /// A Firefox profile whose menu and toolbar each hold a folder titled "Work", and a separator
+    /// on the toolbar: each folder keeps its own bookmark, and the separator is no bookmark.
+    /// </summary>
+    [Fact]
+    public void FirefoxFoldersOfTheSameTitleKeepTheirOwnBookmarksAndSeparatorsAreLeftOut()
+    {
+        var config = Directory.CreateTempSubdirectory("config").FullName;
+        Directory.CreateDirectory(Path.Combine(config, "Mozilla/Firefox/Profiles/b.default"));
+        System.IO.File.WriteAllText(Path.Combine(config, "Mozilla/Firefox/profiles.ini"), "[Profile0]\nPath=Profiles/b.default\nIsRelative=1\n");
+        using (var places = new SQLiteConnection("Data Source=" + Path.Combine(config, "Mozilla/Firefox/Profiles/b.default/places.sqlite")))
+        {
+            places.Open();
+            new SQLiteCommand("CREATE TABLE moz_places(id INTEGER, url TEXT); CREATE TABLE moz_bookmarks(id INTEGER, type INTEGER, fk INTEGER, parent INTEGER, title TEXT, guid TEXT);" +
+                "INSERT INTO moz_places VALUES (1, 'https://home.example'), (2, 'https://office.example');" +
+                "INSERT INTO moz_bookmarks VALUES (1, 2, NULL, 0, '', 'root________'), (2, 2, NULL, 1, 'menu', 'menu________'), (3, 2, NULL, 1, 'toolbar', 'toolbar_____')," +
+                "(4, 2, NULL, 2, 'Work', 'aaaaaaaaaaaa'), (5, 1, 1, 4, 'Home', 'bbbbbbbbbbbb'), (6, 2, NULL, 3, 'Work', 'cccccccccccc'), (7, 1, 2, 6, 'Office', 'dddddddddddd')," +
+                "(8, 3, NULL, 3, NULL, 'eeeeeeeeeeee');", places).ExecuteNonQuery();
+        }
+
+        IComponent bookmarks = new BookmarksComponent("ann");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try
+        {
+            bookmarks.Populate(new ProfilingProgressService(), CancellationToken.None);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        }
+
+        var bar = ((object[])((Dictionary<string, object>)((object[])((Dictionary<string, object>)Plist(bookmarks.GetFiles().Single()))["Children"])[0])["Children"])
+            .Cast<Dictionary<string, object>>().Where(b => !Equals(b.GetValueOrDefault("URLString"), "https://news.example"));
+        Assert.Equal(["Work/https://home.example", "Work/https://office.example"], bar.Select(node => node.GetValueOrDefault("Title") + "/" +
+            string.Join(",", ((object[]?)node.GetValueOrDefault("Children") ?? []).Cast<Dictionary<string, object>>().Select(b => b["URLString"]))));
+        Assert.Equal(3, bookmarks.GetCount()); // with the home folder's Chrome bookmark
     }
 
     private static Type FreshProfiler()

@@ -38,11 +38,11 @@ namespace SystemMigration.Core.Components
         private readonly string _username;
 
         private const string FirefoxQuery = @"
-            SELECT b.type, b.title, pl.url
+            SELECT b.type, b.title, pl.url, b.guid
             FROM moz_bookmarks b 
             JOIN moz_bookmarks p ON p.id = b.parent 
             LEFT JOIN moz_places pl ON pl.id = b.fk
-            WHERE p.title = $parent";
+            WHERE p.guid = $parent AND b.type IN (1, 2)";
 
         #endregion
 
@@ -316,7 +316,7 @@ namespace SystemMigration.Core.Components
         /// </summary>
         private void ParseURLFile(string filePath, List<object> bookmarks)
         {
-            StreamReader curFile = new StreamReader(filePath);
+            using StreamReader curFile = new StreamReader(filePath);
             String curLine = null;
             String url = null;
             String name = null;
@@ -400,17 +400,16 @@ namespace SystemMigration.Core.Components
             using SQLiteConnection connection = new SQLiteConnection("Data Source=" + dbPath);
             connection.Open();
 
-            // Reads the three Firefox root folders by title; their contents all land at the top
+            // Reads the three Firefox root folders by guid; their contents all land at the top
             // level.
-            foreach (string title in new[] {"menu", "toolbar", "unfiled"})
+            foreach (string guid in new[] {"menu________", "toolbar_____", "unfiled_____"})
             {
-                AddFirefoxBookmarks(connection, title, _bookmarkList);
+                AddFirefoxBookmarks(connection, guid, _bookmarkList);
             }
         }
 
         /// <summary>
-        /// Recursion looks folders up by title, so two folders with the same title share and repeat
-        /// each other's contents.
+        /// Recursion looks folders up by guid, so each folder reads only its own contents.
         /// </summary>
         private static void AddFirefoxBookmarks(SQLiteConnection connection, string parent, List<object> bookmarks)
         {
@@ -425,7 +424,7 @@ namespace SystemMigration.Core.Components
                     var subNode = CreateBookmarkNode(BookmarkDictionaryType.List, row.Title, null);
                     bookmarks.Add(subNode);
 
-                    AddFirefoxBookmarks(connection, row.Title, GetChildren(subNode));
+                    AddFirefoxBookmarks(connection, row.Guid, GetChildren(subNode));
                 }
             }
         }
@@ -455,11 +454,12 @@ namespace SystemMigration.Core.Components
             public FirefoxBookmarkRowType Type { get; }
             public string Title { get; }
             public string Url { get; }
+            public string Guid { get; }
 
-            private FirefoxBookmarkRow(long type, string title, string url)
+            private FirefoxBookmarkRow(long type, string title, string url, string guid)
             {
-                // Type 1 is a bookmark and 2 a folder; any other value leaves Type at its default,
-                // Bookmark.
+                // Type 1 is a bookmark and 2 a folder; the query reads no other type (3 is a
+                // separator).
                 if (type == 1)
                 {
                     Type = FirefoxBookmarkRowType.Bookmark;
@@ -471,6 +471,7 @@ namespace SystemMigration.Core.Components
 
                 Title = title;
                 Url = url;
+                Guid = guid;
             }
 
             public static FirefoxBookmarkRow FromReader(SQLiteDataReader reader)
@@ -481,7 +482,7 @@ namespace SystemMigration.Core.Components
                 string title = reader["title"] as string;
                 string url = reader["url"] as string;
 
-                return new FirefoxBookmarkRow(type, title, url);
+                return new FirefoxBookmarkRow(type, title, url, reader["guid"] as string);
             }
         }
 
