@@ -277,9 +277,12 @@ namespace SystemMigration.Core
 			wallpaperPath = wallpaperPath.ToLower();
 
 			// Windows 7 or higher
-			if (Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 1 && wallpaperPath.Contains(@"\roaming\microsoft\windows\themes\transcodedwallpaper.jpg")) {
+			if (Environment.OSVersion.Version >= new Version(6, 1) && wallpaperPath.Contains(@"\roaming\microsoft\windows\themes\transcodedwallpaper.jpg")) {
 				desktopKey.Close();
 				desktopKey = sidKey.OpenSubKey(@"Software\Microsoft\Internet Explorer\Desktop\General");
+				if (desktopKey == null) {
+					return;
+				}
 				// The "" default makes a missing WallpaperSource fall into the skip branch below.
 				wallpaperPath = (string)desktopKey.GetValue("WallpaperSource", "");
 				wallpaperPath = wallpaperPath.ToLower();
@@ -290,7 +293,7 @@ namespace SystemMigration.Core
 			if (wallpaperPath.Equals("") || wallpaperPath.StartsWith(Environment.ExpandEnvironmentVariables("%windir%").ToLower()) ||
 				wallpaperPath.StartsWith(Environment.ExpandEnvironmentVariables("%ProgramFiles%").ToLower()) ||
 				wallpaperPath.StartsWith(Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%").ToLower()) ||
-				Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >=1 && wallpaperPath.Contains(@"users\public\pictures\sample pictures"))
+				Environment.OSVersion.Version >= new Version(6, 1) && wallpaperPath.Contains(@"users\public\pictures\sample pictures"))
 			{
 				desktopKey.Close();
 				return;
@@ -365,18 +368,15 @@ namespace SystemMigration.Core
 				case 4: this.calendarType = CalendarType.Taiwan; break;
 				case 5: this.calendarType = CalendarType.KoreanTangun; break;
 				case 6: this.calendarType = CalendarType.HijriLunar; break;
-				case 7: this.calendarType = CalendarType.Taiwan; break;
+				case 7: this.calendarType = CalendarType.Thai; break;
 				case 8: this.calendarType = CalendarType.Hebrew; break;
 				case 23: this.calendarType = CalendarType.UmAlQura; break;
 				default: this.calendarType = CalendarType.Gregorian; break;
 			}
 
-			// 6 is saturday, we need it to be Mon = 0 ... Sun = 6
-			// -Sat-, Sun, Mon, Tue, Wed, Thr, Fri, Sat, -Sun-
-			firstDayOfTheWeek = Convert.ToInt32(intlKey.GetValue("iFirstDayOfWeek", 6));
-			// Shifts the stored day by one, wrapping at 7. For example, 6 becomes 0 and 0 becomes
-			// 1. When the value is missing, the default 6 yields 0.
-			firstDayOfTheWeek = (firstDayOfTheWeek + 1) % 7;
+			// Windows already stores Mon = 0 ... Sun = 6, as we need it; a missing value gives
+			// Mon, as the field's default.
+			firstDayOfTheWeek = Convert.ToInt32(intlKey.GetValue("iFirstDayOfWeek", 0));
 
 			intlKey.Close();
 		}

@@ -474,13 +474,16 @@ public class UserSettingsComponent(string username, string userId) : Component
 
         const string wallpaperSourceKeyLocation = @"Software\Microsoft\Internet Explorer\Desktop\General";
         // get path to system wallpaper instead of external file on windows 8/10/11
-        if (Environment.OSVersion.Version.Major >= 6
-            && Environment.OSVersion.Version.Minor >= 1
+        if (Environment.OSVersion.Version >= new Version(6, 1)
             && path.Contains(@"\roaming\microsoft\windows\themes\transcodedwallpaper.jpg"))
 
         {
             key.Close();
             key = Registry.CurrentUser.OpenSubKey(wallpaperSourceKeyLocation);
+            if (key == null)
+            {
+                return;
+            }
 
             // get path to desktop
             path = (string)key.GetValue("WallpaperSource", "");
@@ -493,8 +496,7 @@ public class UserSettingsComponent(string username, string userId) : Component
             || path.StartsWith(Environment.ExpandEnvironmentVariables("%windir%").ToLower())
             || path.StartsWith(Environment.ExpandEnvironmentVariables("%ProgramFiles%").ToLower())
             || path.StartsWith(Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%").ToLower())
-          || (Environment.OSVersion.Version.Major >= 6
-            && Environment.OSVersion.Version.Minor >= 1
+          || (Environment.OSVersion.Version >= new Version(6, 1)
             && path.Contains(@"users\public\pictures\sample pictures"))) // sample pictures are considered default
         {
             key.Close();
@@ -598,8 +600,7 @@ public class UserSettingsComponent(string username, string userId) : Component
         int calendarInt = Convert.ToInt32(key.GetValue("iCalendarType", 0));
 
         // The registry numbering is not the enum's numbering, so each value is translated here. 1
-        // and 2 both mean Gregorian, 4 and 7 both mean Taiwan, and any unlisted value falls back
-        // to Gregorian.
+        // and 2 both mean Gregorian, and any unlisted value falls back to Gregorian.
         CalendarType ct = calendarInt switch
         {
             1 => CalendarType.Gregorian,
@@ -608,7 +609,7 @@ public class UserSettingsComponent(string username, string userId) : Component
             4 => CalendarType.Taiwan,
             5 => CalendarType.KoreanTangun,
             6 => CalendarType.HijriLunar,
-            7 => CalendarType.Taiwan,
+            7 => CalendarType.Thai,
             8 => CalendarType.Hebrew,
             23 => CalendarType.UmAlQura,
             _ => CalendarType.Gregorian
