@@ -7,7 +7,7 @@ namespace SystemMigration.Core
     {
         private readonly Queue<Archives.File> _files;
 
-        private int _currentSize;
+        private long _currentSize;
 
         /// <summary>
         /// Zero by default, which empties the buffer on every enqueue of a non-empty file.
@@ -24,8 +24,8 @@ namespace SystemMigration.Core
         public void Enqueue(Archives.File file)
         {
             _files.Enqueue(file);
-            // Sizes are cast to int, so a file over 2 GB overflows the running total.
-            _currentSize += (int)file.GetFileSize();
+            // Sizes are summed as long, so a file over 2 GB does not overflow the running total.
+            _currentSize += file.GetFileSize();
 
             ShrinkIfNecessary();
         }
@@ -37,7 +37,7 @@ namespace SystemMigration.Core
             while (_currentSize > MaximumSize)
             {
                 var files = _files.Dequeue();
-                _currentSize -= (int)files.GetFileSize();
+                _currentSize -= files.GetFileSize();
             }
         }
     }
