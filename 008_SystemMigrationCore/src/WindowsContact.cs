@@ -120,7 +120,7 @@ namespace SystemMigration.Core
 						//Certainly not a perfect heuristic but it's Ok
 						//If there's no first name or company name but there is a display name
 						//reparse the display name and make it a person
-						if (thisContact.GetSingleValueForKey("First Name") == null && thisContact.GetSingleValueForKey("Company") == null)
+						if (thisContact.GetSingleValueForKey("First Name") == null && thisContact.GetSingleValueForKey("Company Name") == null)
 						{
 							// Reached only when both First Name and Company are missing; if
 							// Display Name is also missing this throws and the outer catch logs
@@ -408,14 +408,16 @@ namespace SystemMigration.Core
         }
         
         /// <summary>
-        /// Returns an empty list for a self-closing LabelCollection. Otherwise it reads each
-        /// Label's text with the wab: prefix mapped to a plain name.
+        /// Returns an empty list for a self-closing LabelCollection, after moving past it.
+        /// Otherwise it reads each Label's text with the wab: prefix mapped to a plain name.
         /// </summary>
         List<string> GetLabels(XmlReader reader)
         {
             List<string> labelArray = new List<string>();
-            if (reader.IsEmptyElement)
+            if (reader.IsEmptyElement) {
+                reader.Read();
                 return labelArray;
+            }
 
             while (reader.Read()) {
                 string localName = reader.LocalName;
@@ -630,7 +632,7 @@ namespace SystemMigration.Core
                     new WindowsCollectionMap("EmailAddressCollection", contactEmailEntryMap),    
                     new WindowsCollectionMap("PhoneNumberCollection", contactPhoneEntryMap),
                     new WindowsCollectionMap("PhysicalAddressCollection", contactAddressEntryMap),
-                    new WindowsCollectionMap("IMAddress", contactIMEntryMap),
+                    new WindowsCollectionMap("IMAddressCollection", contactIMEntryMap),
                     new WindowsCollectionMap("UrlCollection", contactURLEntryMap)
                  };
     }
