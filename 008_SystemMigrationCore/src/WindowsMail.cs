@@ -614,12 +614,12 @@ namespace SystemMigration.Core
             {
                 string subKeyString = sid + @"\Software\Microsoft\Internet Account Manager\Accounts\" + accountNumber;
                 // The account key lives under HKEY_USERS\<sid>; OpenSubKey returns null for a
-                // missing key, and that null fails in the next try block.
+                // missing key, and that null fails in the next try block, which returns false.
                 subkey = hkey.OpenSubKey(subKeyString);
             }
             catch (Exception e)
             {
-                Console.Out.WriteLine("Could not read account key: ", e);
+                Console.Out.WriteLine("Could not read account key: {0}", e);
                 return false;
             }
 
@@ -672,8 +672,8 @@ namespace SystemMigration.Core
             } 
             catch (Exception e)
             {
-                Console.Out.WriteLine("Exception: ", e);
-                subkey.Close();
+                Console.Out.WriteLine("Exception: {0}", e);
+                subkey?.Close();
                 return false;
             }
 
@@ -693,6 +693,10 @@ namespace SystemMigration.Core
             if (MailAccountType.POP3 == accountType)
             {
                 OEManager oeMgr = OEManager.SharedManager();
+                // An inaccessible store leaves the default folders unset; PopulateFiles then
+                // omits the messages.
+                if (null == oeMgr)
+                    return true;
                 oeMgr.MapDefaultFolderNames();
                 defaultInboxPath = oeMgr.InboxPath();
                 defaultDraftboxPath = oeMgr.DraftboxPath();
@@ -790,7 +794,7 @@ namespace SystemMigration.Core
             }
             catch (Exception e)
             {
-                Console.Out.WriteLine("Exception Thrown POP3 Settings ", e);
+                Console.Out.WriteLine("Exception Thrown POP3 Settings {0}", e);
                 return false;
             }
             return true;
@@ -846,7 +850,7 @@ namespace SystemMigration.Core
             }
             catch (Exception e)
             {
-                Console.Out.WriteLine("Exception Thrown IMAP Settings ", e);
+                Console.Out.WriteLine("Exception Thrown IMAP Settings {0}", e);
                 return false;
             }
             return true;
@@ -906,7 +910,7 @@ namespace SystemMigration.Core
             }
             catch (Exception e)
             {
-                Console.Out.WriteLine("SMTP Read Failure: ", e);
+                Console.Out.WriteLine("SMTP Read Failure: {0}", e);
                 return false;
             }
 
