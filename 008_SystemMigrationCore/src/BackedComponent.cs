@@ -96,20 +96,26 @@ namespace SystemMigration.Core
         public override ulong Populate(ref bool cancel)
         {
             // Concurrent callers block here until the first population finishes; later calls
-            // return the size that is already cached.
+            // return the size that is already cached. The lock is released even when the
+            // backing object throws.
             _populatedLock.WaitOne();
 
-            if (!_populated)
+            try
             {
-                _backing.PopulateFiles(ref cancel);
-                _AddFilesFromBackingObject(ref cancel);
+                if (!_populated)
+                {
+                    _backing.PopulateFiles(ref cancel);
+                    _AddFilesFromBackingObject(ref cancel);
 
-                // Set even when cancel cut the work short, so a cancelled population is not tried
-                // again.
-                _populated = true;
+                    // Set even when cancel cut the work short, so a cancelled population is not tried
+                    // again.
+                    _populated = true;
+                }
             }
-
-            _populatedLock.Set();
+            finally
+            {
+                _populatedLock.Set();
+            }
 
             return _filesSize;
         }
