@@ -630,9 +630,9 @@ public partial class SystemProfiler
 
         // From https://msdn.microsoft.com/en-us/library/windows/desktop/aa379649.aspx
         var adminClaimId = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null!);
-        // Checks the token's claims for the Administrators SID, matching the SID string rather
-        // than the localised group name.
-        return principal.Claims.Any(claim => claim.Value == adminClaimId.Value);
+        // Checks the token's membership of the Administrators SID rather than the localised
+        // group name; a deny-only claim, as under UAC without elevation, does not count.
+        return principal.IsInRole(adminClaimId);
     }
 
     /// <summary>
