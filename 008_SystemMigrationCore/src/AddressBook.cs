@@ -69,7 +69,7 @@ namespace SystemMigration.Core
             }
             catch (Exception ex)
             {
-                global::Analytics.Client.SendEvents(SystemMigration.Analytics.Event.ForException(ex, true, null));
+                Analytics.Client.SendEvents(SystemMigration.Analytics.Event.ForException(ex, true, null));
                 DrasaZa.Logging.Log("Failed to load address book. Reason: {0}", ex.ToString());
                 // Any exception from a provider, the conversion or the serializer lands here. The
                 // later providers are skipped, no file is added, and the count is reported as

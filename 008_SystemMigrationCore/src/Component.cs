@@ -149,10 +149,10 @@ namespace SystemMigration.Core
                 File opfile = FileSystemFile.FileForOnDiskFile(file);
                 if (opfile != null)
                 {
-                    _orderedFiles.AddLast(opfile);
-                    // The size running total grows only when the wrapper is created; a failure is
-                    // logged and the file is left out.
+                    // The size is read before the file is listed, so a failure is logged and the
+                    // file is left out of both.
                     _filesSize += (UInt64)opfile.GetFileSize();
+                    _orderedFiles.AddLast(opfile);
                 }
             }
             catch
