@@ -282,9 +282,10 @@ namespace SystemMigration.Core
                 _selectedAdapter = await SelectAdapterAsync();
             }
 
-            // ??= keeps the first SSID seen, so on a second connect the hotspot is not recorded as
-            // the network to restore.
-            _previouslyConnectedSsid ??= GetConnectedSsid();
+            // ??= keeps the first SSID seen, and the network being joined is never recorded, so on a
+            // second connect the hotspot is not recorded as the network to restore.
+            var connectedSsid = GetConnectedSsid();
+            if (connectedSsid != credentials.Ssid) _previouslyConnectedSsid ??= connectedSsid;
 
             return await ConnectByProfileAsync(credentials, cancellationToken);
         }
