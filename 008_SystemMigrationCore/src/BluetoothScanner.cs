@@ -153,8 +153,11 @@ public class BluetoothScanner : IBluetoothScanner
             Logging.Log($"Failed to stop scanning for Bluetooth devices: {e}");
         }
 
-        // Cleared even if stopping the watcher threw, so the next scan reports every device again.
+        // Cleared even if stopping the watcher threw, so the next scan reports every device again;
+        // under the semaphore, as a handler may be adding to the set.
+        _lock.Wait();
         _alreadySeenAddresses.Clear();
+        _lock.Release();
         _btDiscoveryStopwatch?.Stop();
     }
 }
