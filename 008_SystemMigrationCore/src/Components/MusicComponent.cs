@@ -60,6 +60,8 @@ public class MusicComponent : FileSystemComponent
                     FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(executablePath);
                     iTunesVersion = versionInfo.ProductVersion;
                 }
+
+                pathKey.Close();
             }
 
             if (executablePath is null)
@@ -67,6 +69,7 @@ public class MusicComponent : FileSystemComponent
                 RegistryKey pathKey2 = OperatingSystem.IsWindows() && Environment.Is64BitOperatingSystem ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64) : Registry.LocalMachine;
 
                 pathKey = pathKey2?.OpenSubKey(@"SOFTWARE\Apple Computer, Inc.\iTunes", RegistryRights.ExecuteKey);
+                pathKey2?.Close();
 
                 if (pathKey is not null)
                 {
@@ -78,6 +81,7 @@ public class MusicComponent : FileSystemComponent
                     }
 
                     iTunesVersion = (string)pathKey.GetValue("Version");
+                    pathKey.Close();
                 }
             }
 
