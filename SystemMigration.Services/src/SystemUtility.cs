@@ -46,7 +46,7 @@ public class SystemUtility : ISystemUtility
         var result = OperatingSystem.IsWindows() ? WscApi.WscGetSecurityProviderHealth((uint)WscApi.WSC_SECURITY_PROVIDER.WSC_SECURITY_PROVIDER_FIREWALL,
             out health) : Wscapi.WscGetSecurityProviderHealth((uint)WscApi.WSC_SECURITY_PROVIDER.WSC_SECURITY_PROVIDER_FIREWALL, out health);
 
-        if (result == (int)HResult.S_OK)
+        if (result == HResult.S_OK)
         {
             return health == WscApi.WSC_SECURITY_PROVIDER_HEALTH.WSC_SECURITY_PROVIDER_HEALTH_GOOD;
         }
@@ -249,15 +249,15 @@ public class SystemUtility : ISystemUtility
 
                 ["rule"] = rule,
 
-                ["blockAllInbound"] = (bool)policy.BlockAllInboundTraffic[profileType],
+                ["blockAllInbound"] = policy.BlockAllInboundTraffic[profileType],
 
                 ["defaultInboundAction"] = FirewallActionToString(policy.DefaultInboundAction[profileType]),
 
                 ["defaultOutboundAction"] = FirewallActionToString(policy.DefaultOutboundAction[profileType]),
 
-                ["unicastResponsesToMulticastBroadcastDisabled"] = (bool)policy.UnicastResponsesToMulticastBroadcastDisabled[profileType],
+                ["unicastResponsesToMulticastBroadcastDisabled"] = policy.UnicastResponsesToMulticastBroadcastDisabled[profileType],
 
-                ["notificationsDisabled"] = (bool)policy.NotificationsDisabled[profileType],
+                ["notificationsDisabled"] = policy.NotificationsDisabled[profileType],
             });
         }
 
@@ -271,7 +271,7 @@ public class SystemUtility : ISystemUtility
 
         return new ()
         {
-            ["enabled"] = (bool)rule.Enabled,
+            ["enabled"] = rule.Enabled,
             ["action"] = FirewallActionToString(rule.Action),
             ["interfaceTypes"] = rule.InterfaceTypes,
         };
