@@ -53,7 +53,7 @@ public class SystemUtility : ISystemUtility
 
         // A result of 1 is logged as the WSC service not running. Any failure returns false, so
         // callers cannot tell "off" apart from "unknown".
-        var reason = result == 1 ? "WSC service is not running" : $"result={result}";
+        var reason = result == HResult.S_FALSE ? "WSC service is not running" : $"result={result}";
         Logging.Log($"Failed to get firewall status: {reason}");
         _analyticsClient.SendEvent(Event.ForError(ErrorSeverity.Warning, $"Failed to get firewall status: {reason}"));
 
