@@ -76,8 +76,7 @@ public class SystemInfo
     {
         foreach (var networkInterface in _networkInterfaceProvider.GetAllNetworkInterfaces())
         {
-            var addresses = networkInterface.Addresses;
-            if (addresses.Any(m => m.ToString() == ipAddress))
+            if (networkInterface.Addresses.Any(m => m.ToString() == ipAddress))
             {
                 return networkInterface.Type;
             }

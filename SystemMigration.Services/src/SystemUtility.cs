@@ -220,14 +220,12 @@ public class SystemUtility : ISystemUtility
 
         // The profile check requires every bit of the requested profile to be present in
         // rule.Profiles. The protocol is a protocol number: TCP, or any protocol.
-        var rule = EnumerateFirewallRules(policy)
+        return EnumerateFirewallRules(policy)
             .Where(rule => rule.ApplicationName != null) // keep only rules that specify an app (not a port/type)
             .FirstOrDefault(rule =>
                 rule.ApplicationName.Equals(appFileName, StringComparison.OrdinalIgnoreCase) && // path must match
                 (rule.Profiles & (int)profile) == (int)profile &&                                // profile must match (bitmask)
                 (rule.Protocol == (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP || rule.Protocol == (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_ANY)); // protocol must match
-
-        return rule;
     }
 
     /// <summary>
