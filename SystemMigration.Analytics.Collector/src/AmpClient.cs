@@ -45,14 +45,14 @@ class AmpClient : IAmpClient
 
             using var httpClient = new System.Net.Http.HttpClient();
 
-            using var request = await httpClient.PostAsync(
+            using var response = await httpClient.PostAsync(
                 EventsUri,
                 new StringContent(json, Encoding.UTF8, "application/json")
             );
 
             // Non-success status codes throw here so they go through the same retry path as
             // network errors.
-            request.EnsureSuccessStatusCode();
+            response.EnsureSuccessStatusCode();
         }
         catch (Exception e)
         {
