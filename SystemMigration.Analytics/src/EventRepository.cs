@@ -98,8 +98,7 @@ namespace SystemMigration.Analytics
                 if (eventId != lastEventId) {
                     // We just started a new event
                     if (dict != null) {
-                        Event @event = new(dict);
-                        yield return @event;
+                        yield return new Event(dict);
                     }
 
                     // Prepare for the next event
@@ -113,8 +112,7 @@ namespace SystemMigration.Analytics
             }
 
             if (dict != null) {
-                Event @event = new(dict);
-                yield return @event;
+                yield return new Event(dict);
             }
         }
 
