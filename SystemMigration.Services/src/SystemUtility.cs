@@ -46,14 +46,14 @@ public class SystemUtility : ISystemUtility
         var result = OperatingSystem.IsWindows() ? WscApi.WscGetSecurityProviderHealth((uint)WscApi.WSC_SECURITY_PROVIDER.WSC_SECURITY_PROVIDER_FIREWALL,
             out health) : Wscapi.WscGetSecurityProviderHealth((uint)WscApi.WSC_SECURITY_PROVIDER.WSC_SECURITY_PROVIDER_FIREWALL, out health);
 
-        if (result == (int)HResult.S_OK)
+        if (result == HResult.S_OK)
         {
             return health == WscApi.WSC_SECURITY_PROVIDER_HEALTH.WSC_SECURITY_PROVIDER_HEALTH_GOOD;
         }
 
         // A result of 1 is logged as the WSC service not running. Any failure returns false, so
         // callers cannot tell "off" apart from "unknown".
-        var reason = result == 1 ? "WSC service is not running" : $"result={result}";
+        var reason = result == HResult.S_FALSE ? "WSC service is not running" : $"result={result}";
         Logging.Log($"Failed to get firewall status: {reason}");
         _analyticsClient.SendEvent(Event.ForError(ErrorSeverity.Warning, $"Failed to get firewall status: {reason}"));
 
@@ -220,14 +220,12 @@ public class SystemUtility : ISystemUtility
 
         // The profile check requires every bit of the requested profile to be present in
         // rule.Profiles. The protocol is a protocol number: TCP, or any protocol.
-        var rule = EnumerateFirewallRules(policy)
+        return EnumerateFirewallRules(policy)
             .Where(rule => rule.ApplicationName != null) // keep only rules that specify an app (not a port/type)
             .FirstOrDefault(rule =>
                 rule.ApplicationName.Equals(appFileName, StringComparison.OrdinalIgnoreCase) && // path must match
                 (rule.Profiles & (int)profile) == (int)profile &&                                // profile must match (bitmask)
                 (rule.Protocol == (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP || rule.Protocol == (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_ANY)); // protocol must match
-
-        return rule;
     }
 
     /// <summary>
@@ -249,15 +247,15 @@ public class SystemUtility : ISystemUtility
 
                 ["rule"] = rule,
 
-                ["blockAllInbound"] = (bool)policy.BlockAllInboundTraffic[profileType],
+                ["blockAllInbound"] = policy.BlockAllInboundTraffic[profileType],
 
                 ["defaultInboundAction"] = FirewallActionToString(policy.DefaultInboundAction[profileType]),
 
                 ["defaultOutboundAction"] = FirewallActionToString(policy.DefaultOutboundAction[profileType]),
 
-                ["unicastResponsesToMulticastBroadcastDisabled"] = (bool)policy.UnicastResponsesToMulticastBroadcastDisabled[profileType],
+                ["unicastResponsesToMulticastBroadcastDisabled"] = policy.UnicastResponsesToMulticastBroadcastDisabled[profileType],
 
-                ["notificationsDisabled"] = (bool)policy.NotificationsDisabled[profileType],
+                ["notificationsDisabled"] = policy.NotificationsDisabled[profileType],
             });
         }
 
@@ -271,7 +269,7 @@ public class SystemUtility : ISystemUtility
 
         return new ()
         {
-            ["enabled"] = (bool)rule.Enabled,
+            ["enabled"] = rule.Enabled,
             ["action"] = FirewallActionToString(rule.Action),
             ["interfaceTypes"] = rule.InterfaceTypes,
         };
