@@ -13,7 +13,7 @@ namespace DrasaZa
 		/// Low-nibble values of a type-0 marker byte. Only True and False are accepted; Null and
 		/// Fill make ReadObjectTable fail.
 		/// </summary>
-		private enum BPlistMakerType
+		private enum BPlistMarkerType
 		{
 			Null  = 0x00,
 			False = 0x08,
@@ -247,9 +247,9 @@ namespace DrasaZa
 				switch(bplobjType)
 				{
 					case BPlistObjectType.BoolOrFill:
-						if(((otByte & 0x0F)) == (int)BPlistMakerType.True)
+						if(((otByte & 0x0F)) == (int)BPlistMarkerType.True)
 							objectTable.Add(true);
-						else if(((otByte & 0x0F)) == (int)BPlistMakerType.False)
+						else if(((otByte & 0x0F)) == (int)BPlistMarkerType.False)
 							objectTable.Add(false);
 						else 
 							return false;
