@@ -115,7 +115,7 @@ namespace DrasaZa
             {
                 // This branch must stay above the plain ICollection branch. Every IDictionary is
                 // an ICollection and would otherwise be written as an array.
-                inXML = inXML + __SerializeDictionary((IDictionary)objectToSerialize, indentLevel);
+                inXML = inXML + _SerializeDictionary((IDictionary)objectToSerialize, indentLevel);
             }
             else if (objectToSerialize is ICollection)
             {
@@ -248,7 +248,7 @@ namespace DrasaZa
         /// along with their key, since _Serialize would leave the key without a value. Output
         /// follows the enumerator's order.
         /// </summary>
-        private static string __SerializeDictionary(IDictionary iDictionary, int indentLevel)
+        private static string _SerializeDictionary(IDictionary iDictionary, int indentLevel)
         {
             int childLevel = indentLevel == -1 ? -1 : indentLevel + 1;
 
@@ -268,7 +268,7 @@ namespace DrasaZa
             return dictString;
         }
 
-        private static string __SerializeDictionary(Dictionary<string, object> dict, int indentLevel)
+        private static string _SerializeDictionary(Dictionary<string, object> dict, int indentLevel)
         {
             int childLevel = indentLevel == -1 ? -1 : indentLevel + 1;
             var dictString = _FormatStringWithLevel("<dict>", null, indentLevel);
