@@ -120,11 +120,9 @@ namespace SMBonjour
 					do
 					{
 						Service service = _publishedServices[num2];
-						byte* txtRecord = _txtRecord;
-						int txtRecordLength = _txtRecordLength;
 						// The same TXT buffer is pushed to every published instance; a failure is
 						// logged and remembered, and the remaining instances are still updated.
-						int num3 = Module1.DNSServiceUpdateRecord(*(int*)service.ServiceRef(), 0, 0u, (ushort)txtRecordLength, txtRecord, 0u);
+						int num3 = Module1.DNSServiceUpdateRecord(*(int*)service.ServiceRef(), 0, 0u, (ushort)_txtRecordLength, _txtRecord, 0u);
 						if (num3 != 0)
 						{
 							Logging.Log("Error updating {0}th txt record: {1:X4}", new object[] { num2, num3 });
@@ -163,8 +161,7 @@ namespace SMBonjour
 						num = Module1.DNSServiceRemoveRecord(*(int*)service.ServiceRef(), num2, 0u);
 						if (num != 0)
 						{
-							object[] args = new object[0];
-							Logging.Log("SMBonjour: DNSServiceRemoveRecord failed: " + num, args);
+							Logging.Log("SMBonjour: DNSServiceRemoveRecord failed: " + num);
 						}
 						// The service reference is deallocated even when removing the record
 						// failed.
@@ -173,8 +170,7 @@ namespace SMBonjour
 					}
 					while (_publishedServices.Count > 0);
 				}
-				object[] args2 = new object[0];
-				Logging.Log("SMBonjour: stopped published services", args2);
+				Logging.Log("SMBonjour: stopped published services");
 				GC.KeepAlive(this);
 			}
 		}
@@ -216,12 +212,10 @@ namespace SMBonjour
 			foreach (string key in txtRecordDict.Keys)
 			{
 				object obj = txtRecordDict[key];
-				string s = key + "=";
-				byte[] bytes = Encoding.UTF8.GetBytes(s);
+				byte[] bytes = Encoding.UTF8.GetBytes(key + "=");
 				if (obj.GetType() == typeof(string))
 				{
-					string s2 = (string)obj;
-					byte[] bytes2 = Encoding.UTF8.GetBytes(s2);
+					byte[] bytes2 = Encoding.UTF8.GetBytes((string)obj);
 					// Each entry is one length byte then "key=value" in UTF-8; the length is cast
 					// to byte, so an entry over 255 bytes wraps. For key "a" and value "bc" the
 					// bytes are 4,'a','=','b','c'.
@@ -240,14 +234,9 @@ namespace SMBonjour
 				}
 				else
 				{
-					object[] args = new object[2]
-					{
-						key,
-						obj
-					};
 					// Values that are neither string nor array are left out of the record, and
 					// building it goes on with the next key.
-					Logging.Log("value for '{0}' not supported: {1}", args);
+					Logging.Log("value for '{0}' not supported: {1}", key, obj);
 				}
 			}
 			return memoryStream.ToArray();
