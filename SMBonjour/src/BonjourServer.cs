@@ -61,23 +61,23 @@ namespace SMBonjour
 		{
 			// Tracks whether construction finished; if building the TXT buffer throws, the base
 			// part is disposed before the exception propagates.
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
-				byte[] array = _GenerateTxtRecordBytes(txtRecordDictionary);
-				_txtRecordLength = array.Length;
+				byte[] txtRecordBytes = _GenerateTxtRecordBytes(txtRecordDictionary);
+				_txtRecordLength = txtRecordBytes.Length;
 				// The record is copied into unmanaged memory so the native DNS-SD calls can read
 				// it through txtRecord() and txtRecordLength().
-				void* ptr = Module1.calloc((uint)array.Length, 1u);
+				void* ptr = Module1.calloc((uint)txtRecordBytes.Length, 1u);
 				_txtRecord = (byte*)ptr;
 				IntPtr destination = (IntPtr)ptr;
-				Marshal.Copy(array, 0, destination, _txtRecordLength);
+				Marshal.Copy(txtRecordBytes, 0, destination, _txtRecordLength);
 				GC.KeepAlive(this);
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
 					base.Dispose(true);
 				}
@@ -99,47 +99,47 @@ namespace SMBonjour
 		{
 			// The old buffer is freed before the new one is built, and forgotten, so if building
 			// throws, Dispose does not free it again.
-			byte* ptr = _txtRecord;
-			if (ptr != null)
+			byte* oldTxtRecord = _txtRecord;
+			if (oldTxtRecord != null)
 			{
-				Module1.free(ptr);
+				Module1.free(oldTxtRecord);
 				_txtRecord = null;
 			}
-			byte[] array = _GenerateTxtRecordBytes(txtRecordDictionary);
-			_txtRecordLength = array.Length;
-			void* ptr2 = Module1.calloc((uint)array.Length, 1u);
-			_txtRecord = (byte*)ptr2;
-			IntPtr destination = (IntPtr)ptr2;
-			Marshal.Copy(array, 0, destination, _txtRecordLength);
+			byte[] txtRecordBytes = _GenerateTxtRecordBytes(txtRecordDictionary);
+			_txtRecordLength = txtRecordBytes.Length;
+			void* ptr = Module1.calloc((uint)txtRecordBytes.Length, 1u);
+			_txtRecord = (byte*)ptr;
+			IntPtr destination = (IntPtr)ptr;
+			Marshal.Copy(txtRecordBytes, 0, destination, _txtRecordLength);
 			if (_publishedServices != null && _publishedServices.Count > 0)
 			{
-				int num = 0;
-				int num2 = 0;
+				int lastError = 0;
+				int index = 0;
 				if (0 < _publishedServices.Count)
 				{
 					do
 					{
-						Service service = _publishedServices[num2];
+						Service service = _publishedServices[index];
 						// The same TXT buffer is pushed to every published instance; a failure is
 						// logged and remembered, and the remaining instances are still updated.
-						int num3 = Module1.DNSServiceUpdateRecord(*(int*)service.ServiceRef(), 0, 0u, (ushort)_txtRecordLength, _txtRecord, 0u);
-						if (num3 != 0)
+						int error = Module1.DNSServiceUpdateRecord(*(int*)service.ServiceRef(), 0, 0u, (ushort)_txtRecordLength, _txtRecord, 0u);
+						if (error != 0)
 						{
-							Logging.Log("Error updating {0}th txt record: {1:X4}", new object[] { num2, num3 });
-							num = num3;
+							Logging.Log("Error updating {0}th txt record: {1:X4}", new object[] { index, error });
+							lastError = error;
 						}
 						else
 						{
-							Logging.Log("Updated {0}th txt record", new object[] { num2 });
+							Logging.Log("Updated {0}th txt record", new object[] { index });
 						}
-						num2++;
+						index++;
 					}
-					while (num2 < _publishedServices.Count);
+					while (index < _publishedServices.Count);
 				}
 				GC.KeepAlive(this);
 				// Only the last nonzero error code is kept, so a single failure makes the whole
 				// update report false.
-				return num == 0;
+				return lastError == 0;
 			}
 			GC.KeepAlive(this);
 			return true;
@@ -151,17 +151,17 @@ namespace SMBonjour
 			{
 				if (_publishedServices.Count > 0)
 				{
-					int num;
+					int error;
 					do
 					{
 						// Always takes the head of the list and removes it after deallocating, so
 						// an instance is never released twice within the loop.
 						Service service = _publishedServices[0];
-						int num2 = *(int*)service.RecordRef();
-						num = Module1.DNSServiceRemoveRecord(*(int*)service.ServiceRef(), num2, 0u);
-						if (num != 0)
+						int recordRef = *(int*)service.RecordRef();
+						error = Module1.DNSServiceRemoveRecord(*(int*)service.ServiceRef(), recordRef, 0u);
+						if (error != 0)
 						{
-							Logging.Log("SMBonjour: DNSServiceRemoveRecord failed: " + num);
+							Logging.Log("SMBonjour: DNSServiceRemoveRecord failed: " + error);
 						}
 						// The service reference is deallocated even when removing the record
 						// failed.
@@ -176,15 +176,15 @@ namespace SMBonjour
 		}
 
 		[SpecialName]
-		protected void raise_ServicePublished(Service value0)
+		protected void raise_ServicePublished(Service service)
 		{
-			_servicePublished?.Invoke(value0);
+			_servicePublished?.Invoke(service);
 		}
 
 		[SpecialName]
-		protected void raise_ServicePublishFailed(string value0)
+		protected void raise_ServicePublishFailed(string serviceType)
 		{
-			_servicePublishFailed?.Invoke(value0);
+			_servicePublishFailed?.Invoke(serviceType);
 		}
 
 		public unsafe void AddPublishedService(_DNSServiceRef_t** sdRef, _DNSRecordRef_t** rdRef, string serviceName, string replyDomain)
@@ -211,32 +211,32 @@ namespace SMBonjour
 			MemoryStream memoryStream = new MemoryStream();
 			foreach (string key in txtRecordDict.Keys)
 			{
-				object obj = txtRecordDict[key];
-				byte[] bytes = Encoding.UTF8.GetBytes(key + "=");
-				if (obj.GetType() == typeof(string))
+				object value = txtRecordDict[key];
+				byte[] keyBytes = Encoding.UTF8.GetBytes(key + "=");
+				if (value.GetType() == typeof(string))
 				{
-					byte[] bytes2 = Encoding.UTF8.GetBytes((string)obj);
+					byte[] valueBytes = Encoding.UTF8.GetBytes((string)value);
 					// Each entry is one length byte then "key=value" in UTF-8; the length is cast
 					// to byte, so an entry over 255 bytes wraps. For key "a" and value "bc" the
 					// bytes are 4,'a','=','b','c'.
-					memoryStream.WriteByte((byte)(bytes2.Length + bytes.Length));
-					memoryStream.Write(bytes, 0, bytes.Length);
-					memoryStream.Write(bytes2, 0, bytes2.Length);
+					memoryStream.WriteByte((byte)(valueBytes.Length + keyBytes.Length));
+					memoryStream.Write(keyBytes, 0, keyBytes.Length);
+					memoryStream.Write(valueBytes, 0, valueBytes.Length);
 				}
-				else if (obj.GetType().IsArray)
+				else if (value.GetType().IsArray)
 				{
 					// Any array value is cast to byte[], so an array of another element type
 					// throws here instead of being logged.
-					byte[] array = (byte[])obj;
-					memoryStream.WriteByte((byte)(array.Length + bytes.Length));
-					memoryStream.Write(bytes, 0, bytes.Length);
-					memoryStream.Write(array, 0, array.Length);
+					byte[] valueBytes = (byte[])value;
+					memoryStream.WriteByte((byte)(valueBytes.Length + keyBytes.Length));
+					memoryStream.Write(keyBytes, 0, keyBytes.Length);
+					memoryStream.Write(valueBytes, 0, valueBytes.Length);
 				}
 				else
 				{
 					// Values that are neither string nor array are left out of the record, and
 					// building it goes on with the next key.
-					Logging.Log("value for '{0}' not supported: {1}", key, obj);
+					Logging.Log("value for '{0}' not supported: {1}", key, value);
 				}
 			}
 			return memoryStream.ToArray();
