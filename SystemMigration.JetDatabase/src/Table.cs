@@ -103,8 +103,7 @@ namespace SystemMigration.JetDatabase
             while (Api.TryMoveNext(_sessionId, _tableId))
             {
                 var columns = GetValuesForMappedColumns();
-                var item = CreateModelFromColumnValues(columns);
-                yield return item;
+                yield return CreateModelFromColumnValues(columns);
             }
         }
 
