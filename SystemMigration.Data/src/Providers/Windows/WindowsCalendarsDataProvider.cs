@@ -23,17 +23,17 @@ namespace SystemMigration.Data.Providers.Windows
 
         public IEnumerable<Calendar> EnumerateItems(CancellationToken cancellationToken)
         {
-            var appointmentStoreRequest = AppointmentManager
+            var appointmentStore = AppointmentManager
                 .RequestStoreAsync(AppointmentStoreAccessType.AllCalendarsReadOnly)
                 .ExecuteSynchronously(cancellationToken);
             // A denied store request yields nothing instead of throwing.
-            if (appointmentStoreRequest == null)
+            if (appointmentStore == null)
             {
                 Logging.Log("Calendar store request was denied");
                 yield break;
             }
             
-            var calendars = appointmentStoreRequest
+            var calendars = appointmentStore
                 .FindAppointmentCalendarsAsync()
                 .ExecuteSynchronously(cancellationToken);
             foreach (var calendar in calendars)
