@@ -59,21 +59,21 @@ public class WindowsMailAccountsDataProvider : IDataProvider<MailAccount>
             var mailboxTask = account.FindEmailMailboxesAsync();
             var mailboxes = mailboxTask.ExecuteSynchronously(cancellationToken);
 
-            foreach (var emailMailboxImplementation in mailboxes)
+            foreach (var mailbox in mailboxes)
             {
                 // The folder tree is built before conversion, but it is assigned only after the
                 // default paths are set.
-                var folders = GetFoldersInMailbox(emailMailboxImplementation, cancellationToken);
+                var folders = GetFoldersInMailbox(mailbox, cancellationToken);
 
                 var convertedAccount = MailAccountConverter.FromAccountAndMailbox(
                     account.ToInterface(),
-                    emailMailboxImplementation.ToInterface()
+                    mailbox.ToInterface()
                 );
 
                 // Default folder paths are only the display names of the special folders, without
                 // any parent path. They can differ from the tree paths when a special folder is
                 // nested.
-                SetDefaultFoldersForAccount(convertedAccount, emailMailboxImplementation, cancellationToken);
+                SetDefaultFoldersForAccount(convertedAccount, mailbox, cancellationToken);
 
                 convertedAccount.Folders = folders;
 

@@ -58,9 +58,9 @@ internal class WindowsEmailMessage : IEmailMessage
 
     public IList<IEmailAttachment> Attachments => _emailMessage.Attachments.Select(m => m.ToInterface()).ToList();
 
-    public WindowsEmailMessage(EmailMessage emailMessageImplementation)
+    public WindowsEmailMessage(EmailMessage emailMessage)
     {
-        _emailMessage = emailMessageImplementation;
+        _emailMessage = emailMessage;
     }
 
     /// <summary>
