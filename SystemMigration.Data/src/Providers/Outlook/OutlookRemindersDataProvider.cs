@@ -27,9 +27,9 @@ namespace SystemMigration.Data.Providers.Outlook
         /// errors.
         /// </summary>
         public IEnumerable<ReminderList> EnumerateItems(CancellationToken cancellationToken)
-            => _outlookApplication.TryDataOperation(() => GetReminders(cancellationToken), Enumerable.Empty<ReminderList>());
+            => _outlookApplication.TryDataOperation(() => GetReminderLists(cancellationToken), Enumerable.Empty<ReminderList>());
 
-        private IEnumerable<ReminderList> GetReminders(CancellationToken cancellationToken)
+        private IEnumerable<ReminderList> GetReminderLists(CancellationToken cancellationToken)
         {
             foreach (var folder in _outlookApplication.EnumerateFoldersOfType(null, OlItemType.olTaskItem, cancellationToken))
             {
