@@ -93,7 +93,7 @@ public class EmlxWriter : IDisposable
 
         // Priority keeps its low 7 bits and sits at bits 16–22. For example, priority 3 gives 3 <<
         // 16 = 196608.
-        value |= ((int)mailMessage.PriorityLevel & 0b_0111_1111) << 16;
+        value |= (mailMessage.PriorityLevel & 0b_0111_1111) << 16;
 
         return value;
     }
