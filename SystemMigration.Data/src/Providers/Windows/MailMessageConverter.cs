@@ -100,8 +100,7 @@ namespace SystemMigration.Data.Providers.Windows
         {
             // Blocks on the async open so that the converters can remain synchronous.
             var inputStreamWithType = streamReference.OpenReadAsync().ExecuteSynchronously(CancellationToken.None);
-            var result = inputStreamWithType.AsStreamForRead();
-            return result;
+            return inputStreamWithType.AsStreamForRead();
         }
 
         private static string ReadStreamAsString(this IRandomAccessStreamReference streamReference)
