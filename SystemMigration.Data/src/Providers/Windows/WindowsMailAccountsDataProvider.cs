@@ -39,8 +39,7 @@ public class WindowsMailAccountsDataProvider : IDataProvider<MailAccount>
     {
         // Read-only access to all accounts is requested. A null store means the request was
         // denied, and then the sequence is empty rather than an error.
-        var requestTask = UserDataAccountManager.RequestStoreAsync(UserDataAccountStoreAccessType.AllAccountsReadOnly);
-        var store = requestTask.ExecuteSynchronously(cancellationToken);
+        var store = UserDataAccountManager.RequestStoreAsync(UserDataAccountStoreAccessType.AllAccountsReadOnly).ExecuteSynchronously(cancellationToken);
 
         if (store == null)
         {
@@ -50,14 +49,12 @@ public class WindowsMailAccountsDataProvider : IDataProvider<MailAccount>
             yield break;
         }
 
-        var accountsTask = store.FindAccountsAsync();
-        var accounts = accountsTask.ExecuteSynchronously(cancellationToken);
+        var accounts = store.FindAccountsAsync().ExecuteSynchronously(cancellationToken);
 
         // One account can hold several mailboxes, so a single account can produce several records.
         foreach (var account in accounts)
         {
-            var mailboxTask = account.FindEmailMailboxesAsync();
-            var mailboxes = mailboxTask.ExecuteSynchronously(cancellationToken);
+            var mailboxes = account.FindEmailMailboxesAsync().ExecuteSynchronously(cancellationToken);
 
             foreach (var mailbox in mailboxes)
             {
@@ -88,8 +85,7 @@ public class WindowsMailAccountsDataProvider : IDataProvider<MailAccount>
     /// </summary>
     private List<MailFolder> GetFoldersInMailbox(EmailMailbox mailbox, CancellationToken cancellationToken)
     {
-        var mailboxFolderTask = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Root);
-        var mailboxFolder = mailboxFolderTask.ExecuteSynchronously(cancellationToken);
+        var mailboxFolder = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Root).ExecuteSynchronously(cancellationToken);
 
         var outFolders = new List<MailFolder>();
         AddChildFolders(mailboxFolder, outFolders, null, cancellationToken);
@@ -102,13 +98,11 @@ public class WindowsMailAccountsDataProvider : IDataProvider<MailAccount>
     /// </summary>
     private void AddChildFolders(EmailFolder parentFolder, List<MailFolder> outFolders, string? currentPath, CancellationToken cancellationToken)
     {
-        var childFoldersTask = parentFolder.FindChildFoldersAsync();
-        var childFolders = childFoldersTask.ExecuteSynchronously(cancellationToken);
+        var childFolders = parentFolder.FindChildFoldersAsync().ExecuteSynchronously(cancellationToken);
 
         foreach (var childFolder in childFolders)
         {
-            var countsTask = childFolder.GetMessageCountsAsync();
-            var counts = countsTask.ExecuteSynchronously(cancellationToken);
+            var counts = childFolder.GetMessageCountsAsync().ExecuteSynchronously(cancellationToken);
 
             outFolders.Add(new()
             {
@@ -135,8 +129,7 @@ public class WindowsMailAccountsDataProvider : IDataProvider<MailAccount>
 
         while (true)
         {
-            var messageBatchTask = messageReader.ReadBatchAsync();
-            var messageBatch = messageBatchTask.ExecuteSynchronously(cancellationToken);
+            var messageBatch = messageReader.ReadBatchAsync().ExecuteSynchronously(cancellationToken);
 
             if (messageBatch.Status != EmailBatchStatus.Success)
             {
@@ -174,20 +167,15 @@ public class WindowsMailAccountsDataProvider : IDataProvider<MailAccount>
 
     private static void SetDefaultFoldersForAccount(MailAccount account, EmailMailbox mailbox, CancellationToken cancellationToken)
     {
-        var inboxFolderTask = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Inbox);
-        var inboxFolder = inboxFolderTask.ExecuteSynchronously(cancellationToken);
+        var inboxFolder = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Inbox).ExecuteSynchronously(cancellationToken);
 
-        var draftsFolderTask = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Drafts);
-        var draftsFolder = draftsFolderTask.ExecuteSynchronously(cancellationToken);
+        var draftsFolder = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Drafts).ExecuteSynchronously(cancellationToken);
 
-        var outboxFolderTask = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Outbox);
-        var outboxFolder = outboxFolderTask.ExecuteSynchronously(cancellationToken);
+        var outboxFolder = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Outbox).ExecuteSynchronously(cancellationToken);
 
-        var sentFolderTask = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Sent);
-        var sentFolder = sentFolderTask.ExecuteSynchronously(cancellationToken);
+        var sentFolder = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.Sent).ExecuteSynchronously(cancellationToken);
 
-        var deletedFolderTask = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.DeletedItems);
-        var deletedFolder = deletedFolderTask.ExecuteSynchronously(cancellationToken);
+        var deletedFolder = mailbox.GetSpecialFolderAsync(EmailSpecialFolderKind.DeletedItems).ExecuteSynchronously(cancellationToken);
 
         account.DefaultInboxPath = AppendFolderNameToPath(inboxFolder);
         account.DefaultDraftboxPath = AppendFolderNameToPath(draftsFolder);
