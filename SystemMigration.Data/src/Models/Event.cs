@@ -24,8 +24,8 @@ namespace SystemMigration.Data.Models
         public List<EventRecurrenceException> RecurrenceExceptions { get; } = new();
     }
 
-    // The values of the event and reminder enums are chosen here (the tree gives none): they are the
-    // raw values of the Mac calendar store's matching fields, which these plists carry as integers.
+    // The values of the event and reminder enums are the raw values of the Mac calendar store's
+    // matching fields, which these plists carry as integers.
     public enum EventAvailability
     {
         Busy = 0,
