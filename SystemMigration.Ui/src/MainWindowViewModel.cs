@@ -405,7 +405,7 @@ public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.Observab
         {
             string panelName = CurrentPanelViewModel?.Name;
             bool isReconnecting = _autoLoaderServer.IsReconnecting;
-            int? migrationTotalDurationInSeconds = null;
+            int? secondsSinceLastStatusUpdate = null;
             int? lastKnownPercentComplete = null;
             long? estimatedSecondsRemaining = null;
 
@@ -413,9 +413,9 @@ public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.Observab
             {
                 DateTime statusUpdateNow = _dateProvider.Now;
                 TimeSpan timeSinceStatusUpdate = statusUpdateNow.Subtract(_lastStatusUpdateReceivedAt.Value);
-                // Despite its name, this counts seconds since the last stored MigratingApps
-                // update, not since the migration began.
-                migrationTotalDurationInSeconds = (int)timeSinceStatusUpdate.TotalSeconds;
+                // Counts seconds since the last stored MigratingApps update, not since the
+                // migration began.
+                secondsSinceLastStatusUpdate = (int)timeSinceStatusUpdate.TotalSeconds;
 
                 if (_lastStatusUpdate.PercentComplete.HasValue)
                 {
@@ -434,7 +434,7 @@ public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.Observab
                 SystemMigration.Analytics.Event.ForCancellation(
                     panelName,
                     isReconnecting,
-                    migrationTotalDurationInSeconds,
+                    secondsSinceLastStatusUpdate,
                     lastKnownPercentComplete,
                     estimatedSecondsRemaining));
 
