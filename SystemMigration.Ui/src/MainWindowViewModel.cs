@@ -411,8 +411,7 @@ public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.Observab
 
             if (_lastStatusUpdate != null && _lastStatusUpdateReceivedAt.HasValue)
             {
-                DateTime statusUpdateNow = _dateProvider.Now;
-                TimeSpan timeSinceStatusUpdate = statusUpdateNow.Subtract(_lastStatusUpdateReceivedAt.Value);
+                TimeSpan timeSinceStatusUpdate = _dateProvider.Now.Subtract(_lastStatusUpdateReceivedAt.Value);
                 // Counts seconds since the last stored MigratingApps update, not since the
                 // migration began.
                 secondsSinceLastStatusUpdate = (int)timeSinceStatusUpdate.TotalSeconds;
