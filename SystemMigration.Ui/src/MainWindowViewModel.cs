@@ -114,7 +114,7 @@ public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.Observab
         // Windows 10 build 15063 is the lowest supported build; any older OS goes straight to the
         // error panel with that version in the message. Off Windows, this machine stands in for a
         // current Windows.
-        if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(10, 0, 15063))
+        if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(MinimumOsVersion.Major, MinimumOsVersion.Minor, MinimumOsVersion.Build))
         {
             _navigationService.GoForward<WelcomeViewModel>();
             return;
@@ -126,7 +126,7 @@ public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.Observab
                 Error =
                     string.Format(
                         Strings.ERROR_UNSUPPORTED_WINDOWS_VERSION,
-                        $"{10}.{0}.{15063}")
+                        $"{MinimumOsVersion.Major}.{MinimumOsVersion.Minor}.{MinimumOsVersion.Build}")
             });
     }
 
