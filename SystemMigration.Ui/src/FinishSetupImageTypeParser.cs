@@ -16,9 +16,9 @@ namespace SystemMigration.Ui
 
             // Spaces are removed so that "MacBook Air" matches "MacBookAir". Matching ignores
             // case.
-            String ordlessModelName = hardwareModelName.Replace(" ", "").Trim();
+            String spacelessModelName = hardwareModelName.Replace(" ", "").Trim();
 
-            return ordlessModelName switch
+            return spacelessModelName switch
             {
                 var s when s.StartsWith("iMac", StringComparison.OrdinalIgnoreCase) => FinishSetupImageType.IMac,
                 var s when s.StartsWith("MacBookAir", StringComparison.OrdinalIgnoreCase) => FinishSetupImageType.MacBookAir,
