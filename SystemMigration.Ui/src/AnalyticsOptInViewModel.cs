@@ -74,7 +74,7 @@ namespace SystemMigration.Ui
                 if (_analyticsClient.GetOptStatus() != OptStatus.NotChosen)
                 {
                     // Not the overridden GoForward, which would store NotGranted over the choice.
-                    _GoForward();
+                    GoToBeforeYouBegin();
                 }
             }
         }
@@ -108,7 +108,7 @@ namespace SystemMigration.Ui
         private void OptInAndGoForward()
         {
             _analyticsClient.SetOptStatus(OptStatus.OptIn);
-            _GoForward();
+            GoToBeforeYouBegin();
         }
 
         /// <summary>
@@ -117,10 +117,10 @@ namespace SystemMigration.Ui
         protected override void GoForward()
         {
             _analyticsClient.SetOptStatus(OptStatus.NotGranted);
-            _GoForward();
+            GoToBeforeYouBegin();
         }
 
-        private void _GoForward()
+        private void GoToBeforeYouBegin()
         {
             NavigationService.GoForward<BeforeYouBeginViewModel>();
         }
