@@ -150,7 +150,7 @@ namespace SystemMigration.Ui
             _server.ConnectionFailedEvent += OnConnectionFailed;
 
             _bluetoothScanner.AdvertisementFound += OnBluetoothAdvertisementFound;
-            _bluetoothScanner.Failed += OnBluetoothScannerOnFailed;
+            _bluetoothScanner.Failed += OnBluetoothScannerFailed;
 
             if (direction == NavigationDirection.Forward)
             {
@@ -189,7 +189,7 @@ namespace SystemMigration.Ui
             _server.ConnectionFailedEvent -= OnConnectionFailed;
 
             _bluetoothScanner.AdvertisementFound -= OnBluetoothAdvertisementFound;
-            _bluetoothScanner.Failed -= OnBluetoothScannerOnFailed;
+            _bluetoothScanner.Failed -= OnBluetoothScannerFailed;
 
             if (direction == NavigationDirection.Back)
             {
@@ -440,7 +440,7 @@ namespace SystemMigration.Ui
             ShowErrorAlertAndGoBack(reason);
         }
 
-        private void OnBluetoothScannerOnFailed(object sender, EventArgs e)
+        private void OnBluetoothScannerFailed(object sender, EventArgs e)
         {
             SendStageError("BT scanner failed");
             SendPairingMetrics(PairingResult.BtSearchFailed);
