@@ -455,7 +455,7 @@ namespace SystemMigration.Ui
             Logging.Log("Reset pairing timeout");
         }
 
-        private async Task<ConnectResult> ConnectToAccessPointAsync(AccessPointCredentials credentials, BluetoothServer server)
+        private async Task<ConnectResult> ConnectToAccessPointAsync(AccessPointCredentials credentials, BluetoothServer peerServer)
         {
             if (!await _accessPoint.IsEnabledAsync())
             {
@@ -479,7 +479,7 @@ namespace SystemMigration.Ui
                 _analyticsClient.SendEvent(Event.ForError(ErrorSeverity.Low, "802.11ac not supported, requesting 2.4GHz channel"));
 
                 // Try to set the option on the other device 
-                if (await server.SetUse2GHzOptionAsync(true))
+                if (await peerServer.SetUse2GHzOptionAsync(true))
                 {
                     // Make sure the change has been applied before we connect
                     await Task.Delay(TimeSpan.FromSeconds(5));
