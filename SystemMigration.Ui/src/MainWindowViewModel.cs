@@ -114,7 +114,7 @@ public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.Observab
         // Windows 10 build 15063 is the lowest supported build; any older OS goes straight to the
         // error panel with that version in the message. Off Windows, this machine stands in for a
         // current Windows.
-        if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(10, 0, 15063))
+        if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(MinimumOsVersion.Major, MinimumOsVersion.Minor, MinimumOsVersion.Build))
         {
             _navigationService.GoForward<WelcomeViewModel>();
             return;
@@ -126,7 +126,7 @@ public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.Observab
                 Error =
                     string.Format(
                         Strings.ERROR_UNSUPPORTED_WINDOWS_VERSION,
-                        $"{10}.{0}.{15063}")
+                        $"{MinimumOsVersion.Major}.{MinimumOsVersion.Minor}.{MinimumOsVersion.Build}")
             });
     }
 
@@ -405,17 +405,16 @@ public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.Observab
         {
             string panelName = CurrentPanelViewModel?.Name;
             bool isReconnecting = _autoLoaderServer.IsReconnecting;
-            int? migrationTotalDurationInSeconds = null;
+            int? secondsSinceLastStatusUpdate = null;
             int? lastKnownPercentComplete = null;
             long? estimatedSecondsRemaining = null;
 
             if (_lastStatusUpdate != null && _lastStatusUpdateReceivedAt.HasValue)
             {
-                DateTime statusUpdateNow = _dateProvider.Now;
-                TimeSpan timeSinceStatusUpdate = statusUpdateNow.Subtract(_lastStatusUpdateReceivedAt.Value);
-                // Despite its name, this counts seconds since the last stored MigratingApps
-                // update, not since the migration began.
-                migrationTotalDurationInSeconds = (int)timeSinceStatusUpdate.TotalSeconds;
+                TimeSpan timeSinceStatusUpdate = _dateProvider.Now.Subtract(_lastStatusUpdateReceivedAt.Value);
+                // Counts seconds since the last stored MigratingApps update, not since the
+                // migration began.
+                secondsSinceLastStatusUpdate = (int)timeSinceStatusUpdate.TotalSeconds;
 
                 if (_lastStatusUpdate.PercentComplete.HasValue)
                 {
@@ -434,7 +433,7 @@ public class MainWindowViewModel : CommunityToolkit.Mvvm.ComponentModel.Observab
                 SystemMigration.Analytics.Event.ForCancellation(
                     panelName,
                     isReconnecting,
-                    migrationTotalDurationInSeconds,
+                    secondsSinceLastStatusUpdate,
                     lastKnownPercentComplete,
                     estimatedSecondsRemaining));
 
