@@ -5,7 +5,7 @@ namespace SystemMigration.Core.AutoLoader {
 		/// <summary>
 		/// Returns true only when the stream is ready for ReadData and WriteData.
 		/// </summary>
-		public abstract bool InitializeSecurityOnStream (Stream thing, SecurityRole role);
+		public abstract bool InitializeSecurityOnStream (Stream stream, SecurityRole role);
 		public abstract bool ReadData (ref byte[] bytes, int length);
 		public abstract bool WriteData (ref byte[] bytes);
 		public abstract bool WriteData (ref byte[] bytes, int length);

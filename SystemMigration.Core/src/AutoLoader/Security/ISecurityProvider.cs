@@ -7,7 +7,7 @@ namespace SystemMigration.Core.AutoLoader.Security
     /// </summary>
     public interface ISecurityProvider
     {
-        void InitializeSecurityOnStream(Stream thing);
+        void InitializeSecurityOnStream(Stream stream);
 
         bool ReadData(ref byte[] bytes, int length);
 

@@ -22,9 +22,9 @@ namespace SystemMigration.Core.AutoLoader.Security
             _trustedCertificate = trustedCertificate;
         }
 
-        public void InitializeSecurityOnStream(Stream thing)
+        public void InitializeSecurityOnStream(Stream stream)
         {
-            var sslStream = new SslStream(thing, false, ValidateRemoteCertificate);
+            var sslStream = new SslStream(stream, false, ValidateRemoteCertificate);
             sslStream.AuthenticateAsServer(SecurityUtil.GetSessionCertificate(), true, SslProtocols.None, false);
 
             Logging.Log("Handshaking complete ({0})", sslStream.SslProtocol);
