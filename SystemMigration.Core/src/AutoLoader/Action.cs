@@ -93,7 +93,7 @@ namespace SystemMigration.Core.AutoLoader
                 case Identifier.Delegate:
                     return DelegateAction.FromPayload( payload );
                 case Identifier.Logging:
-                    return LogAction.RockWithPayload( payload );
+                    return LogAction.FromPayload( payload );
                 case Identifier.PathIfo:
                     return Actions.PathInfoAction.FromPayload( payload );
                 case Identifier.CopyPath:

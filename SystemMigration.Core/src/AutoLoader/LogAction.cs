@@ -16,7 +16,7 @@ namespace SystemMigration.Core.AutoLoader
     /// }
     public class LogAction : Action
     {
-        public static Action RockWithPayload( object payload )
+        public static Action FromPayload( object payload )
         {
             return new LogAction();
         }
