@@ -344,11 +344,11 @@ public class Connection
                         {
                             object? root = PListDeserialization.Deserialize(payload);
                             if(root is Dictionary<object, object?> passDict &&
-                               passDict.TryGetValue("OSVersion", out object? osvObj) &&
-                               osvObj is string src &&
-                               !string.IsNullOrEmpty(src))
+                               passDict.TryGetValue("OSVersion", out object? osVersionValue) &&
+                               osVersionValue is string osVersion &&
+                               !string.IsNullOrEmpty(osVersion))
                             {
-                                Analytics.Client.SendEvent(SystemMigration.Analytics.Event.ForTargetMacOsVersion(src));
+                                Analytics.Client.SendEvent(SystemMigration.Analytics.Event.ForTargetMacOsVersion(osVersion));
                             }
                             else
                             {
@@ -581,7 +581,7 @@ public class Connection
 
             // Read the size of the payload
             string  remoteValidation = null;
-            byte[]  payload2       = null;
+            byte[]  validationBytes = null;
             //8 byte size
             ulong payloadSize  = 0;
             byte[] payloadSizeBuffer       = new byte[Marshal.SizeOf(payloadSize)];
@@ -589,12 +589,12 @@ public class Connection
             //read payload size
             payloadSize = BitConverter.ToUInt64(payloadSizeBuffer, 0);
             //Read the payload
-            payload2 = new byte[payloadSize];
+            validationBytes = new byte[payloadSize];
 
-            payloadChannelClient.GetStream().ReadExactly(payload2, 0, (int)payloadSize);
+            payloadChannelClient.GetStream().ReadExactly(validationBytes, 0, (int)payloadSize);
             
             //convert payload to string
-            remoteValidation = Encoding.UTF8.GetString(payload2, 0, payload2.Length);
+            remoteValidation = Encoding.UTF8.GetString(validationBytes, 0, validationBytes.Length);
 
             if(!_payloadConnectionValidation.Equals(remoteValidation))
             {
