@@ -36,8 +36,8 @@ namespace SystemMigration.Core
             // too, leaving the buffer empty.
             while (_currentSize > MaximumSize)
             {
-                var files = _files.Dequeue();
-                _currentSize -= files.GetFileSize();
+                var file = _files.Dequeue();
+                _currentSize -= file.GetFileSize();
             }
         }
     }

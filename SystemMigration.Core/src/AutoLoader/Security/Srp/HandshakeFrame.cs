@@ -28,7 +28,7 @@ public class HandshakeFrame
 
         // Frame layout is one type byte, a four-byte length, then that many data bytes. The type
         // byte is not checked against defined values.
-        var typeByte = (FrameType)reader.ReadByte();
+        var frameType = (FrameType)reader.ReadByte();
 
         // The next bytes describe the length of the data that follows:
 
@@ -38,7 +38,7 @@ public class HandshakeFrame
         // message.
         if (dataLength < 0)
         {
-            throw new InvalidDataException($"Invalid data length {dataLength} in frame of type {typeByte:G}");
+            throw new InvalidDataException($"Invalid data length {dataLength} in frame of type {frameType:G}");
         }
 
         // Attempt to read the full data buffer from the stream:
@@ -51,12 +51,12 @@ public class HandshakeFrame
         {
             // We got an unexpected end-of-stream
 
-            throw new EndOfStreamException($"Reached end of stream while reading frame of type {typeByte:G}");
+            throw new EndOfStreamException($"Reached end of stream while reading frame of type {frameType:G}");
         }
 
         return new HandshakeFrame
         {
-            Type = typeByte,
+            Type = frameType,
             Data = dataBytes
         };
     }
