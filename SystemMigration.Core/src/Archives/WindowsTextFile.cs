@@ -27,8 +27,8 @@ namespace SystemMigration.Core.Archives
 			long estimatedSize = (long)fileAttr[LengthKey];
 			long exactSize = 0;
 
-			const int smallestCopieBufferSize = 512000;
-			int copyBufferSize = estimatedSize > smallestCopieBufferSize ? smallestCopieBufferSize : (int)estimatedSize;
+			const int maxCopyBufferSize = 512000;
+			int copyBufferSize = estimatedSize > maxCopyBufferSize ? maxCopyBufferSize : (int)estimatedSize;
 			byte[] tempArray = new byte[copyBufferSize];
 			int amtRead;
 			int reported = 0;

@@ -46,8 +46,8 @@ namespace SystemMigration.Core.AutoLoader {
 
 		public override long SendResultOnStream (object stream)
 		{
-			string result = null;
-			Component _component = null;
+			string username = null;
+			Component component = null;
 			Dictionary<string, object> resultDictionary = null;
 			byte[] resultBytes = null;
 
@@ -58,26 +58,26 @@ namespace SystemMigration.Core.AutoLoader {
 				// User components are searched first, then system-wide ones. The first user that
 				// has the ID wins.
 				foreach (UserProfile currentUser in SystemProfiler.GetCurrentProfile ().Users) {
-					_component = currentUser.ComponentWithID (_componentID);
-					if (_component != null) {
-                        result = currentUser.Shortname;
+					component = currentUser.ComponentWithID (_componentID);
+					if (component != null) {
+                        username = currentUser.Shortname;
 						break;
 					}
 				}
 
-				if (_component == null)
-					_component =  SystemProfiler.GetCurrentProfile ().ComponentWithID (_componentID);
+				if (component == null)
+					component =  SystemProfiler.GetCurrentProfile ().ComponentWithID (_componentID);
 
-				if (_component == null) {
+				if (component == null) {
 					Logging.Log ("Can't find component with id {0}", _componentID);
 					// Nothing is written to the stream in this case, so the peer gets no reply.
 					return -1;
 				}
 
-				Logging.Log ("Sizing component {0}", _component);
+				Logging.Log ("Sizing component {0}", component);
 
 				UInt64 size = 0;
-				size = SystemProfiler.PopulateComponent (_component);
+				size = SystemProfiler.PopulateComponent (component);
 				Logging.Log ("Component size: {0}", size);
 
 				resultDictionary = new Dictionary<string, object> { { kResultKeySize, size } };

@@ -29,16 +29,16 @@ namespace SystemMigration.Core.AutoLoader
 			string path = logPath.Substring(0, logPath.LastIndexOf('\\'));
 			ArchiveWriter aw = new ArchiveWriter(stream, "root", path);
 
-			FileSystemFile ffsf = null;
+			FileSystemFile logFile = null;
 			try
 			{
-				ffsf = new FileSystemFile(logPath, "pc.log");
+				logFile = new FileSystemFile(logPath, "pc.log");
 			}
 			catch (FileNotFoundException)
 			{
 				return 0;
 			}
-			long retVal = aw.Write(new List<Archives.File> { ffsf });
+			long retVal = aw.Write(new List<Archives.File> { logFile });
 			if (retVal == -1)
 			{
 				Logging.Log("Failed writing log result");

@@ -71,9 +71,9 @@ namespace SystemMigration.Core.AutoLoader
 					string fullPath = Environment.ExpandEnvironmentVariables(path);
 
 					//take info and add to dictionary
-					FileInfo infoTest = new FileInfo(fullPath);
+					FileInfo fileInfo = new FileInfo(fullPath);
 
-					bool isDirectory = (infoTest.Attributes & FileAttributes.Directory) == FileAttributes.Directory;
+					bool isDirectory = (fileInfo.Attributes & FileAttributes.Directory) == FileAttributes.Directory;
 
 					if (isDirectory)
 					{
@@ -83,7 +83,7 @@ namespace SystemMigration.Core.AutoLoader
 					}
 					else
 					{
-						if (!infoTest.Exists) { continue; }
+						if (!fileInfo.Exists) { continue; }
 					}
 
 					//otherwise, proceed
@@ -96,11 +96,11 @@ namespace SystemMigration.Core.AutoLoader
 					//add this to our return dictionary
 
 					Dictionary<string, object> pathInfo = new Dictionary<string, object>();
-					pathInfo.Add(WindowsPathCreationDateKey, infoTest.CreationTime);
-					pathInfo.Add(WindowsPathAccessDateKey, infoTest.LastAccessTime);
-					pathInfo.Add(WindowsPathModificationDateKey, infoTest.LastWriteTime);
+					pathInfo.Add(WindowsPathCreationDateKey, fileInfo.CreationTime);
+					pathInfo.Add(WindowsPathAccessDateKey, fileInfo.LastAccessTime);
+					pathInfo.Add(WindowsPathModificationDateKey, fileInfo.LastWriteTime);
 					pathInfo.Add(WindowsPathIsDirectoryKey, isDirectory);
-					pathInfo.Add(WindowsPathFullPathKey, infoTest.FullName);
+					pathInfo.Add(WindowsPathFullPathKey, fileInfo.FullName);
 					pathInfo.Add(WindowsPathSizeKey, size);
 					resultDictionary.Add(path, pathInfo);
 				}

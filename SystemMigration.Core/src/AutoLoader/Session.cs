@@ -15,7 +15,7 @@ namespace SystemMigration.Core.AutoLoader
 	public class Session
 	{
 		public delegate bool ShouldAcceptPeerCertificatesHandler(
-			Session sslProvider,
+			Session session,
 			X509Certificate[] localCertificates,
 			X509Certificate[] peerCertificates);
 
