@@ -144,8 +144,7 @@ namespace SystemMigration.Core.AutoLoader
                 ["SMNActionResult_Key"] = (uint) result,
                 ["SMNActionData_Key"] = data,
             };
-            var serialized = PListSerialization.SerializeToBytes( payload, false );
-            return serialized;
+            return PListSerialization.SerializeToBytes( payload, false );
         }
     }
 }

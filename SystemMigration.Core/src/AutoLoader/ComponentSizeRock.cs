@@ -29,8 +29,7 @@ namespace SystemMigration.Core.AutoLoader {
                 }
 
                 // Narrows the long ID to int, so a request without an ID carries -1.
-                ComponentSizeRock componentSizeRock = new ComponentSizeRock((int)componentID, retryContext, cancel);
-                return componentSizeRock;
+                return new ComponentSizeRock((int)componentID, retryContext, cancel);
 			} catch (Exception e) {
 				Analytics.Client.SendEvents (Analytics.Event.ForException (e));
 				Logging.Log ("Failed to deserialize ComponentSize rock: {0}", e);
@@ -76,8 +75,7 @@ namespace SystemMigration.Core.AutoLoader {
 
 				Logging.Log ("Sizing component {0}", component);
 
-				UInt64 size = 0;
-				size = SystemProfiler.PopulateComponent (component);
+				UInt64 size = SystemProfiler.PopulateComponent (component);
 				Logging.Log ("Component size: {0}", size);
 
 				resultDictionary = new Dictionary<string, object> { { kResultKeySize, size } };

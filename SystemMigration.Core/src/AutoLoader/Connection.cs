@@ -657,9 +657,7 @@ public class Connection
 
         try
         {
-            Action? action = null;
-            
-            action = Action.FromStream(stream);
+            Action? action = Action.FromStream(stream);
             
             Logging.LogV($"{this}: < {action.GetType()} on stream {stream.Id}");
 

@@ -34,10 +34,9 @@ namespace SystemMigration.Core.AutoLoader
             try
             {
                 var payloadDict = (Dictionary<string, object>) payload;
-                string path = null;
                 string restartPath = null;
 
-                path = (string) payloadDict[CopyPathActionPathKey];
+                string path = (string) payloadDict[CopyPathActionPathKey];
                 if( payloadDict.ContainsKey( CopyPathActionRestartPointKey ) )
                 {
                     restartPath = (string) payloadDict["restartPoint"];

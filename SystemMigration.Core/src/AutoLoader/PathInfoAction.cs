@@ -37,10 +37,9 @@ namespace SystemMigration.Core.AutoLoader
 			try
 			{
 				Dictionary<string, object> dict = (Dictionary<string, object>)payload;
-				string[] newPaths = null;
 				bool directorySizing = false;
 
-				newPaths = Array.ConvertAll((object[])dict[PathInfoActionPathsKey], value => (string)value);
+				string[] newPaths = Array.ConvertAll((object[])dict[PathInfoActionPathsKey], value => (string)value);
 				if (dict.ContainsKey(PathInfoActionSizeDirectoriesKey)) { directorySizing = (bool)dict[PathInfoActionSizeDirectoriesKey]; }
 
 				return new PathInfoAction(newPaths, directorySizing);

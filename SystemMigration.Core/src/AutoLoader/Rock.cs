@@ -76,8 +76,7 @@ namespace SystemMigration.Core.AutoLoader {
 		
 		public static Rock RockWithIncomingData (byte[] data)
 		{
-			object plistObj;
-			plistObj = PListDeserialization.Deserialize (data);
+			object plistObj = PListDeserialization.Deserialize (data);
 			if (plistObj == null) {
 				Logging.Log ("Couldn't deserialize data of length {0}", data.Length);
 				return null;

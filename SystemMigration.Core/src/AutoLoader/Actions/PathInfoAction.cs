@@ -46,8 +46,7 @@ namespace SystemMigration.Core.AutoLoader.Actions
                 if (dic.ContainsKey(PathInfoActionSizeDirectoriesKey))
                     sizeDirs = (bool)dic[PathInfoActionSizeDirectoriesKey];
 
-                var action = new PathInfoAction(paths, sizeDirs);
-                return action;
+                return new PathInfoAction(paths, sizeDirs);
             }
             catch (Exception ex)
             {
