@@ -41,7 +41,7 @@ namespace SystemMigration.Core.Archives
 			//footer will probably be constant length
 			//generate it just to get it's length
 			byte[] plistData = GeneratePlistFooter();
-			this.footerLength = (long)plistData.Length;
+			this.footerLength = plistData.Length;
 
 			fileAttr[LengthKey] = headerLength + underlyingEMLLength + footerLength;
 			fileAttr[ArchiveURLKey] = fileURLString;
@@ -106,7 +106,7 @@ namespace SystemMigration.Core.Archives
 			long headerRemaining = headerLength - offset;
 			if (headerRemaining > 0)
 			{
-				int headerReadOffset = (int)((long)headerLength - headerRemaining);
+				int headerReadOffset = (int)(headerLength - headerRemaining);
 				int headerToRead = (int)(headerRemaining > inArrayToWrite ? inArrayToWrite : headerRemaining);
 
 				Buffer.BlockCopy(this.headerBytes, headerReadOffset, inArray, inArrayOffset, headerToRead);
