@@ -39,7 +39,7 @@ namespace SystemMigration.Core.AutoLoader
                 string path = (string) payloadDict[CopyPathActionPathKey];
                 if( payloadDict.ContainsKey( CopyPathActionRestartPointKey ) )
                 {
-                    restartPath = (string) payloadDict["restartPoint"];
+                    restartPath = (string) payloadDict[CopyPathActionRestartPointKey];
                 }
 
                 return new CopyPathAction( path, restartPath );
