@@ -93,7 +93,7 @@ namespace SystemMigration.Core.AutoLoader
                 case Identifier.Delegate:
                     return DelegateAction.FromPayload( payload );
                 case Identifier.Logging:
-                    return LogAction.RockWithPayload( payload );
+                    return LogAction.FromPayload( payload );
                 case Identifier.PathIfo:
                     return Actions.PathInfoAction.FromPayload( payload );
                 case Identifier.CopyPath:
@@ -144,8 +144,7 @@ namespace SystemMigration.Core.AutoLoader
                 ["SMNActionResult_Key"] = (uint) result,
                 ["SMNActionData_Key"] = data,
             };
-            var serialized = PListSerialization.SerializeToBytes( payload, false );
-            return serialized;
+            return PListSerialization.SerializeToBytes( payload, false );
         }
     }
 }

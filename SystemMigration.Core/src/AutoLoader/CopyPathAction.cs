@@ -34,13 +34,12 @@ namespace SystemMigration.Core.AutoLoader
             try
             {
                 var payloadDict = (Dictionary<string, object>) payload;
-                string path = null;
                 string restartPath = null;
 
-                path = (string) payloadDict[CopyPathActionPathKey];
+                string path = (string) payloadDict[CopyPathActionPathKey];
                 if( payloadDict.ContainsKey( CopyPathActionRestartPointKey ) )
                 {
-                    restartPath = (string) payloadDict["restartPoint"];
+                    restartPath = (string) payloadDict[CopyPathActionRestartPointKey];
                 }
 
                 return new CopyPathAction( path, restartPath );
