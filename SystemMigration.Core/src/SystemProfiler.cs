@@ -88,9 +88,9 @@ public partial class SystemProfiler
             return null;
         }
 
-        var input = _currentProfile;
+        var profile = _currentProfile;
         ProfileLock.Set();
-        return input;
+        return profile;
     }
 
     /// <summary>
@@ -477,7 +477,7 @@ public partial class SystemProfiler
 
     private static IComponent MailAccountsComponentForUser(UserProfile user)
     {
-        var components = new List<IDataProvider<MailAccount>>
+        var providers = new List<IDataProvider<MailAccount>>
         {
             new OutlookMailAccountsDataProvider(_outlookApplication!, _analyticsClient!)
         };
@@ -485,12 +485,12 @@ public partial class SystemProfiler
         // Add `Windows.ApplicationModel.Email` provider starting from 14393.
         if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(10, 0, 14393))
         {
-            components.Add(new WindowsMailAccountsDataProvider(_analyticsClient!));
+            providers.Add(new WindowsMailAccountsDataProvider(_analyticsClient!));
         }
 
         // Each provider can yield several account components, all flattened into one MailAccounts
         // container.
-        var allAccountComponents = components.SelectMany(provider => MailAccountComponent.ComponentsFromProvider(user.Shortname, provider));
+        var allAccountComponents = providers.SelectMany(provider => MailAccountComponent.ComponentsFromProvider(user.Shortname, provider));
         return new ContainerComponent("MailAccounts", null, Strings.MAIL_ACCOUNTS, allAccountComponents);
     }
 
@@ -593,8 +593,8 @@ public partial class SystemProfiler
             // this name; the name comes localised, because built-in group names differ by
             // language.
             var filter = "GroupComponent=\"Win32_Group.Domain='" + Environment.MachineName + "',Name='" + groupName + "'\"";
-            var groupSearcher = new SelectQuery("Win32_GroupUser", filter);
-            var searcher = new ManagementObjectSearcher(groupSearcher);
+            var query = new SelectQuery("Win32_GroupUser", filter);
+            var searcher = new ManagementObjectSearcher(query);
             foreach (var element in searcher.Get())
             {
                 try
