@@ -423,9 +423,7 @@ public partial class SystemProfiler
 
         // Builds components for the rest of the home directory, leaving out the well-known folders
         // already added and the global omit paths.
-        var otherComponent = FileSystemComponent.GetComponentsAtPath(_fileSystem!, user.HomeDirectory!, allOmitPaths);
-
-        components.AddRange(otherComponent);
+        components.AddRange(FileSystemComponent.GetComponentsAtPath(_fileSystem!, user.HomeDirectory!, allOmitPaths));
         return components;
     }
 
