@@ -575,7 +575,7 @@ public partial class SystemProfiler
         }
         catch (Exception exception)
         {
-            Logging.Log($"Exception while disposing {"SystemProfiler"}: {exception}");
+            Logging.Log($"Exception while disposing {nameof(SystemProfiler)}: {exception}");
         }
     }
 
