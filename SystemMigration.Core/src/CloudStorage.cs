@@ -42,14 +42,14 @@ namespace SystemMigration.Core
 
             try
             {
-                var g = Registry.GetValue(
+                var googleDrivePreferences = Registry.GetValue(
                     "HKEY_CURRENT_USER\\SOFTWARE\\Google\\DriveFS",
                     "PerAccountPreferences",
                     null);
 
                 // Presence of the value is enough here; its content is parsed only in
                 // AddGoogleDrivePaths.
-                if (g != null)
+                if (googleDrivePreferences != null)
                     detected.Add("GoogleDrive");
             }
             catch (Exception ex)
@@ -59,12 +59,12 @@ namespace SystemMigration.Core
 
             try
             {
-                var b = Registry.GetValue(
+                var boxSyncDirectory = Registry.GetValue(
                     @"HKEY_CURRENT_USER\SOFTWARE\Box\Box\preferences",
                     "sync_directory_path",
                     null);
 
-                if (b != null)
+                if (boxSyncDirectory != null)
                     detected.Add("Box");
             }
             catch (Exception ex)
@@ -93,35 +93,35 @@ namespace SystemMigration.Core
         {
             try
             {
-                var g = Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\Google\\DriveFS", "PerAccountPreferences", null) as string;
-                if (g is null)
+                var preferences = Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\Google\\DriveFS", "PerAccountPreferences", null) as string;
+                if (preferences is null)
                 {
                     throw new Exception("Value not found in Registry");
                 }
 
                 // Any missing property or malformed JSON aborts the whole loop, so paths found
                 // before the error are kept and later ones are lost.
-                foreach (var per in JsonSerializer.Deserialize<JsonElement>(Encoding.UTF8.GetBytes(g)).GetProperty("per_account_preferences").EnumerateArray())
+                foreach (var accountPreferences in JsonSerializer.Deserialize<JsonElement>(Encoding.UTF8.GetBytes(preferences)).GetProperty("per_account_preferences").EnumerateArray())
                 {
-                    string? x;
+                    string? mountPoint;
 
-                    if (per.GetProperty("value").TryGetProperty("mount_point_path", out var y))
+                    if (accountPreferences.GetProperty("value").TryGetProperty("mount_point_path", out var mountPointPath))
                     {
-                        x = y.GetString();
+                        mountPoint = mountPointPath.GetString();
                         // A bare drive letter such as "G" becomes "G:\".
-                        if (x != null && Regex.IsMatch(x, "^[A-Z]{1}$"))
+                        if (mountPoint != null && Regex.IsMatch(mountPoint, "^[A-Z]{1}$"))
                         {
-                            x += ":\\";
+                            mountPoint += ":\\";
                         }
                     }
                     else
                     {
                         //In some cases, the registry value was not set, but google drive was still created at G:\
-                        x = "G:\\";
+                        mountPoint = "G:\\";
                     }
                     
-                    // x can be null when mount_point_path holds a JSON null.
-                    syncPaths.Add(x);
+                    // mountPoint can be null when mount_point_path holds a JSON null.
+                    syncPaths.Add(mountPoint);
                 }
             }
             catch (Exception ex)
@@ -134,12 +134,12 @@ namespace SystemMigration.Core
         {
             try
             {
-                var b = Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\Box\Box\preferences", "sync_directory_path", null) as string;
-                if (!string.IsNullOrEmpty(b))
+                var syncDirectory = Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\Box\Box\preferences", "sync_directory_path", null) as string;
+                if (!string.IsNullOrEmpty(syncDirectory))
                 {
                     // Lowercased, unlike the other paths, so comparisons against it need to ignore
                     // case.
-                    syncPaths.Add(b.ToLower());
+                    syncPaths.Add(syncDirectory.ToLower());
                 }
             }
             catch (Exception ex)
