@@ -297,13 +297,13 @@ namespace SystemMigration.Core.Components
             if (System.IO.File.Exists(sourcePath))
             {
                 byte[] xmlBytes = System.IO.File.ReadAllBytes(sourcePath);
-                var tempDictionary =
+                var safariRoot =
                     (Dictionary<object, object>)PListDeserialization.Deserialize(xmlBytes);
-                var tempList = GetChildren(tempDictionary);
-                var bookmarkBar = tempList.Cast<Dictionary<object, object>>()
+                var safariTopLevel = GetChildren(safariRoot);
+                var bookmarkBar = safariTopLevel.Cast<Dictionary<object, object>>()
                     .First(m => (string)m["Title"] == "BookmarksBar");
-                var tempList2 = GetChildren(bookmarkBar);
-                foreach (var dictionary in tempList2)
+                var bookmarkBarChildren = GetChildren(bookmarkBar);
+                foreach (var dictionary in bookmarkBarChildren)
                 {
                     _bookmarkList.Add(dictionary);
                 }
@@ -322,10 +322,10 @@ namespace SystemMigration.Core.Components
             String name = null;
 
             //based on the file name, determine title
-            int firstBackSlashIndex = filePath.LastIndexOf('\\');
+            int lastBackslashIndex = filePath.LastIndexOf('\\');
             int dotIndex = filePath.LastIndexOf('.');
-            name = filePath.Substring(firstBackSlashIndex + 1,
-                dotIndex - (firstBackSlashIndex + 1)); //start at the last backslash, end at the last '.'
+            name = filePath.Substring(lastBackslashIndex + 1,
+                dotIndex - (lastBackslashIndex + 1)); //start at the last backslash, end at the last '.'
 
             while ((curLine = curFile.ReadLine()) != null)
             {
