@@ -374,8 +374,7 @@ namespace SystemMigration.Core.Components
         /// </summary>
         private void AddFirefoxBookmarks()
         {
-            IEnumerable<FirefoxProfile> profilesEnumerable = FirefoxUtil.GetProfiles();
-            List<FirefoxProfile> profiles = profilesEnumerable.ToList();
+            List<FirefoxProfile> profiles = FirefoxUtil.GetProfiles().ToList();
             Logging.Log("Found {0} Firefox profiles for {1}", profiles.Count, _username);
             foreach (FirefoxProfile profile in profiles)
             {

@@ -195,7 +195,7 @@ namespace SystemMigration.Core.Components
 
         public ComponentMetrics GetMetrics()
         {
-            ComponentMetrics metrics = new ComponentMetrics()
+            return new ComponentMetrics()
             {
                 Type = Type,
                 Source = Source,
@@ -205,8 +205,6 @@ namespace SystemMigration.Core.Components
                 TransferTime = _transferCompleted ? GetTransferTime() : null,
                 ExceptionCount = _exceptions.Count
             };
-
-            return metrics;
         }
 
         public override string ToString()

@@ -150,9 +150,7 @@ public class MusicComponent : FileSystemComponent
 
             byte[] data = System.IO.File.ReadAllBytes(librarySparseFileExportPath);
 
-            object deserializedObject = PListDeserialization.Deserialize(data);
-
-            var dictionary = (System.Collections.Generic.Dictionary<string, object>)deserializedObject;
+            var dictionary = (System.Collections.Generic.Dictionary<string, object>)PListDeserialization.Deserialize(data);
             var tracks = (System.Collections.Generic.Dictionary<string, object>)dictionary["Tracks"];
 
             foreach ((_, object value) in tracks)
