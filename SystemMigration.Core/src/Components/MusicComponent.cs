@@ -66,10 +66,10 @@ public class MusicComponent : FileSystemComponent
 
             if (executablePath is null)
             {
-                RegistryKey pathKey2 = OperatingSystem.IsWindows() && Environment.Is64BitOperatingSystem ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64) : Registry.LocalMachine;
+                RegistryKey localMachineKey = OperatingSystem.IsWindows() && Environment.Is64BitOperatingSystem ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64) : Registry.LocalMachine;
 
-                pathKey = pathKey2?.OpenSubKey(@"SOFTWARE\Apple Computer, Inc.\iTunes", RegistryRights.ExecuteKey);
-                pathKey2?.Close();
+                pathKey = localMachineKey?.OpenSubKey(@"SOFTWARE\Apple Computer, Inc.\iTunes", RegistryRights.ExecuteKey);
+                localMachineKey?.Close();
 
                 if (pathKey is not null)
                 {
@@ -193,8 +193,8 @@ public class MusicComponent : FileSystemComponent
                     // archive path so the library can be remapped on the target.
                     if (!path.StartsWith(libraryDirectoryPath))
                     {
-                        var source = (string)track["Persistent ID"];
-                        paths[source] = file.GetArchivePath();
+                        var persistentId = (string)track["Persistent ID"];
+                        paths[persistentId] = file.GetArchivePath();
                     }
 
                     // Files under BasePath are left for the base walk so they are not added twice.
