@@ -601,7 +601,7 @@ public class UserSettingsComponent(string username, string userId) : Component
 
         // The registry numbering is not the enum's numbering, so each value is translated here. 1
         // and 2 both mean Gregorian, and any unlisted value falls back to Gregorian.
-        CalendarType ct = calendarInt switch
+        CalendarType calendarType = calendarInt switch
         {
             1 => CalendarType.Gregorian,
             2 => CalendarType.Gregorian,
@@ -614,7 +614,7 @@ public class UserSettingsComponent(string username, string userId) : Component
             23 => CalendarType.UmAlQura,
             _ => CalendarType.Gregorian
         };
-        Attributes["Calendar Type"] = ct.ToString();
+        Attributes["Calendar Type"] = calendarType.ToString();
 
         int startOfWeek = Convert.ToInt32(key.GetValue("iFirstDayOfWeek", 6));
         // Windows stores iFirstDayOfWeek with 0 meaning Monday, and this shifts it so that 0 means
@@ -634,12 +634,12 @@ public class UserSettingsComponent(string username, string userId) : Component
         {
             if (RegistryValueKind.String == key.GetValueKind("sLanguage"))
             {
-                string mapping = ((string)key.GetValue("sLanguage")).ToLower();
+                string languageName = ((string)key.GetValue("sLanguage")).ToLower();
                 // The keys are lists of aliases. The lowercased sLanguage value must equal one of
                 // them exactly, and the first list that contains it wins.
                 foreach (List<string> possibilities in info.LanguageStringMapping.Keys)
                 {
-                    if (possibilities.Contains(mapping))
+                    if (possibilities.Contains(languageName))
                     {
                         language = info.LanguageStringMapping[possibilities];
                         break;
@@ -797,15 +797,15 @@ public class UserSettingsComponent(string username, string userId) : Component
             return null;
         }
 
-        var friendlyName = Registry.ClassesRoot.OpenSubKey($@"{progId}\shell\open\command");
-        var name = (string)friendlyName?.GetValue("");
-        if (name == null)
+        var commandKey = Registry.ClassesRoot.OpenSubKey($@"{progId}\shell\open\command");
+        var command = (string)commandKey?.GetValue("");
+        if (command == null)
         {
             return null;
         }
 
         //<command> = "C:\Program Files (x86)\Google\Chrome\Application\chrome.exe" -- "%1"
-        string exe = Regex.Match(name, @".*\\(.*)\.exe.*").Groups[1].Value;
+        string exe = Regex.Match(command, @".*\\(.*)\.exe.*").Groups[1].Value;
         return exe;
     }
 
@@ -835,15 +835,15 @@ public class UserSettingsComponent(string username, string userId) : Component
     {
         string localAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
-        string edgeInfoPath = $@"{localAppDataPath}\{relativePath}\User Data\Default\Secure Preferences";
-        if (!System.IO.File.Exists(edgeInfoPath))
+        string securePreferencesPath = $@"{localAppDataPath}\{relativePath}\User Data\Default\Secure Preferences";
+        if (!System.IO.File.Exists(securePreferencesPath))
         {
             return null;
         }
 
         // Chromium keeps its settings as JSON, and only a top-level "homepage" string property is
         // read. A file that is not valid JSON throws, and the error surfaces in Populate.
-        JsonDocument document = JsonDocument.Parse(System.IO.File.ReadAllText(edgeInfoPath));
+        JsonDocument document = JsonDocument.Parse(System.IO.File.ReadAllText(securePreferencesPath));
         if (document.RootElement.TryGetProperty("homepage", out JsonElement homepage))
         {
             return homepage.GetString();
@@ -937,10 +937,10 @@ public class UserSettingsComponent(string username, string userId) : Component
         bool visibleAlertsOn = false;
         if (visibleAlertKey != null)
         {
-            string flash = (string)visibleAlertKey.GetValue("Flags", "0");
+            string flags = (string)visibleAlertKey.GetValue("Flags", "0");
             // Only bit 0 of Flags is tested. For example, "3" and "1" both turn visible alerts on,
             // while "2" does not.
-            if ((Convert.ToInt32(flash) & 1) != 0)
+            if ((Convert.ToInt32(flags) & 1) != 0)
             {
                 visibleAlertsOn = true;
             }
