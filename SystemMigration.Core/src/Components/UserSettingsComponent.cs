@@ -805,8 +805,7 @@ public class UserSettingsComponent(string username, string userId) : Component
         }
 
         //<command> = "C:\Program Files (x86)\Google\Chrome\Application\chrome.exe" -- "%1"
-        string exe = Regex.Match(command, @".*\\(.*)\.exe.*").Groups[1].Value;
-        return exe;
+        return Regex.Match(command, @".*\\(.*)\.exe.*").Groups[1].Value;
     }
 
     private string GetInternetExplorerHomepage()
