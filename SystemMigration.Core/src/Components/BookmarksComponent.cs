@@ -89,7 +89,7 @@ namespace SystemMigration.Core.Components
             // The plist is written even when no bookmarks were found; the return value alone
             // reports emptiness.
             _file = new PlistFile(root, File.EncodedArchiveURLString(_username, archiveComponents, "Safari.plist"));
-            Attributes["RootURL"] = File.EncodedArchiveURLString(_username, archiveComponents);
+            Attributes[KnownAttributes.RootUrl] = File.EncodedArchiveURLString(_username, archiveComponents);
 
             // True only if at least one top-level node was added, including empty folders.
             return _bookmarkList.Any();

@@ -85,7 +85,7 @@ namespace SystemMigration.Core.Components
                 }
             }
 
-            Attributes["RootURL"] = File.EncodedArchiveURLString(_username, archiveComponents, _dataProvider.Source);
+            Attributes[KnownAttributes.RootUrl] = File.EncodedArchiveURLString(_username, archiveComponents, _dataProvider.Source);
 
             // Reports success only if at least one calendar file was built.
             return _files.Any();

@@ -97,7 +97,7 @@ namespace SystemMigration.Core.Components
             var archiveComponents = new[] {"contacts", "addressbook"};
             _file = new PlistFile(contactDictionaries,
                        File.EncodedArchiveURLString(_username, archiveComponents, "AddressBook.mab"));
-            Attributes["RootURL"] = File.EncodedArchiveURLString(_username, archiveComponents);
+            Attributes[KnownAttributes.RootUrl] = File.EncodedArchiveURLString(_username, archiveComponents);
             
             return true;
         }

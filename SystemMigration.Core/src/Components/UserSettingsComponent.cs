@@ -418,7 +418,7 @@ public class UserSettingsComponent(string username, string userId) : Component
         }
         
         // RootURL is set after all the steps and regardless of whether any of them failed.
-        Attributes["RootURL"] = File.EncodedArchiveURLString(_username, ["settings"]);
+        Attributes[KnownAttributes.RootUrl] = File.EncodedArchiveURLString(_username, ["settings"]);
         // The method reports success even when individual steps threw. Those failures are
         // available only through the recorded exceptions.
         return true;
