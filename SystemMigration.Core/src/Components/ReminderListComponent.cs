@@ -48,7 +48,7 @@ public class ReminderListComponent : Component
     {
         progressService.SetCurrentComponent(string.Format(Strings.TASKS_FROM_X, _dataProvider.LocalizedSource));
 
-        var components = new [] { "reminders" };
+        var archiveComponents = new [] { "reminders" };
 
         foreach (ReminderList list in _dataProvider.EnumerateItems(cancellationToken))
         {
@@ -67,7 +67,7 @@ public class ReminderListComponent : Component
 
                 // create a dictionary serialization of this list
                 var dictionary = DictionaryConverter.FromObject(new ReminderList { Name = list.Name, ReminderCount = list.ReminderCount, Reminders = reminders });
-                var file = new PlistFile(dictionary, File.EncodedArchiveURLString(_username, components, $"{_dataProvider.Source}/{Guid.NewGuid()}.reminders"));
+                var file = new PlistFile(dictionary, File.EncodedArchiveURLString(_username, archiveComponents, $"{_dataProvider.Source}/{Guid.NewGuid()}.reminders"));
 
                 _files.AddLast(file);
             }
@@ -79,7 +79,7 @@ public class ReminderListComponent : Component
         }
 
         // Set even when no list was found, while Populate then returns false.
-        Attributes[KnownAttributes.RootUrl] = File.EncodedArchiveURLString(_username, components, _dataProvider.Source);
+        Attributes[KnownAttributes.RootUrl] = File.EncodedArchiveURLString(_username, archiveComponents, _dataProvider.Source);
 
         return _files.Any();
     }
