@@ -200,8 +200,8 @@ public class MailAccountComponent : Component
 
     private string GetArchiveUrl(string path)
     {
-        var components = new[] { "mail", _account.SourceMailClient, _account.AccountName };
-        return File.EncodedArchiveURLString(_username, components, path);
+        var archiveComponents = new[] { "mail", _account.SourceMailClient, _account.AccountName };
+        return File.EncodedArchiveURLString(_username, archiveComponents, path);
     }
 
     public override string ToString()
