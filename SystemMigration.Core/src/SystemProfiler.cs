@@ -88,9 +88,9 @@ public partial class SystemProfiler
             return null;
         }
 
-        var input = _currentProfile;
+        var profile = _currentProfile;
         ProfileLock.Set();
-        return input;
+        return profile;
     }
 
     /// <summary>
@@ -423,9 +423,7 @@ public partial class SystemProfiler
 
         // Builds components for the rest of the home directory, leaving out the well-known folders
         // already added and the global omit paths.
-        var otherComponent = FileSystemComponent.GetComponentsAtPath(_fileSystem!, user.HomeDirectory!, allOmitPaths);
-
-        components.AddRange(otherComponent);
+        components.AddRange(FileSystemComponent.GetComponentsAtPath(_fileSystem!, user.HomeDirectory!, allOmitPaths));
         return components;
     }
 
@@ -477,7 +475,7 @@ public partial class SystemProfiler
 
     private static IComponent MailAccountsComponentForUser(UserProfile user)
     {
-        var components = new List<IDataProvider<MailAccount>>
+        var providers = new List<IDataProvider<MailAccount>>
         {
             new OutlookMailAccountsDataProvider(_outlookApplication!, _analyticsClient!)
         };
@@ -485,12 +483,12 @@ public partial class SystemProfiler
         // Add `Windows.ApplicationModel.Email` provider starting from 14393.
         if (!OperatingSystem.IsWindows() || OperatingSystem.IsWindowsVersionAtLeast(10, 0, 14393))
         {
-            components.Add(new WindowsMailAccountsDataProvider(_analyticsClient!));
+            providers.Add(new WindowsMailAccountsDataProvider(_analyticsClient!));
         }
 
         // Each provider can yield several account components, all flattened into one MailAccounts
         // container.
-        var allAccountComponents = components.SelectMany(provider => MailAccountComponent.ComponentsFromProvider(user.Shortname, provider));
+        var allAccountComponents = providers.SelectMany(provider => MailAccountComponent.ComponentsFromProvider(user.Shortname, provider));
         return new ContainerComponent("MailAccounts", null, Strings.MAIL_ACCOUNTS, allAccountComponents);
     }
 
@@ -577,7 +575,7 @@ public partial class SystemProfiler
         }
         catch (Exception exception)
         {
-            Logging.Log($"Exception while disposing {"SystemProfiler"}: {exception}");
+            Logging.Log($"Exception while disposing {nameof(SystemProfiler)}: {exception}");
         }
     }
 
@@ -593,8 +591,8 @@ public partial class SystemProfiler
             // this name; the name comes localised, because built-in group names differ by
             // language.
             var filter = "GroupComponent=\"Win32_Group.Domain='" + Environment.MachineName + "',Name='" + groupName + "'\"";
-            var groupSearcher = new SelectQuery("Win32_GroupUser", filter);
-            var searcher = new ManagementObjectSearcher(groupSearcher);
+            var query = new SelectQuery("Win32_GroupUser", filter);
+            var searcher = new ManagementObjectSearcher(query);
             foreach (var element in searcher.Get())
             {
                 try
