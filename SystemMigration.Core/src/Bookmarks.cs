@@ -84,12 +84,12 @@ namespace SystemMigration.Core
         private void AddInternetExplorerBookmarks(string shortname, string sid)
         {
             // sigh, a registry check
-            var fileServicesKey = Registry.Users.OpenSubKey($@"{sid}\Software\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders", false);
-            if (fileServicesKey != null)
+            var userShellFoldersKey = Registry.Users.OpenSubKey($@"{sid}\Software\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders", false);
+            if (userShellFoldersKey != null)
             {
                 // The registry value is read unexpanded, so %USERPROFILE% can be replaced with the
                 // migrated user's home rather than the home of the account running this process.
-                string location = (string)fileServicesKey.GetValue("Favorites", @"%USERPROFILE%\Favorites", RegistryValueOptions.DoNotExpandEnvironmentNames);
+                string location = (string)userShellFoldersKey.GetValue("Favorites", @"%USERPROFILE%\Favorites", RegistryValueOptions.DoNotExpandEnvironmentNames);
                 string homeDirectory = UserProfile._HomeDirectoryForUser(shortname, sid);
                 location = location.Replace("%USERPROFILE%", homeDirectory);
                 // Any other variables are expanded with the current process's environment, not the
@@ -310,9 +310,9 @@ namespace SystemMigration.Core
                     dict.Add("WebBookmarkType", "WebBookmarkTypeList");
                     break;
                 case BookmarkDictionaryType.Url:
-                    var blah = new Dictionary<string, object>();
-                    dict.Add("URIDictionary", blah);
-                    blah.Add("title", title);
+                    var urlDictionary = new Dictionary<string, object>();
+                    dict.Add("URIDictionary", urlDictionary);
+                    urlDictionary.Add("title", title);
                     dict.Add("WebBookmarkType", "WebBookmarkTypeLeaf");
                     dict.Add("URLString", url);
                     break;
