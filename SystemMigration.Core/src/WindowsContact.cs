@@ -70,12 +70,12 @@ namespace SystemMigration.Core
 		{
 			List<Contact> xpContacts = new List<Contact>();
 			
-			Microsoft.Win32.RegistryKey currentUserKey = Microsoft.Win32.Registry.Users;
+			Microsoft.Win32.RegistryKey usersKey = Microsoft.Win32.Registry.Users;
             Microsoft.Win32.RegistryKey wabArchiveKey;
             
 			string mdbPath = null;
 			try {
-				wabArchiveKey = currentUserKey.OpenSubKey(sid + @"\Software\Microsoft\WAB\WAB4\Wab File Name");
+				wabArchiveKey = usersKey.OpenSubKey(sid + @"\Software\Microsoft\WAB\WAB4\Wab File Name");
 			} catch (Exception ex) {
 				Console.Out.WriteLine ("Error opening key: " + ex);
 				wabArchiveKey = null;
@@ -451,21 +451,21 @@ namespace SystemMigration.Core
                 foreach (string key in valueDictionary.Keys) {
                     string value = valueDictionary[key];
 
-                    List<string> tV;
-                    List<string> lV;
+                    List<string> valueList;
+                    List<string> labelList;
                     
                     if (!multiValueDictionary.ContainsKey(key)) {
-                        tV = new List<string>();
-                        lV = new List<string>();
-                        multiValueDictionary.Add(key, tV);
-                        multiLabelDictionary.Add(key, (lV));
+                        valueList = new List<string>();
+                        labelList = new List<string>();
+                        multiValueDictionary.Add(key, valueList);
+                        multiLabelDictionary.Add(key, (labelList));
                     } else {
-                        tV = multiValueDictionary[key];
-                        lV = multiLabelDictionary[key];
+                        valueList = multiValueDictionary[key];
+                        labelList = multiLabelDictionary[key];
                     }
                     
-                    tV.Add(valueDictionary[key]);
-                    lV.Add(label);
+                    valueList.Add(valueDictionary[key]);
+                    labelList.Add(label);
                 }
             }
         }
