@@ -76,11 +76,11 @@ namespace SystemMigration.Core
                     string[] baseURLElements = { "mail", accountSource.ToString(), accountName };
                     foreach (OEMessage oeMessage in oeMessages)
                     {
-                        OEFile os = new OEFile(oeMessage);
-                        WindowsTextFile wf = new WindowsTextFile(os);
-                        string relativePath = oeMessage.GetParentFolderPath() + "/" + wf.GetName() + ".emlx";
+                        OEFile oeFile = new OEFile(oeMessage);
+                        WindowsTextFile textFile = new WindowsTextFile(oeFile);
+                        string relativePath = oeMessage.GetParentFolderPath() + "/" + textFile.GetName() + ".emlx";
                         string oeArchiveURL = File.EncodedArchiveURLString(ownerShortname, baseURLElements, relativePath);
-                        _files.AddLast(new EmlxFile(wf, oeMessage.GetAttributes(), oeMessage.GetRemoteID(), oeArchiveURL));
+                        _files.AddLast(new EmlxFile(textFile, oeMessage.GetAttributes(), oeMessage.GetRemoteID(), oeArchiveURL));
                         // Any collected message ties the account to this session, so
                         // CanBeTransferredCrossSession then returns false.
                         currentSessionOnly = true;
@@ -110,13 +110,13 @@ namespace SystemMigration.Core
                 string[] baseURLElements2 = { "mail", accountSource.ToString(), accountName };
                 foreach (OutlookMapiMessage orphanedOutlookMessage in orphanedOutlook)
                 {
-                    MapiFile os = new MapiFile(orphanedOutlookMessage);
+                    MapiFile mapiFile = new MapiFile(orphanedOutlookMessage);
                     string name = Strings.LastComponentWithDelimiter(orphanedOutlookMessage.path, "/");
                     // Paths look like "folder/name.emlx", where name is the last "/" component of
                     // the message path.
                     string relativePath = orphanedOutlookMessage.folderName + "/" + name + ".emlx";
-                    string aaURL = File.EncodedArchiveURLString(ownerShortname, baseURLElements2, relativePath);
-                    _files.AddLast(new EmlxFile(os, orphanedOutlookMessage.attributes, orphanedOutlookMessage.remoteID, aaURL));
+                    string outlookArchiveURL = File.EncodedArchiveURLString(ownerShortname, baseURLElements2, relativePath);
+                    _files.AddLast(new EmlxFile(mapiFile, orphanedOutlookMessage.attributes, orphanedOutlookMessage.remoteID, outlookArchiveURL));
                     currentSessionOnly = true;
                 }
             }
