@@ -431,8 +431,8 @@ namespace SystemMigration.Core
                 {
                     // The hex value is cast straight to the enum; values with no named member fall
                     // to the default branch and mean no authentication.
-                    SicilySetting sS = (SicilySetting)(int)HexStringToInt64(reader.ReadElementContentAsString());
-                    switch (sS) {
+                    SicilySetting sicily = (SicilySetting)(int)HexStringToInt64(reader.ReadElementContentAsString());
+                    switch (sicily) {
                         case SicilySetting.Sicily:
                             outgoingAuthentication = MailAuthenticationMethod.NTLM;
                             break;
@@ -547,8 +547,8 @@ namespace SystemMigration.Core
                 {
                     string[] directories = {"mail", accountSource.ToString(), accountName};
                     foreach(OEMessage message in messages) {
-                        OEFile oeMessage = new OEFile(message);
-                        Archives.WindowsTextFile textFile = new Archives.WindowsTextFile(oeMessage);
+                        OEFile oeFile = new OEFile(message);
+                        Archives.WindowsTextFile textFile = new Archives.WindowsTextFile(oeFile);
                         // Each message goes to <parent folder>/<name>.emlx under the account's
                         // mail folder in the archive.
                         string name = message.GetParentFolderPath() + '/' + textFile.GetName() + ".emlx";
@@ -944,8 +944,8 @@ namespace SystemMigration.Core
 
                     foreach(OEMessage message in messages) 
                     {
-                        OEFile oeMessage = new OEFile(message);
-                        Archives.WindowsTextFile textFile = new Archives.WindowsTextFile(oeMessage);
+                        OEFile oeFile = new OEFile(message);
+                        Archives.WindowsTextFile textFile = new Archives.WindowsTextFile(oeFile);
                         string name = message.GetParentFolderPath() + '/' + textFile.GetName() + ".emlx";
                         string filesUrl = Archives.File.EncodedArchiveURLString(ownerShortname, directories, name);
                         _files.AddLast(new Archives.EmlxFile(textFile, message.GetAttributes(), 
