@@ -515,10 +515,10 @@ namespace SystemMigration.Core
 				screenSaverLocks = true;
 			}
 
-			string ssWaitMillis = (string)screensaverKey.GetValue("ScreenSaveTimeOut", "600");
+			string ssWaitSeconds = (string)screensaverKey.GetValue("ScreenSaveTimeOut", "600");
 			// Copied unchanged from the registry, where Windows keeps it in seconds. The default
 			// is 600.
-			screenSaverWaitTime = Convert.ToInt32(ssWaitMillis);
+			screenSaverWaitTime = Convert.ToInt32(ssWaitSeconds);
 			screensaverKey.Close();
 		}
 
