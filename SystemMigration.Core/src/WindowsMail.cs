@@ -630,7 +630,7 @@ namespace SystemMigration.Core
                 // The registry value must be a DWORD: a value of another type makes the cast
                 // throw, and the catch then returns false.
                 int connectionType = (int)subkey.GetValue("Connection Type", 
-                                                          Convert.ToInt32(0), 
+                                                          0, 
                                                           Microsoft.Win32.RegistryValueOptions.None);
                 bool success = true;
                 // As in the Windows Mail parser, only connection type 3 is accepted.
@@ -753,19 +753,19 @@ namespace SystemMigration.Core
                                                           Microsoft.Win32.RegistryValueOptions.None);
                 incomingUsername = (string)key.GetValue("POP3 User Name", null, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
-                int secureConnection = (int)key.GetValue("POP3 Secure Connection", Convert.ToInt32(0), 
+                int secureConnection = (int)key.GetValue("POP3 Secure Connection", 0, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
                 if (0 != secureConnection)
                 {
                     incomingUseSSL = true;
                 }
-                leaveMailOnServer = Convert.ToBoolean(key.GetValue("Leave Mail On Server", Convert.ToInt32(0), 
+                leaveMailOnServer = Convert.ToBoolean(key.GetValue("Leave Mail On Server", 0, 
                                                                  Microsoft.Win32.RegistryValueOptions.None));
-                expireMail = Convert.ToBoolean(key.GetValue("Remove When Expired", Convert.ToInt32(0), 
+                expireMail = Convert.ToBoolean(key.GetValue("Remove When Expired", 0, 
                                                             Microsoft.Win32.RegistryValueOptions.None));
-                daysUntilExpiration = (int)key.GetValue("Expire Days", Convert.ToInt32(0), 
+                daysUntilExpiration = (int)key.GetValue("Expire Days", 0, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
-                int port = (int)key.GetValue("POP3 Port", Convert.ToInt32(-1), 
+                int port = (int)key.GetValue("POP3 Port", -1, 
                                              Microsoft.Win32.RegistryValueOptions.None);
                 // -1 means the value is absent; it and the standard ports 110 and 995 leave
                 // incomingPort unset.
@@ -774,7 +774,7 @@ namespace SystemMigration.Core
                     incomingPort = port;
                 }
 
-                SicilySetting sicily = (SicilySetting)key.GetValue("POP3 Use Sicily", Convert.ToInt32(0), 
+                SicilySetting sicily = (SicilySetting)key.GetValue("POP3 Use Sicily", 0, 
                                                                    Microsoft.Win32.RegistryValueOptions.None);
                 switch (sicily) {
                     case SicilySetting.Sicily:
@@ -808,19 +808,19 @@ namespace SystemMigration.Core
                                                           Microsoft.Win32.RegistryValueOptions.None);
                 incomingUsername = (string)key.GetValue("IMAP User Name", null, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
-                int secureConnection = (int)key.GetValue("IMAP Secure Connection", Convert.ToInt32(0), 
+                int secureConnection = (int)key.GetValue("IMAP Secure Connection", 0, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
                 if (0 != secureConnection)
                 {
                     incomingUseSSL = true;
                 }
-                int port = (int)key.GetValue("IMAP Port", Convert.ToInt32(-1), 
+                int port = (int)key.GetValue("IMAP Port", -1, 
                                              Microsoft.Win32.RegistryValueOptions.None);
                 if (-1 != port && 143 != port && 993 != port) 
                 {
                     incomingPort = port;
                 }
-                int polling = (int)key.GetValue("IMAP Polling", Convert.ToInt32(0), 
+                int polling = (int)key.GetValue("IMAP Polling", 0, 
                                                 Microsoft.Win32.RegistryValueOptions.None);
                 if (0 != polling)
                 {
@@ -830,7 +830,7 @@ namespace SystemMigration.Core
                 rootIMAPFolder = (string)key.GetValue("IMAP Root Folder", null, 
                                                       Microsoft.Win32.RegistryValueOptions.None);
 
-                SicilySetting sicily = (SicilySetting)key.GetValue("IMAP Use Sicily", Convert.ToInt32(0), 
+                SicilySetting sicily = (SicilySetting)key.GetValue("IMAP Use Sicily", 0, 
                                                                    Microsoft.Win32.RegistryValueOptions.None);
                 switch (sicily) {
                     case SicilySetting.Sicily:
@@ -868,20 +868,20 @@ namespace SystemMigration.Core
                                                           Microsoft.Win32.RegistryValueOptions.None);
                 outgoingMailUsername = (string)key.GetValue("SMTP User Name", null, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
-                int secureConnection = (int)key.GetValue("SMTP Secure Connection", Convert.ToInt32(0), 
+                int secureConnection = (int)key.GetValue("SMTP Secure Connection", 0, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
                 if (0 != secureConnection)
                 {
                     outgoingUseSSL = true;
                 }
-                int port = (int)key.GetValue("SMTP Port", Convert.ToInt32(-1), 
+                int port = (int)key.GetValue("SMTP Port", -1, 
                                              Microsoft.Win32.RegistryValueOptions.None);
                 if (-1 != port && 25 != port && 465 != port && 587 != port) 
                 {
                     outgoingPort = port;
                 }
 
-                SicilySetting sicily = (SicilySetting)key.GetValue("SMTP Use Sicily", Convert.ToInt32(0), 
+                SicilySetting sicily = (SicilySetting)key.GetValue("SMTP Use Sicily", 0, 
                                                                    Microsoft.Win32.RegistryValueOptions.None);
                 switch (sicily) {
                     case SicilySetting.Sicily:
