@@ -414,8 +414,7 @@ namespace SystemMigration.Core
             // It is stored under meta/file/<type>/SparseiTunes.plist, e.g.
             // Music/SparseiTunes.plist.
             String archiveURL = File.EncodedArchiveURLString(ownerShortname, ["meta", "file"], Type() + @"/SparseiTunes.plist");
-            var sparseiTunesFileV2 = new MemoryFile(plistData, archiveURL);
-            AddSMFile(sparseiTunesFileV2);
+            AddSMFile(new MemoryFile(plistData, archiveURL));
         }
         #endregion
 

@@ -516,8 +516,7 @@ namespace SystemMigration.Core
         {
             string home = UserProfile._HomeDirectoryForUser(shortname, sid);
             // The result ends with a backslash, so callers can append file names directly.
-            string mailPath = home + @"\AppData\Local\Microsoft\Windows Mail\";
-            return mailPath;
+            return home + @"\AppData\Local\Microsoft\Windows Mail\";
         }
 
         public override void PopulateFiles(ref bool cancel)
