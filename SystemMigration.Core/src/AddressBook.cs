@@ -26,7 +26,7 @@ namespace SystemMigration.Core
                     var added = 0;
                     foreach (var contact in source)
                     {
-                        allContacts.Add((Dictionary<string, object>)DictionaryConverter.FromObject(contact));
+                        allContacts.Add(DictionaryConverter.FromObject(contact));
                         added++;
                     }
 
