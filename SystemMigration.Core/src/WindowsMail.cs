@@ -431,8 +431,8 @@ namespace SystemMigration.Core
                 {
                     // The hex value is cast straight to the enum; values with no named member fall
                     // to the default branch and mean no authentication.
-                    SicilySetting sS = (SicilySetting)(int)HexStringToInt64(reader.ReadElementContentAsString());
-                    switch (sS) {
+                    SicilySetting sicily = (SicilySetting)(int)HexStringToInt64(reader.ReadElementContentAsString());
+                    switch (sicily) {
                         case SicilySetting.Sicily:
                             outgoingAuthentication = MailAuthenticationMethod.NTLM;
                             break;
@@ -516,8 +516,7 @@ namespace SystemMigration.Core
         {
             string home = UserProfile._HomeDirectoryForUser(shortname, sid);
             // The result ends with a backslash, so callers can append file names directly.
-            string mailPath = home + @"\AppData\Local\Microsoft\Windows Mail\";
-            return mailPath;
+            return home + @"\AppData\Local\Microsoft\Windows Mail\";
         }
 
         public override void PopulateFiles(ref bool cancel)
@@ -547,8 +546,8 @@ namespace SystemMigration.Core
                 {
                     string[] directories = {"mail", accountSource.ToString(), accountName};
                     foreach(OEMessage message in messages) {
-                        OEFile oeMessage = new OEFile(message);
-                        Archives.WindowsTextFile textFile = new Archives.WindowsTextFile(oeMessage);
+                        OEFile oeFile = new OEFile(message);
+                        Archives.WindowsTextFile textFile = new Archives.WindowsTextFile(oeFile);
                         // Each message goes to <parent folder>/<name>.emlx under the account's
                         // mail folder in the archive.
                         string name = message.GetParentFolderPath() + '/' + textFile.GetName() + ".emlx";
@@ -630,7 +629,7 @@ namespace SystemMigration.Core
                 // The registry value must be a DWORD: a value of another type makes the cast
                 // throw, and the catch then returns false.
                 int connectionType = (int)subkey.GetValue("Connection Type", 
-                                                          Convert.ToInt32(0), 
+                                                          0, 
                                                           Microsoft.Win32.RegistryValueOptions.None);
                 bool success = true;
                 // As in the Windows Mail parser, only connection type 3 is accepted.
@@ -753,19 +752,19 @@ namespace SystemMigration.Core
                                                           Microsoft.Win32.RegistryValueOptions.None);
                 incomingUsername = (string)key.GetValue("POP3 User Name", null, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
-                int secureConnection = (int)key.GetValue("POP3 Secure Connection", Convert.ToInt32(0), 
+                int secureConnection = (int)key.GetValue("POP3 Secure Connection", 0, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
                 if (0 != secureConnection)
                 {
                     incomingUseSSL = true;
                 }
-                leaveMailOnServer = Convert.ToBoolean(key.GetValue("Leave Mail On Server", Convert.ToInt32(0), 
+                leaveMailOnServer = Convert.ToBoolean(key.GetValue("Leave Mail On Server", 0, 
                                                                  Microsoft.Win32.RegistryValueOptions.None));
-                expireMail = Convert.ToBoolean(key.GetValue("Remove When Expired", Convert.ToInt32(0), 
+                expireMail = Convert.ToBoolean(key.GetValue("Remove When Expired", 0, 
                                                             Microsoft.Win32.RegistryValueOptions.None));
-                daysUntilExpiration = (int)key.GetValue("Expire Days", Convert.ToInt32(0), 
+                daysUntilExpiration = (int)key.GetValue("Expire Days", 0, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
-                int port = (int)key.GetValue("POP3 Port", Convert.ToInt32(-1), 
+                int port = (int)key.GetValue("POP3 Port", -1, 
                                              Microsoft.Win32.RegistryValueOptions.None);
                 // -1 means the value is absent; it and the standard ports 110 and 995 leave
                 // incomingPort unset.
@@ -774,7 +773,7 @@ namespace SystemMigration.Core
                     incomingPort = port;
                 }
 
-                SicilySetting sicily = (SicilySetting)key.GetValue("POP3 Use Sicily", Convert.ToInt32(0), 
+                SicilySetting sicily = (SicilySetting)key.GetValue("POP3 Use Sicily", 0, 
                                                                    Microsoft.Win32.RegistryValueOptions.None);
                 switch (sicily) {
                     case SicilySetting.Sicily:
@@ -808,19 +807,19 @@ namespace SystemMigration.Core
                                                           Microsoft.Win32.RegistryValueOptions.None);
                 incomingUsername = (string)key.GetValue("IMAP User Name", null, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
-                int secureConnection = (int)key.GetValue("IMAP Secure Connection", Convert.ToInt32(0), 
+                int secureConnection = (int)key.GetValue("IMAP Secure Connection", 0, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
                 if (0 != secureConnection)
                 {
                     incomingUseSSL = true;
                 }
-                int port = (int)key.GetValue("IMAP Port", Convert.ToInt32(-1), 
+                int port = (int)key.GetValue("IMAP Port", -1, 
                                              Microsoft.Win32.RegistryValueOptions.None);
                 if (-1 != port && 143 != port && 993 != port) 
                 {
                     incomingPort = port;
                 }
-                int polling = (int)key.GetValue("IMAP Polling", Convert.ToInt32(0), 
+                int polling = (int)key.GetValue("IMAP Polling", 0, 
                                                 Microsoft.Win32.RegistryValueOptions.None);
                 if (0 != polling)
                 {
@@ -830,7 +829,7 @@ namespace SystemMigration.Core
                 rootIMAPFolder = (string)key.GetValue("IMAP Root Folder", null, 
                                                       Microsoft.Win32.RegistryValueOptions.None);
 
-                SicilySetting sicily = (SicilySetting)key.GetValue("IMAP Use Sicily", Convert.ToInt32(0), 
+                SicilySetting sicily = (SicilySetting)key.GetValue("IMAP Use Sicily", 0, 
                                                                    Microsoft.Win32.RegistryValueOptions.None);
                 switch (sicily) {
                     case SicilySetting.Sicily:
@@ -868,20 +867,20 @@ namespace SystemMigration.Core
                                                           Microsoft.Win32.RegistryValueOptions.None);
                 outgoingMailUsername = (string)key.GetValue("SMTP User Name", null, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
-                int secureConnection = (int)key.GetValue("SMTP Secure Connection", Convert.ToInt32(0), 
+                int secureConnection = (int)key.GetValue("SMTP Secure Connection", 0, 
                                                         Microsoft.Win32.RegistryValueOptions.None);
                 if (0 != secureConnection)
                 {
                     outgoingUseSSL = true;
                 }
-                int port = (int)key.GetValue("SMTP Port", Convert.ToInt32(-1), 
+                int port = (int)key.GetValue("SMTP Port", -1, 
                                              Microsoft.Win32.RegistryValueOptions.None);
                 if (-1 != port && 25 != port && 465 != port && 587 != port) 
                 {
                     outgoingPort = port;
                 }
 
-                SicilySetting sicily = (SicilySetting)key.GetValue("SMTP Use Sicily", Convert.ToInt32(0), 
+                SicilySetting sicily = (SicilySetting)key.GetValue("SMTP Use Sicily", 0, 
                                                                    Microsoft.Win32.RegistryValueOptions.None);
                 switch (sicily) {
                     case SicilySetting.Sicily:
@@ -944,8 +943,8 @@ namespace SystemMigration.Core
 
                     foreach(OEMessage message in messages) 
                     {
-                        OEFile oeMessage = new OEFile(message);
-                        Archives.WindowsTextFile textFile = new Archives.WindowsTextFile(oeMessage);
+                        OEFile oeFile = new OEFile(message);
+                        Archives.WindowsTextFile textFile = new Archives.WindowsTextFile(oeFile);
                         string name = message.GetParentFolderPath() + '/' + textFile.GetName() + ".emlx";
                         string filesUrl = Archives.File.EncodedArchiveURLString(ownerShortname, directories, name);
                         _files.AddLast(new Archives.EmlxFile(textFile, message.GetAttributes(), 
