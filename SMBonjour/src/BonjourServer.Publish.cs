@@ -11,18 +11,18 @@ namespace SMBonjour
 		/// </summary>
 		public unsafe void Publish(string name, int port)
 		{
-			var sdRef = (_DNSServiceRef_t**)Module1.calloc(1u, (uint)sizeof(_DNSServiceRef_t*));
-			var rdRef = (_DNSRecordRef_t**)Module1.calloc(1u, (uint)sizeof(_DNSRecordRef_t*));
+			var sdRef = (_DNSServiceRef_t**)NativeMethods.calloc(1u, (uint)sizeof(_DNSServiceRef_t*));
+			var rdRef = (_DNSRecordRef_t**)NativeMethods.calloc(1u, (uint)sizeof(_DNSRecordRef_t*));
 			string serviceType = new string(base._serviceType);
 
-			int error = Module1.DNSServiceRegister(sdRef, 0u, 0u, name, serviceType, null, null,
+			int error = NativeMethods.DNSServiceRegister(sdRef, 0u, 0u, name, serviceType, null, null,
 			                                       (ushort)IPAddress.HostToNetworkOrder((short)port),
 			                                       (ushort)txtRecordLength(), txtRecord());
 			if (error != 0)
 			{
 				Logging.Log("SMBonjour: DNSServiceRegister failed: " + error);
-				Module1.free(sdRef);
-				Module1.free(rdRef);
+				NativeMethods.free(sdRef);
+				NativeMethods.free(rdRef);
 				raise_ServicePublishFailed(serviceType);
 				return;
 			}

@@ -68,7 +68,7 @@ namespace SMBonjour
 				_txtRecordLength = txtRecordBytes.Length;
 				// The record is copied into unmanaged memory so the native DNS-SD calls can read
 				// it through txtRecord() and txtRecordLength().
-				void* ptr = Module1.calloc((uint)txtRecordBytes.Length, 1u);
+				void* ptr = NativeMethods.calloc((uint)txtRecordBytes.Length, 1u);
 				_txtRecord = (byte*)ptr;
 				IntPtr destination = (IntPtr)ptr;
 				Marshal.Copy(txtRecordBytes, 0, destination, _txtRecordLength);
@@ -89,7 +89,7 @@ namespace SMBonjour
 			byte* ptr = _txtRecord;
 			if (ptr != null)
 			{
-				Module1.free(ptr);
+				NativeMethods.free(ptr);
 			}
 			GC.KeepAlive(this);
 		}
@@ -102,12 +102,12 @@ namespace SMBonjour
 			byte* oldTxtRecord = _txtRecord;
 			if (oldTxtRecord != null)
 			{
-				Module1.free(oldTxtRecord);
+				NativeMethods.free(oldTxtRecord);
 				_txtRecord = null;
 			}
 			byte[] txtRecordBytes = _GenerateTxtRecordBytes(txtRecordDictionary);
 			_txtRecordLength = txtRecordBytes.Length;
-			void* ptr = Module1.calloc((uint)txtRecordBytes.Length, 1u);
+			void* ptr = NativeMethods.calloc((uint)txtRecordBytes.Length, 1u);
 			_txtRecord = (byte*)ptr;
 			IntPtr destination = (IntPtr)ptr;
 			Marshal.Copy(txtRecordBytes, 0, destination, _txtRecordLength);
@@ -122,7 +122,7 @@ namespace SMBonjour
 						Service service = _publishedServices[index];
 						// The same TXT buffer is pushed to every published instance; a failure is
 						// logged and remembered, and the remaining instances are still updated.
-						int error = Module1.DNSServiceUpdateRecord(*(int*)service.ServiceRef(), 0, 0u, (ushort)_txtRecordLength, _txtRecord, 0u);
+						int error = NativeMethods.DNSServiceUpdateRecord(*(int*)service.ServiceRef(), 0, 0u, (ushort)_txtRecordLength, _txtRecord, 0u);
 						if (error != 0)
 						{
 							Logging.Log("Error updating {0}th txt record: {1:X4}", new object[] { index, error });
@@ -158,14 +158,14 @@ namespace SMBonjour
 						// an instance is never released twice within the loop.
 						Service service = _publishedServices[0];
 						int recordRef = *(int*)service.RecordRef();
-						error = Module1.DNSServiceRemoveRecord(*(int*)service.ServiceRef(), recordRef, 0u);
+						error = NativeMethods.DNSServiceRemoveRecord(*(int*)service.ServiceRef(), recordRef, 0u);
 						if (error != 0)
 						{
 							Logging.Log("SMBonjour: DNSServiceRemoveRecord failed: " + error);
 						}
 						// The service reference is deallocated even when removing the record
 						// failed.
-						Module1.DNSServiceRefDeallocate(*(int*)service.ServiceRef());
+						NativeMethods.DNSServiceRefDeallocate(*(int*)service.ServiceRef());
 						_publishedServices.RemoveAt(0);
 					}
 					while (_publishedServices.Count > 0);

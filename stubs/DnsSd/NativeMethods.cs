@@ -17,7 +17,7 @@ public struct _DNSRecordRef_t
 {
 }
 
-public static unsafe class Module1
+public static unsafe class NativeMethods
 {
     public const int kDNSServiceErr_NoError = 0;
     public const int kDNSServiceErr_BadParam = -65540;
